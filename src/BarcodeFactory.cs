@@ -2,8 +2,8 @@ using System;
 using System.Drawing;
 using System.Reflection;
 using NordeTo;
-using NordeTo.Unit;
-using NordeTo.Unit.DataCommand;
+using static NordeTo.Unit;
+using static NordeTo.Unit.DataCommand;
 using Spire.Barcode;
 
 public static class BarcodeFactory
@@ -260,34 +260,34 @@ public static class BarcodeFactory
 					{
 						if (text == StringTable.ajl(1640655006))
 						{
-							widthPercent = settings.amg;
-							heightPercent = settings.amh;
+							widthPercent = settings.Slot8;
+							heightPercent = settings.Slot9;
 						}
 					}
 					else
 					{
-						widthPercent = settings.ame;
+						widthPercent = settings.Slot6;
 						// This type's height percentage is offset by -50, so a setting of 50
 						// leaves the height unchanged.
-						heightPercent = settings.amf - 50f;
+						heightPercent = settings.Slot7 - 50f;
 					}
 				}
 				else
 				{
-					widthPercent = settings.amc;
-					heightPercent = settings.amd;
+					widthPercent = settings.Slot4;
+					heightPercent = settings.Slot5;
 				}
 			}
 			else
 			{
-				widthPercent = settings.ama;
-				heightPercent = settings.amb;
+				widthPercent = settings.Slot2;
+				heightPercent = settings.Slot3;
 			}
 		}
 		else
 		{
-			widthPercent = settings.aly;
-			heightPercent = settings.alz;
+			widthPercent = settings.Slot0;
+			heightPercent = settings.Slot1;
 		}
 		width += width / 100f * widthPercent;
 		// Only the width is clamped to maxWidth; the height has no limit.

@@ -59,6 +59,30 @@ public partial class KkmDriverBase : Unit
         {
             this.owner = owner;
         }
+        /// <summary>A line of text into the command's log.</summary>
+        public void alm(string text)
+        {
+            EndLine();
+            owner.NetLogs.AppendLine(text);
+        }
+        /// <summary>Bytes sent, as one line.</summary>
+        public void alm(byte[] data)
+        {
+            EndLine();
+            owner.NetLogs.AppendLine(">> " + BitConverter.ToString(data).Replace('-', owner.Connection.Delimiter));
+        }
+        /// <summary>Bytes received; they run on one line until the next line is written.</summary>
+        public void aln(byte[] data)
+        {
+            owner.NetLogs.Append(counter == 0 ? "<< " : owner.Connection.Delimiter.ToString());
+            owner.NetLogs.Append(BitConverter.ToString(data).Replace('-', owner.Connection.Delimiter));
+            counter += data.Length;
+        }
+        private void EndLine()
+        {
+            if (counter > 0) owner.NetLogs.AppendLine();
+            counter = 0;
+        }
     }
     /// <summary>
     /// Thrown by the cancellation and time-limit checks; in ReadByte these run before the try, so

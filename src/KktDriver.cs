@@ -73,20 +73,20 @@ internal sealed class KktDriver : KkmDriverBase
             if (s == StringTable.ajl(1640660815))
             {
                 if (k.Value == StringTable.ajl(1640660795))
-                    DeviceState.ReadyFlag = (KkmDriverBase.ConnectionParams.ConnectionState)1;
+                    Connection.Mode = (KkmDriverBase.ConnectionParams.ConnectionState)1;
                 else if (k.Value == StringTable.ajl(1640660931))
-                    DeviceState.ReadyFlag = (KkmDriverBase.ConnectionParams.ConnectionState)2;
+                    Connection.Mode = (KkmDriverBase.ConnectionParams.ConnectionState)2;
                 else
-                    DeviceState.ReadyFlag = (KkmDriverBase.ConnectionParams.ConnectionState)0;
+                    Connection.Mode = (KkmDriverBase.ConnectionParams.ConnectionState)0;
             }
             else if (s == StringTable.ajl(1640660829))
-                DeviceState.alq = ((string)k.Value).Trim();
+                Connection.Host = ((string)k.Value).Trim();
             else if (s == StringTable.ajl(1640660836))
-                DeviceState.alr = ((string)k.Value).Trim();
+                Connection.PortNumber = ((string)k.Value).Trim();
             else if (s == StringTable.ajl(1640660849))
-                DeviceState.als = ((string)k.Value).Trim();
+                Connection.PortName = ((string)k.Value).Trim();
             else if (s == StringTable.ajl(1640660861))
-                DeviceState.alt = int.Parse(((string)k.Value).Trim());
+                Connection.BaudRate = int.Parse(((string)k.Value).Trim());
             else if (s == StringTable.ajl(1640660750))
                 CommandAddress = ((string)k.Value).Trim();
             else if (s == StringTable.ajl(1640660769))
@@ -608,14 +608,14 @@ internal sealed class KktDriver : KkmDriverBase
         pie.CommandAddress = StringTable.ajl(1640650923);
         if (model != string.Empty)
         {
-            pie.DeviceState.ReadyFlag = (KkmDriverBase.ConnectionParams.ConnectionState)1;
-            pie.DeviceState.alq = model;
-            pie.DeviceState.alr = version;
+            pie.Connection.Mode = (KkmDriverBase.ConnectionParams.ConnectionState)1;
+            pie.Connection.Host = model;
+            pie.Connection.PortNumber = version;
         }
         else
         {
-            pie.DeviceState.ReadyFlag = (KkmDriverBase.ConnectionParams.ConnectionState)2;
-            pie.DeviceState.als = portCom;
+            pie.Connection.Mode = (KkmDriverBase.ConnectionParams.ConnectionState)2;
+            pie.Connection.PortName = portCom;
         }
         bool ok = false;
         pie.ExecuteCommand(0x11, pie.FiscalAddress, new MemoryStream(), 200);
@@ -1263,7 +1263,7 @@ internal sealed class KktDriver : KkmDriverBase
                 if (close_port) break;
             }
             if (i > 0)
-                Logger.alm(StringTable.ajl(1640499196) + i.ToString());
+                Log.alm(StringTable.ajl(1640499196) + i.ToString());
             if (Error != string.Empty)
             {
                 return new byte[0];
@@ -1271,7 +1271,7 @@ internal sealed class KktDriver : KkmDriverBase
             rx = null;
             try
             {
-                alh(timeout);
+                SetReadTimeout(timeout);
                 SendFrame(comand, password, data);
                 if (Error != string.Empty)
                 {
@@ -1337,7 +1337,7 @@ internal sealed class KktDriver : KkmDriverBase
                 }
             }
             Error = string.Empty;
-            if (DeviceState.ReadyFlag == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
+            if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
                 bw.Write((byte)0x02);
             if (comand <= 0xFF)
             {
@@ -1353,7 +1353,7 @@ internal sealed class KktDriver : KkmDriverBase
             if (password != null)
                 bw.Write(passwordValue);
             bw.Write(data.ToArray());
-            if (DeviceState.ReadyFlag == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
+            if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
             {
                 byte[] buf = s1.ToArray();
                 checksum = 0;
@@ -1365,9 +1365,9 @@ internal sealed class KktDriver : KkmDriverBase
                 bw.Write((byte)checksum);
             }
             byte received = 0;
-            alh(500);
-            ali(500);
-            if (DeviceState.ReadyFlag == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
+            SetReadTimeout(500);
+            SetWriteTimeout(500);
+            if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
             {
                 int ctf = 0;
                 StringBuilder dt = new StringBuilder();
@@ -1375,7 +1375,7 @@ internal sealed class KktDriver : KkmDriverBase
                 {
                     while (true)
                     {
-                        received = __n7f2573250f7fc16a4cdf864b(true);
+                        received = ReadByte(true);
                         ctf++;
                         dt.Append(received.ToString(StringTable.ajl(1640498704)));
                         dt.Append(' ');
@@ -1383,16 +1383,16 @@ internal sealed class KktDriver : KkmDriverBase
                 }
                 catch (Exception)
                 {
-                    if (ctf > 0) __n7f2573250f7fc16a4cdf864b(new byte[] { 6 }, 0, 1);
+                    if (ctf > 0) WriteBytes(new byte[] { 6 }, 0, 1);
                     received = 0;
                 }
             }
-            __n7f2573250f7fc16a4cdf864b(s1.ToArray(), 0, (int)s1.Length);
-            if (DeviceState.ReadyFlag == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
+            WriteBytes(s1.ToArray(), 0, (int)s1.Length);
+            if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
             {
                 try
                 {
-                    received = __n7f2573250f7fc16a4cdf864b(false);
+                    received = ReadByte(false);
                 }
                 catch (Exception)
                 {
@@ -1401,7 +1401,7 @@ internal sealed class KktDriver : KkmDriverBase
                 if (received != 6)
                 {
                     Error = StringTable.ajl(1640635331);
-                    Logger.alm(Error);
+                    Log.alm(Error);
                     return false;
                 }
             }
@@ -1409,7 +1409,7 @@ internal sealed class KktDriver : KkmDriverBase
         catch
         {
             Error = StringTable.ajl(1640695987);
-            Logger.alm(Error);
+            Log.alm(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
             return false;
         }
@@ -1430,67 +1430,67 @@ internal sealed class KktDriver : KkmDriverBase
         byte length = 0;
         s1 = new MemoryStream();
         BinaryWriter bw = new BinaryWriter(s1);
-        alh(timeout);
-        ali(500);
-        if (DeviceState.ReadyFlag == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
+        SetReadTimeout(timeout);
+        SetWriteTimeout(500);
+        if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
         {
             try
             {
-                received = __n7f2573250f7fc16a4cdf864b(false);
+                received = ReadByte(false);
             }
             catch (Exception)
             {
                 Error = StringTable.ajl(1640635327);
-                Logger.alm(Error);
+                Log.alm(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
             if (received != 0x02)
             {
                 Error = StringTable.ajl(1640634886);
-                Logger.alm(Error);
+                Log.alm(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
         }
         try
         {
-            length = __n7f2573250f7fc16a4cdf864b(false);
+            length = ReadByte(false);
         }
         catch (Exception e)
         {
             Error = StringTable.ajl(1640498719) + e.Message;
-            Logger.alm(Error);
+            Log.alm(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
             return s1.ToArray();
         }
-        alh(500);
+        SetReadTimeout(500);
         byte checksum;
         for (index = 0; index < length; index++)
         {
             try
             {
-                received = __n7f2573250f7fc16a4cdf864b(false);
+                received = ReadByte(false);
             }
             catch (Exception)
             {
                 Error = StringTable.ajl(1640635028);
-                Logger.alm(Error);
+                Log.alm(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
             bw.Write(received);
         }
-        if (DeviceState.ReadyFlag == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
+        if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
         {
             try
             {
-                received = __n7f2573250f7fc16a4cdf864b(false);
+                received = ReadByte(false);
             }
             catch (Exception)
             {
                 Error = StringTable.ajl(1640634723);
-                Logger.alm(Error);
+                Log.alm(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
@@ -1504,12 +1504,12 @@ internal sealed class KktDriver : KkmDriverBase
             if (checksum == received)
             {
                 byte[] buf = new byte[] { 6 };
-                __n7f2573250f7fc16a4cdf864b(buf, 0, 1);
+                WriteBytes(buf, 0, 1);
             }
             else
             {
                 Error = StringTable.ajl(1640695791);
-                Logger.alm(Error);
+                Log.alm(Error);
             }
         }
         return s1.ToArray();
@@ -1522,10 +1522,10 @@ internal sealed class KktDriver : KkmDriverBase
     /// <returns></returns>
     public override bool PortOpen(Parity par = Parity.None)
     {
-		if ((int)DeviceState.ReadyFlag == 0)
+		if ((int)Connection.Mode == 0)
 		{
 			Error = StringTable.ajl(1640635203);
-			Logger.alm(Error);
+			Log.alm(Error);
 			return false;
 		}
 		return base.PortOpen(par);
@@ -1535,10 +1535,10 @@ internal sealed class KktDriver : KkmDriverBase
     /// </summary>
     public override bool PortClose()
     {
-        if ((int)DeviceState.ReadyFlag == 0)
+        if ((int)Connection.Mode == 0)
         {
             Error = StringTable.ajl(1640635203);
-            Logger.alm(Error);
+            Log.alm(Error);
             return false;
         }
         return base.PortClose();

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         public enum enProtocol
         {

@@ -4,11 +4,10 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
-using QuariLioStandard;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         /// <summary>
         /// Reads fiscal-drive and tax-operator state into Kkm; a full pass (Full) also reads

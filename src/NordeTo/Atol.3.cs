@@ -1,7 +1,7 @@
 using System;
 
 namespace NordeTo {
-    public partial class Atol : KkmDeviceBase {
+    public partial class Atol : KkmDriverBase {
         public override void GetCheckAndSession(Unit.RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true) {
             int SessionNumber;
             long CheckNumber = 0;
@@ -29,13 +29,13 @@ namespace NordeTo {
             if (!IsOfdSupported || !CheckNumberGo) {
                 CheckNumber = (long)GetValueInRegistr(19, 0, 0, typeof(int), 2, 2);
             }
-            if (IsCommandBad(RezultCommand, null, false, false, ResourceStrings.GetString(1640652988), false)) {
+            if (IsCommandBad(RezultCommand, null, false, false, StringTable.ajl(1640652988), false)) {
                 return;
             }
             // Register 21 gives the last closed shift, so the open shift is one more, e.g. 41 read
             // gives 42.
             SessionNumber = GetValueInRegistr(21, 0, 0, typeof(int), 2, 0) + 1;
-            if (IsCommandBad(RezultCommand, null, false, false, ResourceStrings.GetString(1640636161), false)) {
+            if (IsCommandBad(RezultCommand, null, false, false, StringTable.ajl(1640636161), false)) {
                 return;
             }
             // Both registers are read even when the caller wants neither value; the flags only
@@ -112,7 +112,7 @@ namespace NordeTo {
                 }
                 // This check runs after every tag, written or not, so an earlier error stops the
                 // loop at the next pass.
-                if (IsCommandBad(null, null, OpenSerial, true, ResourceStrings.GetString(1640636356), false)) {
+                if (IsCommandBad(null, null, OpenSerial, true, StringTable.ajl(1640636356), false)) {
                     return false;
                 }
             }
@@ -143,7 +143,7 @@ namespace NordeTo {
                 }
                 if (Tg != 0 && TextTag != String.Empty) {
                     WriteProp(false, Tg, TextTag, -1, 0);
-                    if (IsCommandBad(null, null, OpenSerial, true, ResourceStrings.GetString(1640636317), false)) {
+                    if (IsCommandBad(null, null, OpenSerial, true, StringTable.ajl(1640636317), false)) {
                         return false;
                     }
                 }

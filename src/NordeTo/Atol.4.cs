@@ -3,7 +3,7 @@ using System;
 namespace NordeTo
 {
 	public partial class Atol
-		: KkmDeviceBase
+		: KkmDriverBase
 	{
 		/// <summary>
 		/// Returns the byte size allowed for a receipt attribute, or -1 when its type or tag is not

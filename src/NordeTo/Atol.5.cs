@@ -4,7 +4,7 @@ using System.IO.Ports;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         /// <summary>
         /// Sends one tagged attribute as command 232; the payload is print flag, two fixed bytes,
@@ -17,7 +17,7 @@ namespace NordeTo
             // adjust Prop.
             if (MaxLenght == -1)
                 MaxLenght = MaxLenghtProp(Teg, ref Prop);
-            if (MaxLenght == -1 && IsCommandBad(null, null, false, false, ResourceStrings.ajl(1640635912), false)) return;
+            if (MaxLenght == -1 && IsCommandBad(null, null, false, false, StringTable.ajl(1640635912), false)) return;
 
             if (IsOfdSupported)
             {
@@ -42,7 +42,7 @@ namespace NordeTo
                     writer.Write((byte)(MaxLenght & 0xff));
                     writer.Write((byte)(MaxLenght >> 8));
 
-                    Write(writer, (String)Prop, MaxLenght, (byte)Fill);
+                    StringToStream(writer, (String)Prop, MaxLenght, Fill);
                 }
                 else if (Prop is int || Prop is long)
                 {
@@ -69,7 +69,7 @@ namespace NordeTo
 
                 StreamParam.ToArray();
                 var ret = RunCommand(232, StreamParam, true, 0, 5000);
-                IsCommandBad(null, ret, false, false, ResourceStrings.ajl(1640636035), false);
+                IsCommandBad(null, ret, false, false, StringTable.ajl(1640636035), false);
             }
         }
     }

@@ -7,7 +7,7 @@ using System.IO;
 using System.Web;
 namespace NordeTo
 {
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         /// <summary>
         /// Serialises ArrProp into one TLV block (2-byte tag, 2-byte length, value, all
@@ -50,7 +50,7 @@ namespace NordeTo
                     }
                     buf.Write((byte)(i & 0xff));
                     buf.Write((byte)((i >> 8) & 0xff));
-                    PropIntoBuff(buf, value, i, (byte)Fill);
+                    StringToStream(buf, value, i, Fill);
                     continue;
                 }
                 if (value is int)

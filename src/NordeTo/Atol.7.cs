@@ -3,7 +3,7 @@ using System.IO;
 
 namespace NordeTo
 {
-  public partial class Atol : KkmDeviceBase
+  public partial class Atol : KkmDriverBase
   {
     /// <summary>
     /// Writes one cell of the device settings table with command 80. Text with Lenght 0 uses the
@@ -32,7 +32,7 @@ namespace NordeTo
         bw.Write((byte) Value);
       else if (Value is int)
       {
-        this.WriteValueInTable(bw, (int) Value, (byte) Lenght);
+        this.IntToStream(bw, (int) Value, (byte) Lenght);
       }
       else if (Value is string)
       {
@@ -45,7 +45,7 @@ namespace NordeTo
           object current = this.GetValueInTable(Table, Row, Col, typeof (string), 0, false, false);
           if (current == null)
           {
-            this.Error = ResourceStrings.ajl(1640635900);
+            this.Error = StringTable.ajl(1640635900);
             return false;
           }
           // The existing value's length gives the field width, so the new text is padded to fill
@@ -53,12 +53,12 @@ namespace NordeTo
           Lenght = ((string) current).Length;
           Value = (object) ((string) Value).PadRight(Lenght);
         }
-        this.WriteValueInTable(bw, (string) Value, Lenght);
+        this.StringToStream(bw, (string) Value, Lenght);
       }
       else if (Value is byte[])
         bw.Write((byte[]) Value);
       byte[] Buffer = this.RunCommand((byte) 80, data, true, 0, 5000);
-      if (this.IsCommandBad((string) null, Buffer, false, false, ResourceStrings.ajl(1640635900), false))
+      if (this.IsCommandBad(null, Buffer, false, false, StringTable.ajl(1640635900), false))
       {
         // The error text is cleared when the device rejects the command.
         this.Error = string.Empty;

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         #region Table/Regitr protocol2
 
@@ -18,7 +18,7 @@ namespace NordeTo
         /// Reads one cell of a device settings table (command 0x46); Row is sent as two bytes, high
         /// byte first, so rows up to 65535 fit. Returns null on a failed read or an unhandled Type.
         /// </summary>
-        public object GetValueInTable(int Table, int Row, int Col, Type Type, int Lenght = 0, bool IsEnterMode = true, bool NulTerminate = true)
+        public dynamic GetValueInTable(int Table, int Row, int Col, Type Type, int Lenght = 0, bool IsEnterMode = true, bool NulTerminate = true)
         {
             byte rh = (byte)(Row >> 8);
             byte rl = (byte)(Row & 0xff);
@@ -54,7 +54,7 @@ namespace NordeTo
         /// values above 255 are truncated. On failure or a short reply it returns the zero value of
         /// the requested type, not null, except for unhandled types.
         /// </summary>
-        public object GetValueInRegistr(int Table, int Row, int Col, Type Type, int Lenght = 0, int Pos = 0)
+        public dynamic GetValueInRegistr(int Table, int Row, int Col, Type Type, int Lenght = 0, int Pos = 0)
         {
             MemoryStream Stream = new MemoryStream();
             BinaryWriter bw = new BinaryWriter(Stream);
@@ -355,7 +355,7 @@ namespace NordeTo
             NeedResult = true;
             #region Проверяем настройки порта
 
-            if ((int)DeviceState.ReadyFlag == 0)
+            if ((int)Connection.Mode == 0)
             {
                 Error = "Настройки порта не заданы!";
                 return new byte[0];
@@ -390,7 +390,7 @@ namespace NordeTo
 
             byte[] data = null;
             if (Protocol == enProtocol.Protocol20)
-                data = v2GetFrame();
+                data = v2GetFrame(Timeout);
             else if (Protocol == enProtocol.Protocol30 || Protocol == 0)
             {
                 if (TrCommand == 0)
@@ -444,12 +444,12 @@ namespace NordeTo
                         // if none comes, EOT (0x04) ends the session.
                         for (int i = 1; i <= 5; i++)
                         {
-                            PortWrite(write_byte, 0, 1);
+                            WriteBytes(write_byte, 0, 1);
                             SetReadTimeout(500);
 
                             try
                             {
-                                RByte = PortRead();
+                                RByte = ReadByte(false);
                             }
                             catch (Exception)
                             {
@@ -461,9 +461,9 @@ namespace NordeTo
                         if (RByte != 0x06)
                         {
                             write_byte[0] = (byte)0x04;
-                            PortWrite(write_byte, 0, 1);
+                            WriteBytes(write_byte, 0, 1);
                             Error = "KKM not recieve data next";
-                            ErrorLog.Write(Error);
+                            Log.alm(Error);
                             if (Global.Settings.SetNotActiveOnError) { IsInit = false; }
                             return false;
                         }
@@ -471,12 +471,12 @@ namespace NordeTo
                         // to close the exchange.
                         for (int i = 1; i <= 5; i++)
                         {
-                            PortWrite(ms.ToArray(), 0, (int)ms.Length);
+                            WriteBytes(ms.ToArray(), 0, (int)ms.Length);
                             SetReadTimeout(500);
 
                             try
                             {
-                                RByte = PortRead();
+                                RByte = ReadByte(false);
                             }
                             catch (Exception)
                             {
@@ -486,11 +486,11 @@ namespace NordeTo
                                 break;
                         }
                         write_byte[0] = (byte)0x04;
-                        PortWrite(write_byte, 0, 1);
+                        WriteBytes(write_byte, 0, 1);
                         if (RByte != 0x06)
                         {
                             Error = "KKM not recieve data repeat";
-                            ErrorLog.Write(Error);
+                            Log.alm(Error);
                             if (Global.Settings.SetNotActiveOnError) { IsInit = false; }
                             return false;
                         }
@@ -500,7 +500,7 @@ namespace NordeTo
             catch
             {
                 Error = "Unknow error";
-                ErrorLog.Write(Error);
+                Log.alm(Error);
                 if (Global.Settings.SetNotActiveOnError) { IsInit = false; }
                 return false;
             }

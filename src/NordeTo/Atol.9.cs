@@ -12,7 +12,7 @@ namespace NordeTo
     /// Компонент последовательного интерфейса 
     /// 
     /// </summary>
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         /// <summary>
         /// 
@@ -33,7 +33,7 @@ namespace NordeTo
             BinaryWriter BWWrite = new BinaryWriter(AWrite);
             // The wait is applied once, before polling for ENQ (0x05); the poll below adds up to 5
             // reads spaced 500 ms apart.
-            Delay(TimeOut);
+            SetReadTimeout(TimeOut);
             int I;
             for (I = 1; I <= 5; I++)
             {
@@ -49,7 +49,7 @@ namespace NordeTo
                 }
                 if (B == 0x05)
                     break;
-                Delay(500);
+                SetReadTimeout(500);
             }
 
             // After 5 tries without 0x05 the result is an empty array and Error is set; callers
@@ -57,7 +57,7 @@ namespace NordeTo
             if (B != 0x05)
             {
                 Error = "Не удалось инициализировать команду. Нет подтверждения ККМ";
-                ErrorLog.DebugError(Error);
+                Log.alm(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return MS.ToArray();
@@ -65,13 +65,13 @@ namespace NordeTo
             // ACK (0x06) tells the device to start sending the frame. The same buffer is reused
             // below for the ACK or NAK after the checksum.
             byte[] Ack = new byte[] { 0x06 };
-            Write(Ack, 0, 1);
+            WriteBytes(Ack, 0, 1);
 
             // Up to 5 attempts to receive a frame; each failed checksum sends NAK (0x15) and waits
             // for the frame to be sent again.
             for (int w = 1; w <= 5; w++)
             {
-                Delay(2000);
+                SetReadTimeout(2000);
                 try
                 {
                     B = ReadByte(false);
@@ -80,7 +80,7 @@ namespace NordeTo
                 catch (Exception)
                 {
                     Error = "Не удалось получить первый байт ответа на команду.";
-                    ErrorLog.DebugError(Error);
+                    Log.alm(Error);
                     if (Global.Settings.SetNotActiveOnError)
                         IsInit = false;
                     return MS.ToArray();
@@ -90,12 +90,12 @@ namespace NordeTo
                 if (B != 2)
                 {
                     Error = "Первый символ в ответе отсутствует STX. Ответ от ККМ для разбора не может быть использован.";
-                    ErrorLog.DebugError(Error);
+                    Log.alm(Error);
                     if (Global.Settings.SetNotActiveOnError)
                         IsInit = false;
                     return MS.ToArray();
                 }
-                Delay(500);
+                SetReadTimeout(500);
 
                 bool lCompensate = false;
                 while (true)
@@ -108,7 +108,7 @@ namespace NordeTo
                     catch (Exception)
                     {
                         Error = "Не удалось получить данные.";
-                        ErrorLog.DebugError(Error);
+                        Log.alm(Error);
                         if (Global.Settings.SetNotActiveOnError)
                             IsInit = false;
                         return MS.ToArray();
@@ -132,7 +132,7 @@ namespace NordeTo
                 catch (Exception)
                 {
                     Error = "Не получен контрольный байт.";
-                    ErrorLog.DebugError(Error);
+                    Log.alm(Error);
                     if (Global.Settings.SetNotActiveOnError)
                         IsInit = false;
                     return MS.ToArray();
@@ -149,11 +149,11 @@ namespace NordeTo
                 if (Y == B)
                 {
                     Ack[0] = 0x06;
-                    Write(Ack, 0, 1);
+                    WriteBytes(Ack, 0, 1);
                     break;
                 }
                 Ack[0] = 0x15;
-                Write(Ack, 0, 1);
+                WriteBytes(Ack, 0, 1);
             }
             // One more byte is read after the frame is acknowledged. It is only checked for a read
             // error, and its value is not used.
@@ -165,7 +165,7 @@ namespace NordeTo
             catch (Exception)
             {
                 Error = "Не получен последний байт.";
-                ErrorLog.DebugError(Error);
+                Log.alm(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return MS.ToArray();
@@ -307,17 +307,17 @@ namespace NordeTo
                     }
                 // Every frame waits here before it is written, including ACK and NAK frames sent
                 // during receive.
-                Pause(3000);
+                SetWriteTimeout(3000);
 
 
-                Write(MS.ToArray(), 0, (int)MS.Length);
+                WriteBytes(MS.ToArray(), 0, (int)MS.Length);
 
 
             }
             catch (Exception E)
             {
                 Error = "Не удалось отправить фрейм в ККМ по протоколу 3.0." + Global.GetErrorMessagee(E);
-                ErrorLog.DebugError(Error);
+                Log.alm(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return null;
@@ -348,7 +348,7 @@ namespace NordeTo
             // callers must check Error.
             byte[] BS = new byte[6];
 
-            Delay(Timeout);
+            SetReadTimeout(Timeout);
             // OpenPortErr: 1 means the first attempt, 2 means an acknowledgement was seen, 3 means
             // a retry has already been sent. LC counts failed attempts in a row.
             int OpenPortErr = 1;
@@ -378,7 +378,7 @@ namespace NordeTo
                     // with that id and receiving starts over.
                     if (TIdFrame != 0xFF & (OpenPortErr == 1 | OpenPortErr == 2))
                     {
-                        ErrorLog.DebugError("ККМ не отвечает, повторная отправка NACK.");
+                        Log.alm("ККМ не отвечает, повторная отправка NACK.");
                         v3SendFrame(0, 0xC3, TIdFrame, null);
                         OpenPortErr = 3;
                         LC++;
@@ -387,26 +387,26 @@ namespace NordeTo
                     {
                         OpenPortErr = 3;
                         LC++;
-                        ErrorLog.DebugError("ККМ не отвечает. Отправка фрейма ENQ");
+                        Log.alm("ККМ не отвечает. Отправка фрейма ENQ");
                     }
                     else if (TIdFrame == 0xFF & OpenPortErr == 3 & LC < 5)
                     {
                         LC++;
-                        ErrorLog.DebugError("ККМ не отвечает. Отправка фрейма ENQ");
+                        Log.alm("ККМ не отвечает. Отправка фрейма ENQ");
                     }
                     else
                     {
                         if (E != null)
                         {
                             Error = "Обнаружена ошибка при разборе ответа от ККМ: " + E.Message;
-                            ErrorLog.DebugError(Error);
+                            Log.alm(Error);
                             if (Global.Settings.SetNotActiveOnError)
                                 IsInit = false;
                         }
                         else
                         {
                             Error = "Обнаружена ошибка при разборе данных, полученных от ККМ.";
-                            ErrorLog.DebugError(Error);
+                            Log.alm(Error);
                             if (Global.Settings.SetNotActiveOnError)
                                 IsInit = false;
                         }
@@ -419,7 +419,7 @@ namespace NordeTo
                                     IsInitDate = DateTime.Now;
                                     IsInit = false;
                                 }
-                        ErrorLog.DebugError(Error);
+                        Log.alm(Error);
                         return BS;
                     }
                 }
@@ -464,7 +464,7 @@ namespace NordeTo
                         // frame is sent and the loop reads again.
                         if (TrCommand == 0xC4)
                             return MS.ToArray();
-                        ErrorLog.DebugError("Ошибка приема фрейма ККМ");
+                        Log.alm("Ошибка приема фрейма ККМ");
                         v3SendFrame(0, 0xC3, TeP, null);
                         OpenPortErr = 3;
                     }
@@ -474,7 +474,7 @@ namespace NordeTo
 
                         if (Global.Settings.SetNotActiveOnError)
                             IsInit = false;
-                        ErrorLog.DebugError(Error);
+                        Log.alm(Error);
                         return BS;
                     }
                     else if (BSF == 0xB1)
@@ -483,31 +483,31 @@ namespace NordeTo
                         // repeat requests a 0xC4 frame is also sent before each resend.
                         if (OldMs != null)
                         {
-                            ErrorLog.DebugError("Запрошен повтор фрейма.");
+                            Log.alm("Запрошен повтор фрейма.");
                             Thread.Sleep(200);
                             ReCount++;
                             if (ReCount > 10)
                                 v3SendFrame(0, 0xC4, 0, null);
                             OldMs.Position = 0;
-                            Write(OldMs.ToArray(), 0, (int)OldMs.Length);
+                            WriteBytes(OldMs.ToArray(), 0, (int)OldMs.Length);
                         }
                         else
                         {
                             Error = "Запрошен повтор фрейма, но фрейм не указан.";
-                            ErrorLog.DebugError(Error);
+                            Log.alm(Error);
                             if (Global.Settings.SetNotActiveOnError)
                                 IsInit = false;
-                            ErrorLog.DebugError(Error);
+                            Log.alm(Error);
                             return BS;
                         }
                     }
                     else if (BSF != 0)
                     {
                         Error = "Первый символ в ответе отсутствует STX3. Ответ от ККМ для разбора не может быть использован.";
-                        ErrorLog.DebugError(Error);
+                        Log.alm(Error);
                         if (Global.Settings.SetNotActiveOnError)
                             IsInit = false;
-                        ErrorLog.DebugError(Error);
+                        Log.alm(Error);
                         return BS;
                     }
                 }
@@ -566,7 +566,7 @@ namespace NordeTo
                                     break;
                                 LException = true;
                                 Error = "Ошибка получениия фрейма от ККМ. ККМ вернула команду 'DLE', но следующий байт не является '0x1E' или '0x1D'";
-                                ErrorLog.DebugError(Error);
+                                Log.alm(Error);
                             }
                         }
                         // Bytes are added to the CRC only while CountByte > 0, so the trailing CRC
@@ -609,7 +609,7 @@ namespace NordeTo
                                 {
                                     LException = true;
                                     Error = "Ошибка получениия фрейма от ККМ. Неверная контрольная сумма";
-                                    ErrorLog.DebugError(Error);
+                                    Log.alm(Error);
                                     break;
                                 }
                                 else
@@ -661,18 +661,18 @@ namespace NordeTo
         /// <returns></returns>
         public override bool PortOpen(Parity Parity = Parity.None)
         {
-            if (DeviceState.ReadyFlag == KkmComPort.No)
+            if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Нельзя открыть порт с кассой. В настройках программы отключено использование ККМ.";
-                ErrorLog.DebugError(Error);
+                Log.alm(Error);
                 return false;
             }
             // The state before opening tells a fresh open apart from a port that was already open.
             // The 0xC4 frame is sent only after a fresh open.
-            bool OS = DeviceState.IsOpen;
+            bool OS = Connection.IsOpen;
             bool R = base.PortOpen(Parity);
 
-            if (!OS & DeviceState.IsOpen & Protocol == enProtocol.Protocol30)
+            if (!OS & Connection.IsOpen & Protocol == enProtocol.Protocol30)
             {
                 RunCommand(0, null, true, 0xC4, 5000);
                 isCheckOpen = false;
@@ -685,16 +685,16 @@ namespace NordeTo
         /// <returns></returns>
         public override bool PortClose()
         {
-            if (DeviceState.ReadyFlag == KkmComPort.No)
+            if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Нельзя закрыть порт с кассой. В настройках программы отключено использование ККМ.";
-                ErrorLog.DebugError(Error);
+                Log.alm(Error);
                 return false;
             }
 
             // An open receipt is cancelled with 0x59 before closing. Error is restored so that
             // this call's own errors do not replace the error already set.
-            if (DeviceState.IsOpen & Protocol == enProtocol.Protocol30)
+            if (Connection.IsOpen & Protocol == enProtocol.Protocol30)
             {
                 if (isCheckOpen)
                 {
@@ -705,10 +705,11 @@ namespace NordeTo
                 RunCommand(0, null, true, 0xC4, 1000);
             }
             // isCheckOpen is cleared only if the port was still open.
-            if (DeviceState.IsOpen)
+            if (Connection.IsOpen)
                 isCheckOpen = false;
             return base.PortClose();
         }
+        public bool IsCommandBad(byte[] butRes, bool isPortClose, string error) => IsCommandBad(null, butRes, isPortClose, false, error);
         /// <summary>
         /// Проверка результата выполнения команды для протокола 3.0
         /// </summary>
@@ -719,7 +720,7 @@ namespace NordeTo
         /// <param name="ErrorText">Требуется только для заполнения свойства RezultCommand.Error , иначе string.Empty</param>
         /// <param name="ErrorInFistByte">True - код команды ошибки содержится в нулевом байте буфера полученных данных, False - в первом байте буфера.</param>
         /// <returns></returns>
-        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial, bool fClearCheck, string ErrorText, bool ErrorInFistByte = false)
+        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", bool ErrorInFistByte = false)
         {
             string OE;
 

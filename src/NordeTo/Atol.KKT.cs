@@ -130,28 +130,28 @@ namespace NordeTo
 				{
 					case "PortInterface":
 						if (Pair.Value == "USB")
-							DeviceState.ReadyFlag = ConnectionParams.ConnectionState.Usb;
+							Connection.Mode = ConnectionParams.ConnectionState.Serial;
 						else
 							if (Pair.Value == "TCP/IP")
-							DeviceState.ReadyFlag = ConnectionParams.ConnectionState.Tcp;
+							Connection.Mode = ConnectionParams.ConnectionState.Ethernet;
 						else
-							DeviceState.ReadyFlag = ConnectionParams.ConnectionState.Com;
+							Connection.Mode = ConnectionParams.ConnectionState.Serial;
 						break;
 
 					case "NumPort":
-						DeviceState.PortName = ((string)Pair.Value).Trim();
+						Connection.PortName = ((string)Pair.Value).Trim();
 						break;
 
 					case "Velocity":
-						DeviceState.BaudRate = ((string)Pair.Value).Trim();
+						Connection.BaudRate = int.Parse(((string)Pair.Value).Trim());
 						break;
 
 					case "IPAddress":
-						DeviceState.IpAddress = ((string)Pair.Value).Trim();
+						Connection.Host = ((string)Pair.Value).Trim();
 						break;
 
 					case "IPPort":
-						DeviceState.IpPort = int.Parse(((string)Pair.Value).Trim());
+						Connection.PortNumber = ((string)Pair.Value).Trim();
 						break;
 
 					case "AccessPassword":
@@ -168,13 +168,13 @@ namespace NordeTo
 		#region Проинициализировать устройство
 		public override bool InitDevice(bool FullInit = false, bool Program = false)
 		{
-			return (bool)EmbeddedResources.CreateResourceHandle().CallMethod(EmbeddedResources.GetResourceStream(), "InitDeviceAtolKKT", this, FullInit, Program);
+			return (bool)EmbeddedResources.CreateResourceHandle().crp(EmbeddedResources.GetResourceStream(), "InitDeviceAtolKKT", this, FullInit, Program);
 		}
 		#endregion
 
 		public override void RegisterCheck(DataCommand DataCommand, RezultCommandKKm RezultCommand)
 		{
-			EmbeddedResources.CreateResourceHandle().CallMethodVoid(EmbeddedResources.GetResourceStream(), "RegisterCheckAtolKKT", this, DataCommand, RezultCommand);
+			EmbeddedResources.CreateResourceHandle().apn(EmbeddedResources.GetResourceStream(), "RegisterCheckAtolKKT", this, DataCommand, RezultCommand);
 		}
 
 		public override void OpenShift(DataCommand DataCommand, RezultCommandKKm RezultCommand)

@@ -9,7 +9,7 @@ namespace NordeTo
     /// <summary>
     /// Класс для работы с драйвером ККМ Атол
     /// </summary>
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         #region Команды ККМ
 
@@ -441,7 +441,7 @@ namespace NordeTo
         /// <returns>Результат команды</returns>
         public bool PrintBarCodeGR(Unit.DataCommand.PrintBarcode PrintBarCode)
         {
-            BarcodeMatrix lBarcode;
+            BarcodeResult lBarcode;
             byte[] lRegisters;
             if (PrintBarCode.BarcodeType != null && PrintBarCode.BarcodeType != string.Empty) 
             {
@@ -562,23 +562,23 @@ namespace NordeTo
                 MemoryStream lStream;
                 if (lBarCode == "CODE128") 
                 {
-                    lBarcode = BarcodeEncoder.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lCodeWidth, lCodeHeight);
+                    lBarcode = BarcodeFactory.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lCodeWidth, lCodeHeight);
                 }
                 else if (lBarCode == "QRCODE") 
                 {
-                    lBarcode = BarcodeEncoder.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lQrWidth, lQrHeight);
+                    lBarcode = BarcodeFactory.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lQrWidth, lQrHeight);
                 }
                 else if (lBarCode == "EAN13") 
                 {
-                    lBarcode = BarcodeEncoder.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lEanWidth, lEanHeight);
+                    lBarcode = BarcodeFactory.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lEanWidth, lEanHeight);
                 }
                 else if (lBarCode == "DATAMATRIX") 
                 {
-                    lBarcode = BarcodeEncoder.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lMatrixWidth, lMatrixHeight);
+                    lBarcode = BarcodeFactory.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lMatrixWidth, lMatrixHeight);
                 }
                 else if (lBarCode == "PDF417") 
                 {
-                    lBarcode = BarcodeEncoder.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lPdfWidth, lPdfHeight);
+                    lBarcode = BarcodeFactory.GenerateBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, lPdfWidth, lPdfHeight);
                 }
                 if (lBarcode != null) 
                 {

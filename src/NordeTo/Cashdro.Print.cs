@@ -8,7 +8,7 @@ namespace NordeTo
 	/// <summary>
 	/// Атол
 	/// </summary>
-	public partial class Atol : KkmDeviceBase
+	public partial class Atol : KkmDriverBase
 	{
 		/// <summary>
 		/// Запись доплнительных реквизитов

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace NordeTo
 {
-    public class Dreamkas : KkmDeviceBase
+    public class Dreamkas : KkmDriverBase
 
     {
         public byte ModelDevice;
@@ -21,6 +21,8 @@ namespace NordeTo
         private string LabelCashier = string.Empty;
         private string LabelCheck = "ЧЕК № %NUM% | %SMENA% %DATETIME% | %CASHIER%";
         private byte packetNum = 32;
+        /// <summary>The error code of a reply that reports no error.</summary>
+        private const string DeletedHandShakeChar = "00";
         private Encoding g_Enc = Encoding.GetEncoding(866);
 
         public SortedList<int, byte> Nalogs = new SortedList<int, byte>();
@@ -52,32 +54,32 @@ namespace NordeTo
                     case "PositionFN":
                         if (pair.Value == "1")
                         {
-                            DeviceState.ReadyFlag = DeviceStatus.DeviceMode.Lower;
+                            Connection.Mode = ConnectionParams.ConnectionState.Ethernet;
                             break;
                         }
 
                         else if (pair.Value == "2")
                         {
-                            DeviceState.ReadyFlag = DeviceStatus.DeviceMode.Upper;
+                            Connection.Mode = ConnectionParams.ConnectionState.Serial;
                             break;
                         }
-                        DeviceState.ReadyFlag = DeviceStatus.DeviceMode.None;
+                        Connection.Mode = ConnectionParams.ConnectionState.None;
                         break;
 
                     case "Text1":
-                        DeviceState.Text1 = ((string)pair.Value).Trim();
+                        Connection.Host = ((string)pair.Value).Trim();
                         break;
 
                     case "Text2":
-                        DeviceState.Text2 = ((string)pair.Value).Trim();
+                        Connection.PortNumber = ((string)pair.Value).Trim();
                         break;
 
                     case "Text3":
-                        DeviceState.Text3 = ((string)pair.Value).Trim();
+                        Connection.PortName = ((string)pair.Value).Trim();
                         break;
 
                     case "PortSpeed":
-                        DeviceState.PortSpeed = int.Parse(((string)pair.Value).Trim());
+                        Connection.BaudRate = int.Parse(((string)pair.Value).Trim());
                         break;
                 }
             }
@@ -2295,7 +2297,7 @@ namespace NordeTo
                 SetReadTimeout(1000);
                 try
                 {
-                    ReceiveByte(false);
+                    ReadByte(false);
                 }
                 catch (Exception)
                 {
@@ -2370,14 +2372,14 @@ namespace NordeTo
                     LRC = LRC ^ item;
                 }
                 writer.Write(g_Enc.GetBytes(String.Format("{0:X2}", LRC)));
-                SendBytes(basestream.ToArray(), 0, (int)basestream.Length);
+                WriteBytes(basestream.ToArray(), 0, (int)basestream.Length);
                 if (Buff != null)
                 {
                     SetReadTimeout(5000);
                     byte signal = 0;
                     try
                     {
-                        signal = ReceiveByte(false);
+                        signal = ReadByte(false);
                     }
                     catch (Exception)
                     {
@@ -2389,7 +2391,7 @@ namespace NordeTo
                         Error = "На линии изображения можно записывать только последовательность нулей и единиц. В качестве изображения можно передавать только 0 или 1.";
                         return false;
                     }
-                    SendBytes(Buff.ToArray(), 0, Buff.Length);
+                    WriteBytes(Buff.ToArray(), 0, Buff.Length);
                 }
             }
             catch
@@ -2420,7 +2422,7 @@ namespace NordeTo
             SetReadTimeout(5000);
             try
             {
-                b = ReceiveByte(false);
+                b = ReadByte(false);
                 outframe.Write(b);
             }
             catch (Exception)
@@ -2443,7 +2445,7 @@ namespace NordeTo
                 SetReadTimeout(500);
                 try
                 {
-                    b = ReceiveByte(false);
+                    b = ReadByte(false);
                     outframe.Write(b);
                 }
                 catch (Exception)
@@ -2455,9 +2457,9 @@ namespace NordeTo
             } while (b != 3);
             try
             {
-                b = ReceiveByte(false);
+                b = ReadByte(false);
                 outframe.Write(b);
-                LRC_p = ReceiveByte(false);
+                LRC_p = ReadByte(false);
                 outframe.Write(LRC_p);
             }
             catch (Exception)
@@ -2483,10 +2485,10 @@ namespace NordeTo
         /// <summary>Открытие устройства</summary>
         public override bool PortOpen(Parity Parity = Parity.None)
         {
-            if (DeviceState.ReadyFlag == DeviceStatus.DeviceMode.None)
+            if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Устройство отключено";
-                ErrorLog.Error(Error);
+                Log.alm(Error);
                 return false;
             }
             return base.PortOpen(Parity);
@@ -2494,13 +2496,13 @@ namespace NordeTo
 
         public override bool PortClose()
         {
-            if (DeviceState.ReadyFlag == DeviceStatus.DeviceMode.None)
+            if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Устройство отключено";
-                ErrorLog.Error(Error);
+                Log.alm(Error);
                 return false;
             }
-            if (DeviceState.IntegrationLibrary)
+            if (Connection.IsOpen)
             {
                 flag_GetStatusMarkirovka = false;
             }

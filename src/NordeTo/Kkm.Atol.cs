@@ -4,16 +4,13 @@ using System.IO.Ports;
 using System.Management;
 using System.Net.Sockets;
 using System.Data.SqlClient;
-using QuariLio.Properties;
-using Devices;
 using System.Runtime.ConstrainedExecution;
-using Unit;
 using System.Windows.Forms;
 using System.Threading;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
 
         public override void KkmRegOfd(DataCommand DataCommand, RezultCommandKKm RezultCommand)
@@ -698,14 +695,14 @@ namespace NordeTo
             // An empty IP address selects the COM port and ignores Port.
             if (IP != string.Empty)
             {
-                atol.Connection.TypeStream = KkmDeviceBase.DeviceStatus.DeviceMode.Tcp;
-                atol.Connection.TcpIp = IP;
-                atol.Connection.TcpPort = Port;
+                atol.Connection.Mode = ConnectionParams.ConnectionState.Ethernet;
+                atol.Connection.Host = IP;
+                atol.Connection.PortNumber = Port;
             }
             else
             {
-                atol.Connection.TypeStream = KkmDeviceBase.DeviceStatus.DeviceMode.Port;
-                atol.Connection.ComPort = Com;
+                atol.Connection.Mode = ConnectionParams.ConnectionState.Serial;
+                atol.Connection.PortName = Com;
             }
 
 

@@ -8,7 +8,7 @@ namespace NordeTo
     /// <summary>
     /// Класс работы с драйвером АТОЛ
     /// </summary>
-    public partial class Atol : KkmDeviceBase
+    public partial class Atol : KkmDriverBase
     {
         /// <summary>
         ///  Создание сообщения об ошибке
