@@ -14,6 +14,7 @@ namespace NordeTo
         {
             Text = "NordeTo";
             Size = new Size(640, 400);
+            StartPosition = FormStartPosition.Manual;
             Controls.Add(lines);
             trayIcon.DoubleClick += (s, e) => { Show(); WindowState = FormWindowState.Normal; };
             FormClosed += (s, e) => trayIcon.Visible = false;
