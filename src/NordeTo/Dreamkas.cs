@@ -378,7 +378,7 @@ namespace NordeTo
             Kkm.FfdVersion = 1;
             Kkm.FfdSupportVersion = 1;
             vs = RunCommand(120, new string[] { "Версия", "\0", "\0" });
-            if (!IsCommandBad(null, vs, false, false, "Чтение текущей версии ФФД") && (vs.Length >= 8))
+            if (!IsCommandBad(null, vs, false, false, "Чтение текущей версии ФФД") && (vs.Length > 8))
             {
                 Kkm.FfdVersion = byte.Parse(vs[8]);
                 Kkm.FfdSupportVersion = byte.Parse(vs[8]);
@@ -1010,6 +1010,7 @@ namespace NordeTo
             {
                 RezultCommand.QRCode = "Данные считать не удалось";
             }
+            flag_isLoadParam = false;
             this.InitDevice(true, false);
             this.ReadStatusOFD(true, false, false);
             if (needClose)
@@ -1178,7 +1179,7 @@ namespace NordeTo
                 Kkm.FfdVersion = 1;
                 Kkm.FfdSupportVersion = 1;
                 vs = RunCommand(120, new string[] { "Версия", "\0", "\0" });
-                if (!IsCommandBad(null, vs, false, false, "Чтение текущей версии ФФД") && (vs.Length >= 8))
+                if (!IsCommandBad(null, vs, false, false, "Чтение текущей версии ФФД") && (vs.Length > 8))
                 {
                     Kkm.FfdVersion = byte.Parse(vs[8]);
                     Kkm.FfdSupportVersion = byte.Parse(vs[8]);
@@ -1302,7 +1303,7 @@ namespace NordeTo
                 Kkm.FfdVersion = 1;
                 Kkm.FfdSupportVersion = 1;
                 vs = RunCommand(120, new string[] { "Версия", "\0", "\0" });
-                if (!IsCommandBad(null, vs, false, false, "Чтение текущей версии ФФД") && (vs.Length >= 8))
+                if (!IsCommandBad(null, vs, false, false, "Чтение текущей версии ФФД") && (vs.Length > 8))
                 {
                     Kkm.FfdVersion = byte.Parse(vs[8]);
                     Kkm.FfdSupportVersion = byte.Parse(vs[8]);
