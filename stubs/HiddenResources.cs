@@ -44,7 +44,7 @@ public static class EmbeddedResources
 
     public static NotSupportedException Refusal(string name)
     {
-        return new NotSupportedException("Тело метода " + name + " скрыто в ресурсе, которого нет в этом исходном коде");
+        return new NotSupportedException("Тело метода " + (name == string.Empty ? string.Empty : name + " ") + "скрыто в ресурсе, которого нет в этом исходном коде");
     }
 }
 

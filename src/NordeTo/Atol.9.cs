@@ -814,10 +814,11 @@ namespace NordeTo
                 if (SSS == '0' | SSS == '1' | SSS == '2' | SSS == '3' | SSS == '4' | SSS == '5' | SSS == '6' | SSS == '7' | SSS == '8' | SSS == '9')
                     S.Append(SSS);
             }
-            // The digit string is padded on the left with "00" so that it fills CountByte bytes.
-            // Example: 1234 with CountByte 3 becomes "001234", written as 00 12 34.
-            while (S.Length / 2 < (int)CountByte)
-                S.Insert(0, "00");
+            // The digit string is padded on the left with zeros so that it fills CountByte bytes.
+            // Example: 1234 with CountByte 3 becomes "001234", written as 00 12 34; 5 with
+            // CountByte 1 becomes "05".
+            while (S.Length < (int)CountByte * 2)
+                S.Insert(0, "0");
             byte[] b = null;
             if (retArr)
                 b = new byte[(int)CountByte];
