@@ -98,7 +98,7 @@ internal static class CertificateHelper
         X509V3CertificateGenerator v3CertGen = new X509V3CertificateGenerator();
         X509Certificate actual;
 
-        X509Name owner = new X509Name("CN=" + DomensName + ", " + ownerOgranitzaion);
+        X509Name owner = new X509Name("CN=" + DomensName + ", O=" + ownerOgranitzaion);
         // The DNS name goes into the subject alternative name as well as the CN.
         Asn1Encodable[] Lst = new Asn1Encodable[] { new GeneralName(GeneralName.DnsName, DomensName ?? string.Empty) };
         DerSequence names = new DerSequence(Lst);
