@@ -91,10 +91,6 @@ namespace NordeTo
                 rezult.Status = ExecuteStatus.Error;
                 rezult.Error = Error;
             }
-            else if (rezult.Status == ExecuteStatus.Error && string.IsNullOrEmpty(rezult.Error))
-            {
-                rezult.Error = LastError;
-            }
         }
 
         public virtual void LoadParamets() { }
