@@ -103,8 +103,14 @@ namespace NordeTo
             {
                 string type;
                 paramTypes.TryGetValue(pair.Key, out type);
-                UnitParamets[pair.Key] = type == "Boolean" ? (dynamic)bool.Parse(pair.Value) : pair.Value;
+                UnitParamets[pair.Key] = Typed(type, pair.Value);
             }
+        }
+
+        /// <summary>A parameter's value as its XML type says: Boolean is a bool, anything else a string.</summary>
+        private static dynamic Typed(string type, string value)
+        {
+            return type == "Boolean" ? (dynamic)bool.Parse(value) : value;
         }
 
         /// <summary>
@@ -123,7 +129,7 @@ namespace NordeTo
                     string name = (string)e.Attribute("Name"), type = (string)e.Attribute("TypeValue") ?? "String";
                     string value = (string)e.Attribute("DefaultValue") ?? string.Empty;
                     paramTypes[name] = type;
-                    UnitParamets[name] = type == "Boolean" ? (dynamic)bool.Parse(value) : value;
+                    UnitParamets[name] = Typed(type, value);
                 }
             }
             catch (Exception ex)

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -12,22 +11,6 @@ namespace NordeTo.Tests
     public class StartModeTests
     {
         private static string Folder => AppDomain.CurrentDomain.BaseDirectory;
-
-        /// <summary>A free port that the port argument takes: it is read as an Int16.</summary>
-        private static int FreeShortPort()
-        {
-            for (int port = 21000; ; port++)
-            {
-                try
-                {
-                    TcpListener listener = new TcpListener(IPAddress.Loopback, port);
-                    listener.Start();
-                    listener.Stop();
-                    return port;
-                }
-                catch (SocketException) { }
-            }
-        }
 
         private static void Shell(string command)
         {
@@ -54,7 +37,7 @@ namespace NordeTo.Tests
         [InlineData("TrayApp")]
         public void AWindowModeStartsTheServer(string mode)
         {
-            int port = FreeShortPort();
+            int port = TestServer.FreePort();
             Shell("xvfb-run -a mono NordeTo.exe " + mode + " P" + port + " > /dev/null 2>&1 &");
             try
             {
@@ -69,15 +52,22 @@ namespace NordeTo.Tests
         [Fact]
         public void TheServiceStartsUnderTheServiceHostAndStopsOnTerm()
         {
-            int port = FreeShortPort();
+            int port = TestServer.FreePort();
             string lockFile = Path.Combine(Folder, "service.lock");
             Shell("mono-service -l:" + lockFile + " -d:" + Folder + " NordeTo.exe -5 Service P" + port);
-            Assert.Contains("Устройство 99 не настроено", Answer(port, 30));
+            try
+            {
+                Assert.Contains("Устройство 99 не настроено", Answer(port, 30));
 
-            Shell("kill -TERM $(cat " + lockFile + ")");
+                Shell("kill -TERM $(cat " + lockFile + ")");
 
-            for (int i = 0; i < 40 && File.Exists(lockFile); i++) Thread.Sleep(250);
-            Assert.Null(Answer(port, 1));
+                for (int i = 0; i < 40 && File.Exists(lockFile); i++) Thread.Sleep(250);
+                Assert.Null(Answer(port, 1));
+            }
+            finally
+            {
+                Shell("pkill -9 -f 'NordeTo.exe -5 Service P" + port + "'");
+            }
         }
     }
 }

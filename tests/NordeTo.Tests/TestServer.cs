@@ -11,13 +11,20 @@ namespace NordeTo.Tests
     {
         private static int port;
 
+        /// <summary>A free port that the port argument takes too: it is read as an Int16.</summary>
         public static int FreePort()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int free = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return free;
+            for (int port = 21000; ; port++)
+            {
+                try
+                {
+                    TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+                    listener.Start();
+                    listener.Stop();
+                    return port;
+                }
+                catch (SocketException) { }
+            }
         }
 
         /// <summary>Configures device 1 with the parameters and starts the server (once) with its units made anew.</summary>
