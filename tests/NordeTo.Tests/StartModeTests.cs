@@ -38,14 +38,16 @@ namespace NordeTo.Tests
         public void AWindowModeStartsTheServer(string mode)
         {
             int port = TestServer.FreePort();
-            Shell("xvfb-run -a mono NordeTo.exe " + mode + " P" + port + " > /dev/null 2>&1 &");
+            Process xvfbRun = Process.Start(new ProcessStartInfo("sh", "-c \"exec xvfb-run -a mono NordeTo.exe " + mode + " P" + port + " > /dev/null 2>&1\"") { UseShellExecute = false, WorkingDirectory = Folder });
             try
             {
                 Assert.Contains("Устройство 99 не настроено", Answer(port, 30));
             }
             finally
             {
-                Shell("pkill -f 'NordeTo.exe " + mode + " P" + port + "'");
+                // xvfb-run's children are the program and its X server; once they end, xvfb-run ends too.
+                Shell("pkill -P " + xvfbRun.Id);
+                xvfbRun.WaitForExit(10000);
             }
         }
 
@@ -66,7 +68,7 @@ namespace NordeTo.Tests
             }
             finally
             {
-                Shell("pkill -9 -f 'NordeTo.exe -5 Service P" + port + "'");
+                if (File.Exists(lockFile)) Shell("kill -9 $(cat " + lockFile + ")");
             }
         }
     }
