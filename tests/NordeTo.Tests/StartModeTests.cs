@@ -12,9 +12,14 @@ namespace NordeTo.Tests
     {
         private static string Folder => AppDomain.CurrentDomain.BaseDirectory;
 
+        private static Process Start(string command)
+        {
+            return Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false, WorkingDirectory = Folder });
+        }
+
         private static void Shell(string command)
         {
-            Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false, WorkingDirectory = Folder }).WaitForExit();
+            Start(command).WaitForExit();
         }
 
         /// <summary>The server's answer to a command for an unconfigured device, or null when nothing answers within the time.</summary>
@@ -38,7 +43,7 @@ namespace NordeTo.Tests
         public void AWindowModeStartsTheServer(string mode)
         {
             int port = TestServer.FreePort();
-            Process xvfbRun = Process.Start(new ProcessStartInfo("sh", "-c \"exec xvfb-run -a mono NordeTo.exe " + mode + " P" + port + " > /dev/null 2>&1\"") { UseShellExecute = false, WorkingDirectory = Folder });
+            Process xvfbRun = Start("exec xvfb-run -a mono NordeTo.exe " + mode + " P" + port + " > /dev/null 2>&1");
             try
             {
                 Assert.Contains("Устройство 99 не настроено", Answer(port, 30));
