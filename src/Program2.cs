@@ -92,14 +92,12 @@ public sealed class Program2
             if (arg.ToUpper() == NordeTo.clsSettings.typeRunAsTrayApp.ToUpper())
                 NordeTo.Global.SetTypeRun(NordeTo.clsSettings.typeRunAsTrayApp);
             // Only the first character of the uppercased argument is compared with ipPortArg, so
-            // any argument starting with that letter is read as a port. An empty argument throws
-            // here, since Substring(0, 1) needs at least one character.
-            if (arg.ToUpper().Substring(0, 1) == NordeTo.clsSettings.ipPortArg.ToUpper())
+            // any argument starting with that letter is read as a port; an empty argument is not.
+            if (arg.ToUpper().StartsWith(NordeTo.clsSettings.ipPortArg.ToUpper()))
             {
-                // Int16.Parse throws on anything that is not a number from -32768 to 32767, so a
-                // port such as 40000 stops startup. The new port is written to both fields and
-                // saved before the server starts.
-                var newPort = System.Int16.Parse(arg.Substring(1));
+                // UInt16.Parse takes the TCP ports 0 to 65535 and throws on anything else. The new
+                // port is written to both fields and saved before the server starts.
+                var newPort = System.UInt16.Parse(arg.Substring(1));
                 NordeTo.Global.Settings.ipPort = newPort;
                 NordeTo.Global.Settings.ipPortOld = newPort;
                 NordeTo.Global.SaveSettings();

@@ -163,15 +163,16 @@ namespace NordeTo
         {
             try
             {
-                ServiceController ServiceCont = new ServiceController("drv_eth_to_com");
-
-                if (ServiceCont.Status == ServiceControllerStatus.Running)
+                using (ServiceController ServiceCont = new ServiceController("drv_eth_to_com"))
                 {
-                    Status = "Запущен";
-                }
-                else
-                {
-                    Status = "Остановлен";
+                    if (ServiceCont.Status == ServiceControllerStatus.Running)
+                    {
+                        Status = "Запущен";
+                    }
+                    else
+                    {
+                        Status = "Остановлен";
+                    }
                 }
             }
             catch

@@ -30,12 +30,12 @@ namespace NordeTo.Tests
         {
             Global.Settings = new clsSettings();
 
-            Program2.ApplyCommandLineArgs(new[] { "app", "p8095" });
+            Program2.ApplyCommandLineArgs(new[] { "app", "p40000" });
 
             Assert.Equal(clsSettings.typeRunAsApp, Global.Settings.TypeRun);
             Global.LoadSettings(false);
-            Assert.Equal(8095, Global.Settings.ipPort);
-            Assert.Equal(8095, Global.Settings.ipPortOld);
+            Assert.Equal(40000, Global.Settings.ipPort);
+            Assert.Equal(40000, Global.Settings.ipPortOld);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace NordeTo.Tests
     {
         private static int port;
 
-        /// <summary>A free port that the port argument takes too: it is read as an Int16.</summary>
+        /// <summary>A free port on this machine.</summary>
         public static int FreePort()
         {
             for (int port = 21000; ; port++)
