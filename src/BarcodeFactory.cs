@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using NordeTo;
 using static NordeTo.Unit;
 using static NordeTo.Unit.DataCommand;
@@ -10,7 +11,7 @@ public static class BarcodeFactory
 {
 	/// <summary>
 	/// Maps a barcode type name to one of the five builders and sets the printable image in ju.
-	/// Unknown type names match no branch.
+	/// Unknown type names match no branch, and a barcode that is not made gives null.
 	/// </summary>
 	public static BarcodeResult GenerateBarcode(string barcodeType, string data, int width, int height)
 	{
@@ -56,6 +57,10 @@ public static class BarcodeFactory
 			// This type is rendered at twice the requested height.
 			result = BarcodeFactory.CreateBarcodeImage(data, width, height * 2);
 		}
+		if (result == null)
+		{
+			return null;
+		}
 		System.Drawing.Bitmap image = new System.Drawing.Bitmap(result.js, result.js.Width, result.js.Height);
 		if (barcodeType == StringTable.ajl(1640654994))
 		{
@@ -67,6 +72,7 @@ public static class BarcodeFactory
 			// becomes 240x240.
 			System.Drawing.Bitmap pictureBox2DMatrixBarcode = new System.Drawing.Bitmap(result.js, result.js.Width * 2, result.js.Height * 2);
 			result.ju = pictureBox2DMatrixBarcode;
+			image.Dispose();
 		}
 		else
 		{
@@ -93,6 +99,7 @@ public static class BarcodeFactory
 		catch (Exception ex)
 		{
 			Global.WriteError(StringTable.ajl(1640637126) + ex.Message);
+			return null;
 		}
 		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, 44);
 	}
@@ -113,6 +120,7 @@ public static class BarcodeFactory
 		catch (Exception ex)
 		{
 			Global.WriteError(StringTable.ajl(1640637126) + ex.Message);
+			return null;
 		}
 		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, 14);
 	}
@@ -133,6 +141,7 @@ public static class BarcodeFactory
 		catch (Exception ex)
 		{
 			Global.WriteError(StringTable.ajl(1640637126) + ex.Message);
+			return null;
 		}
 		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, 14);
 	}
@@ -156,6 +165,7 @@ public static class BarcodeFactory
 		catch (Exception ex)
 		{
 			Global.WriteError(StringTable.ajl(1640637179) + ex.Message);
+			return null;
 		}
 		// Height follows the rendered aspect ratio minus the cropped rows. For example, width 300
 		// and a 150x100 render give 300/150*100 - 14 - 40 = 146.
@@ -182,6 +192,7 @@ public static class BarcodeFactory
 		catch (Exception ex)
 		{
 			Global.WriteError(StringTable.ajl(1640637102) + ex.Message);
+			return null;
 		}
 		// Cropping the extra top rows leaves the code square.
 		int cropTop = barcodeImage.Height - barcodeImage.Width;
@@ -201,7 +212,10 @@ public static class BarcodeFactory
 			// bitmap.
 			graphics.DrawImage(source, 0, -cropTop, source.Width, source.Height);
 		}
-		System.Drawing.Image image = System.Drawing.Image.FromHbitmap(bitmap.GetHbitmap());
+		IntPtr hbitmap = bitmap.GetHbitmap();
+		System.Drawing.Image image = System.Drawing.Image.FromHbitmap(hbitmap);
+		DeleteObject(hbitmap);
+		bitmap.Dispose();
 		BarcodeResult result = new BarcodeResult();
 		System.Drawing.Bitmap image2 = new System.Drawing.Bitmap(image, width, height);
 		result.jp = width;
@@ -299,4 +313,7 @@ public static class BarcodeFactory
 	}
 
 	private static bool libraryLoaded;
+
+	[DllImport("gdi32.dll")]
+	private static extern bool DeleteObject(IntPtr hObject);
 }
