@@ -130,7 +130,7 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
             if (CheckResponseError(null, rx, port_used, false, StringTable.ajl(1640739868))) return;
             int per = rx[14] & 0xF;
-            if (per < 8 || per == 0xFF) break;
+            if (per < 8 || rx[14] == 0xFF) break;
             else ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
         }
         //Таблица 1
@@ -166,7 +166,7 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
             if (CheckResponseError(null, rx, port_used, false, StringTable.ajl(1640739868))) return;
             int per = rx[14] & 0xF;
-            if (per < 8 || per == 0xFF) break;
+            if (per < 8 || rx[14] == 0xFF) break;
             else ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
         }
         //Таблица 1
@@ -222,7 +222,7 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
             if (CheckResponseError(null, rx, port_used, false, StringTable.ajl(1640739868))) return;
             int per = rx[14] & 0xF;
-            if (per < 8 || per == 0xFF) break;
+            if (per < 8 || rx[14] == 0xFF) break;
             else ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
         }
         //Таблица 1
@@ -267,7 +267,7 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
             if (CheckResponseError(null, rx, port_used, false, StringTable.ajl(1640739868))) return;
             int per = rx[14] & 0xF;
-            if (per < 8 || per == 0xFF) break;
+            if (per < 8 || rx[14] == 0xFF) break;
             else ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
         }
         //Таблица 1
@@ -303,7 +303,7 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
             if (CheckResponseError(null, rx, port_used, false, StringTable.ajl(1640739868))) return;
             int per = rx[14] & 0xF;
-            if (per < 8 || per == 0xFF) break;
+            if (per < 8 || rx[14] == 0xFF) break;
             else ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
         }
         //Таблица 1
@@ -452,7 +452,7 @@ internal sealed class KktDriver : KkmDriverBase
             SendTagCommand(100, 1, 17, dataCommand.RegKkmOfd.SenderEmail.Trim());
             if (CheckResponseError(rezultCommand, null, port_used, false, StringTable.ajl(1640499507))) return;
             //Системы налогообложения
-            string[] TaxVariant = dataCommand.RegKkmOfd.TaxVariant.Split(',');
+            string[] TaxVariant = dataCommand.RegKkmOfd.TaxVariant.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             byte InTaxVariant = 0;
             foreach (string s in TaxVariant)
                 InTaxVariant += (byte)(1 << int.Parse(s));
@@ -2076,9 +2076,9 @@ internal sealed class KktDriver : KkmDriverBase
                 if ((mp[16] & 0b0000_0010) > 0) s3 += StringTable.ajl(1640506652);
                 if ((mp[16] & 0b0000_0100) > 0) s3 += StringTable.ajl(1640506835);
                 if ((mp[16] & 0b0000_1000) > 0) s3 += StringTable.ajl(1640506760);
-                if ((mp[16] & 0b0001_0110) > 0) s3 += StringTable.ajl(1640506437);
-                if ((mp[16] & 0b0011_0010) > 0) s3 += StringTable.ajl(1640506382);
-                if ((mp[16] & 0b0110_0100) > 0) s3 += StringTable.ajl(1640506585);
+                if ((mp[16] & 0b0001_0000) > 0) s3 += StringTable.ajl(1640506437);
+                if ((mp[16] & 0b0010_0000) > 0) s3 += StringTable.ajl(1640506382);
+                if ((mp[16] & 0b0100_0000) > 0) s3 += StringTable.ajl(1640506585);
             }
         }
         Error = messageError + StringTable.ajl(1640636943) + positionData + StringTable.ajl(1640636949) + s2 + s3 + StringTable.ajl(1640636971);
