@@ -20,6 +20,8 @@ namespace NordeTo
 
         private string LabelCashier = string.Empty;
         private string LabelCheck = "ЧЕК № %NUM% | %SMENA% %DATETIME% | %CASHIER%";
+        /// <summary>The register's protocol password, sent in every frame.</summary>
+        private const string Password = "PIRI";
         private byte packetNum = 32;
         /// <summary>The error code of a reply that reports no error.</summary>
         private const string DeletedHandShakeChar = "00";
@@ -342,7 +344,7 @@ namespace NordeTo
                     PrintingWidth[i] = int.Parse(vs[4]);
                 }
             }
-            Kkm.PrintingWidth = PrintingWidth[0];
+            if (PrintingWidth.ContainsKey(0)) Kkm.PrintingWidth = PrintingWidth[0];
             if (!FullInit && IsInit)
             {
                 if (flag)
@@ -935,6 +937,7 @@ namespace NordeTo
                     string error = base.Error;
                     this.InitDevice(true, false);
                     base.Error = error;
+                    if (needClose) PortClose();
                     return;
                 }
             }
@@ -946,6 +949,7 @@ namespace NordeTo
                     string error = base.Error;
                     this.InitDevice(true, false);
                     base.Error = error;
+                    if (needClose) PortClose();
                     return;
                 }
             }
@@ -1805,8 +1809,8 @@ namespace NordeTo
                 }
                 if ((num2 != 0) && (str != string.Empty))
                 {
-                    RunCommand(0x57, new string[] { num2.ToString(), "1", str2 + " <= ", str });
-                    if (IsCommandBad(null, null, OpenSerial, true, "Установка данных платежного агента"))
+                    string[] vs = RunCommand(0x57, new string[] { num2.ToString(), "1", str2 + " <= ", str });
+                    if (IsCommandBad(null, vs, OpenSerial, true, "Установка данных платежного агента"))
                     {
                         return false;
                     }
@@ -1863,8 +1867,8 @@ namespace NordeTo
                 }
                 if ((num2 != 0) && (str != string.Empty))
                 {
-                    RunCommand(0x57, new string[] { num2.ToString(), "1", str2 + " <= ", str });
-                    if (IsCommandBad(null, null, OpenSerial, true, "Установка данных платежного агента"))
+                    string[] vs = RunCommand(0x57, new string[] { num2.ToString(), "1", str2 + " <= ", str });
+                    if (IsCommandBad(null, vs, OpenSerial, true, "Установка данных платежного агента"))
                     {
                         return false;
                     }
@@ -1880,6 +1884,7 @@ namespace NordeTo
             MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
 
             ms.Write(imageBytes, 0, imageBytes.Length);
+            ms.Position = 0;
             System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(image);
 
@@ -1905,6 +1910,8 @@ namespace NordeTo
             if (bmp.Width > PRINT_WIDTH)
             {
                 Error = "Недопустимая ширина картинки!" + PRINT_WIDTH + "\r\n";
+                bmp.Dispose();
+                image.Dispose();
                 return false;
             }
 
@@ -1933,11 +1940,13 @@ namespace NordeTo
                     imageBuffer.Write((byte)result_byte);
                 }
             }
+            bmp.Dispose();
+            image.Dispose();
 
             byte[] data = buffer.ToArray();
-            RunCommand(0x55, new string[] { print_width_loc.ToString(), print_height_loc.ToString(), "1" }, 10000, data);
+            string[] vs = RunCommand(0x55, new string[] { print_width_loc.ToString(), print_height_loc.ToString(), "1" }, 10000, data);
 
-            if (IsCommandBad(null, null, false, false, "Выполнение команды печати картинки"))
+            if (IsCommandBad(null, vs, false, false, "Выполнение команды печати картинки"))
             {
                 return false;
             }
@@ -1982,8 +1991,8 @@ namespace NordeTo
                 highlightCodes = "0";
                 recovery = "4";
             }
-            RunCommand(0x41, new string[] { tipe, contentsAllocation, highlightCodes, recovery, PrintBarCode.Barcode });
-            if (IsCommandBad(null, null, false, false, "Выполнение команды печати штрих-кода"))
+            string[] vs = RunCommand(0x41, new string[] { tipe, contentsAllocation, highlightCodes, recovery, PrintBarCode.Barcode });
+            if (IsCommandBad(null, vs, false, false, "Выполнение команды печати штрих-кода"))
             {
                 return false;
             }
@@ -2143,7 +2152,7 @@ namespace NordeTo
             check.Add(0x423, new List<Dictionary<int, object>>());
             Dictionary<int, object> items = null;
             string[] vs = RunCommand(0x78, new string[] { "Состояние ругулярного чека", FiscalNumber.ToString(), string.Empty });
-            if (IsCommandBad(null, vs, false, false, "Чтения параметров регистрации открытого чека"))
+            if (IsCommandBad(null, vs, needClose, false, "Чтения параметров регистрации открытого чека"))
             {
                 Error = string.Empty;
                 return check;
@@ -2155,7 +2164,7 @@ namespace NordeTo
                 int num3;
                 int num4;
                 vs = RunCommand(0x78, new string[] { "TLV", i.ToString(), string.Empty });
-                if (IsCommandBad(null, vs, false, false, "Запрос TLV-структуры"))
+                if (IsCommandBad(null, vs, needClose, false, "Запрос TLV-структуры"))
                 {
                     Error = string.Empty;
                     return check;
@@ -2355,7 +2364,7 @@ namespace NordeTo
             try
             {
                 writer.Write((byte)0x02);
-                writer.Write(g_Enc.GetBytes((LabelCheck + "    ").Substring(0, 4)));
+                writer.Write(g_Enc.GetBytes(Password));
                 writer.Write(packetNum++);
                 if (packetNum == 200)
                 {
@@ -2420,7 +2429,6 @@ namespace NordeTo
             BinaryWriter infromPort = new BinaryWriter(frame);
             outframe = new BinaryWriter(buffer);
             SetReadTimeout(TimeOut);
-            SetReadTimeout(5000);
             try
             {
                 b = ReadByte(false);
@@ -2764,7 +2772,7 @@ namespace NordeTo
             if (ErrorByte == "5")
             {
                 string[] vs = RunCommand(6, new string[] { "Состояние приемника купюр" });
-                if (vs.Length >= 4)
+                if (vs.Length > 4)
                 {
                     switch (byte.Parse(vs[4]))
                     {

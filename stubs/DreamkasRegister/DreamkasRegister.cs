@@ -4,7 +4,8 @@
 // command, error code, fields split by 0x1C, ETX, LRC). It keeps a little register state: the shift,
 // the document and shift numbers, the cash in the drawer, the registration data and tables, and the
 // fiscal documents with their TLVs, so that each reply follows from the commands before it.
-// Sub-requests are told apart by the literal text the driver sends as their first argument.
+// Sub-requests are told apart by the literal text the driver sends as their first argument. A frame
+// whose password is not the register's is refused with an error code.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,6 +24,7 @@ namespace DreamkasStandIn
         public const string CannotExecute = "2F";
         private const string NoData = "1E";
         private const string BadCommand = "01";
+        private const string Password = "PIRI";
         private static readonly Encoding Cp866 = Encoding.GetEncoding(866);
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -44,6 +46,10 @@ namespace DreamkasStandIn
         public string RegNumber = "0000000000000000", Inn = string.Empty, SerialNumber = "0042000000000001";
         public string FnNumber = "9999078900000001", FfdVersion = "2";
         public int TaxBits, ModeBits, FnStatus = 1;
+        /// <summary>The line width of each font; a font with none is refused.</summary>
+        public string[] Widths = { "48", "32", "24", "48", "64", "48", "32" };
+        /// <summary>Milliseconds the register takes before its next answer, once.</summary>
+        public int ReplyDelay;
         private readonly Dictionary<string, string> tables = new Dictionary<string, string>
         {
             { "41,0", "20" }, { "41,1", "10" }, { "41,2", "0" }, { "41,3", "0" }, { "41,4", "0" }, { "41,5", "0" }
@@ -108,6 +114,7 @@ namespace DreamkasStandIn
                         frame.Add(0x03);
                         string lrc = ((char)stream.ReadByte()).ToString() + (char)stream.ReadByte();
                         byte[] answer = Answer(frame.ToArray(), lrc);
+                        Thread.Sleep(Interlocked.Exchange(ref ReplyDelay, 0));
                         stream.Write(answer, 0, answer.Length);
                     }
                 }
@@ -134,6 +141,10 @@ namespace DreamkasStandIn
             {
                 error = "03";
                 fields = new string[0];
+            }
+            else if (Encoding.ASCII.GetString(frame, 0, 4) != Password)
+            {
+                fields = Fail(BadCommand, ref error);
             }
             else
             {
@@ -246,7 +257,8 @@ namespace DreamkasStandIn
                 case "ИНН": return Inn == string.Empty ? new[] { "0" } : new[] { "0", Inn };
                 case "Системы налогооблажения":
                     if (args.Length == 1) return new[] { "0", "OCH" };
-                    return new[] { "0", new[] { "48", "32", "24", "48", "64", "48", "32" }[int.Parse(args[1]) % 7] };
+                    string width = Widths[int.Parse(args[1]) % Widths.Length];
+                    return width == null ? Fail(NoData, ref error) : new[] { "0", width };
                 case "Системы налогообложения": return new[] { "0", TaxBits.ToString(), ModeBits.ToString() };
                 case "Регистрационный номер ККТ": return new[] { "0", RegNumber };
                 case "Версия": return new[] { "0", DateTime.Today.AddYears(3).ToString("dd.MM.yy", Inv) };
@@ -263,7 +275,8 @@ namespace DreamkasStandIn
             {
                 case "ФН": return new[] { "0", FnNumber };
                 case "Версия":
-                    return new[] { "0", (lastRegistration == null ? 0 : lastRegistration.Number).ToString(), "0", "0", "0", FfdVersion };
+                    string[] version = { "0", (lastRegistration == null ? 0 : lastRegistration.Number).ToString(), "0", "0", "0", FfdVersion };
+                    return FfdVersion == null ? version.Take(5).ToArray() : version;
                 case "Статус":
                     return new[] { "1", FnStatus.ToString(), "0", "0", "--/--/--" };
                 case "Документ": return new[] { "0", (last == null ? 0 : last.Number).ToString() };
@@ -284,7 +297,7 @@ namespace DreamkasStandIn
         /// <summary>Command 60: registration data (8 fields, or 19 with the FFD 1.05 names).</summary>
         private string[] Register(string[] args, ref string error)
         {
-            if (ShiftOpen || args.Length < 8) return Fail(CannotExecute, ref error);
+            if (ShiftOpen || args.Length < 8 || args[1].Length != 16) return Fail(CannotExecute, ref error);
             RegNumber = args[1];
             Inn = args[2];
             TaxBits = int.Parse(args[3]);

@@ -37,6 +37,27 @@ namespace NordeTo.Tests
             Assert.Equal(register.FnNumber, info.Fn_Number);
             Assert.Equal(1, info.SessionState);
             Assert.Equal(0m, info.BalanceCash);
+            Assert.Equal(2, info.FfdVersion);
+        }
+
+        [Fact]
+        public void GetDataKKTReadsARegisterThatAnswersLess()
+        {
+            register.FfdVersion = null;
+            register.Widths[0] = null;
+
+            Unit.KkmInfo info = Ok(TestServer.Run("GetDataKKT")).Info;
+
+            Assert.Equal(1, info.FfdVersion);
+            Assert.Equal(48, info.PrintingWidth);
+        }
+
+        [Fact]
+        public void ARegisterSlowToAnswerIsWaitedFor()
+        {
+            register.ReplyDelay = 6000;
+
+            Ok(TestServer.Run("OpenCashDrawer"));
         }
 
         [Fact]
@@ -92,11 +113,11 @@ namespace NordeTo.Tests
             Assert.Equal(48, Ok(TestServer.Run("GetLineLength")).LineLength);
         }
 
-        private static Unit.RezultCommandKKm Register(string command)
+        private static Unit.RezultCommandKKm Register(string command, string regNumber = "0000000001012345")
         {
             Unit.DataCommand.TypeRegKkmOfd registration = new Unit.DataCommand.TypeRegKkmOfd
             {
-                Command = command, RegNumber = "0000000001012345", InnOrganization = "7700000000", TaxVariant = "0,2",
+                Command = command, RegNumber = regNumber, InnOrganization = "7700000000", TaxVariant = "0,2",
                 NameOrganization = "ООО Ромашка", NameOFD = "ОФД", InnOfd = "7701111111",
                 UrlServerOfd = "ofd.example", PortServerOfd = "7777", AutomaticNumber = "42"
             };
@@ -119,6 +140,16 @@ namespace NordeTo.Tests
             Assert.Equal(expected, Convert.ToString(typeof(Unit.KkmInfo).GetField(field).GetValue(info)));
             Assert.Equal("0000000001012345", info.RegNumber);
             Assert.Equal("0,2", info.TaxVariant);
+        }
+
+        [Fact]
+        public void ARegistrationTheRegisterRefusesIsAnErrorAndTheConnectionIsClosed()
+        {
+            Unit.RezultCommandKKm rezult = Register("51", "12345");
+
+            Assert.Equal(Unit.ExecuteStatus.Error, rezult.Status);
+            Assert.Contains("Код ошибки ККМ: " + DreamkasRegister.CannotExecute, rezult.Error);
+            Assert.False(((KkmDriverBase)Global.UnitManager.Units[1]).Connection.IsOpen);
         }
 
         [Theory]
