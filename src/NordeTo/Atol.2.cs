@@ -40,9 +40,12 @@ namespace NordeTo
             }
 
             // Table 19 is read inside mode 4; leaving early here skips every later field and
-            // leaves the port as it is.
+            // closes the port if this call opened it.
             if (!EnterMode(4))
+            {
+                if (PortClosed) PortClose();
                 return;
+            }
 
             Kkm.UrlOfd = GetValueInTable(19, 1, 6, typeof(string), 0);
 
@@ -112,9 +115,8 @@ namespace NordeTo
                 }
                 Error = string.Empty;
 
-                // The check allows exactly 40 bytes, yet index 40 is read further down, so at
-                // least 41 bytes are needed.
-                if (res.Length >= 40)
+                // Index 40 is read further down, so at least 41 bytes are needed.
+                if (res.Length > 40)
                 {
                     Kkm.TaxVariant = string.Empty;
                     byte b = res[39];

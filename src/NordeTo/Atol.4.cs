@@ -52,6 +52,8 @@ namespace NordeTo
 				lenght = 4;
 			else if ((Prop is short))
 				lenght = 2;
+			else if ((Prop is long))
+				lenght = 8;
 			else if ((Prop is double)|| (Prop is decimal))
 			{
 				lenght = 8;

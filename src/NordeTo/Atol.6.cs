@@ -53,13 +53,14 @@ namespace NordeTo
                     StringToStream(buf, value, i, Fill);
                     continue;
                 }
-                if (value is int)
+                // MaxLenghtProp has turned a double or decimal into a long.
+                if (value is int || value is long || value is short)
                 {
                     int j;
                     buf.Write((byte)(i & 0xff));
                     buf.Write((byte)((i >> 8) & 0xff));
-                    int val = value;
-                    // Writes the lowest i bytes of the int, low byte first; with i = 2 and val =
+                    long val = value;
+                    // Writes the lowest i bytes of the number, low byte first; with i = 2 and val =
                     // 0x0304 the bytes are 04 03.
                     for(j = 0; j < i; j++)
                     {
@@ -77,10 +78,10 @@ namespace NordeTo
             }
             stream.Position = 0;
             int bit = Print ? 1 : 0;
-            // countseg always adds one, so 96 bytes of data give two chunks and the last carries
-            // no data; it is sent as a single byte.
+            // One chunk per started 96 bytes, and one for an empty block: 96 bytes give one chunk,
+            // 97 give two.
             int len = (int)stream.Length,
-                countseg = (len / 96) + 1,
+                countseg = ((len - 1) / 96) + 1,
                 pos = 0;
             for (int i1 = 0; i1 < countseg; i1++)
             {

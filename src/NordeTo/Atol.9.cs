@@ -71,6 +71,8 @@ namespace NordeTo
             // for the frame to be sent again.
             for (int w = 1; w <= 5; w++)
             {
+                // Each attempt is checked on its own bytes only.
+                MS.SetLength(0);
                 SetReadTimeout(2000);
                 try
                 {
@@ -154,6 +156,15 @@ namespace NordeTo
                 }
                 Ack[0] = 0x15;
                 WriteBytes(Ack, 0, 1);
+            }
+            // Five frames with a wrong checksum: nothing verified is returned as an answer.
+            if (Ack[0] != 0x06)
+            {
+                Error = "Неверная контрольная сумма ответа ККМ.";
+                Log.alm(Error);
+                if (Global.Settings.SetNotActiveOnError)
+                    IsInit = false;
+                return MS.ToArray();
             }
             // One more byte is read after the frame is acknowledged. It is only checked for a read
             // error, and its value is not used.
@@ -614,10 +625,11 @@ namespace NordeTo
                                 }
                                 else
                                 {
-                                    // A good frame resets LC and hands control to the BSF dispatch
-                                    // at the top of the loop.
+                                    // A good frame resets LC and the error of a failed attempt, and
+                                    // hands control to the BSF dispatch at the top of the loop.
                                     SendENQ = true;
                                     LC = 0;
+                                    Error = string.Empty;
                                     break;
                                 }
                             }

@@ -114,7 +114,7 @@ namespace NordeTo
 				StrPortNames += "<Item IntVal=" + '"' + NamePort + '"' + ">" + NamePort + "</Item> ";
 			}
 
-			GalleryFile = GalleryFile.Replace("NamesPort", StrPortNames);
+			GalleryFile = System.IO.File.ReadAllText(GalleryFile).Replace("NamesPort", StrPortNames);
 
 			LoadParametsFromXML(GalleryFile);
 			//Дополнительные параметры

@@ -58,6 +58,10 @@ namespace NordeTo
                     // through the cancel step below.
                     if (pMode == int.Parse(lMode[0].ToString()) && lMode[1] == '0' && lSResult != "1.0")
                     {
+                        if (lResult)
+                        {
+                            this.PortClose();
+                        }
                         return true;
                     }
                     switch (lSResult)
@@ -151,7 +155,7 @@ namespace NordeTo
                         // 103 means cancelling is not allowed, and that ends the inner loop with
                         // this.Error set.
                         lRegisters = this.RunCommand(89, new MemoryStream(), true);
-                        if (lRegisters[1] == 103) 
+                        if (lRegisters != null && lRegisters.Length >= 2 && lRegisters[1] == 103) 
                         {
                             this.Error = "Отмена документа запрещена";
                             break;
@@ -285,7 +289,7 @@ namespace NordeTo
                     this.IntToStream(lWriter, Global.IntParse(this.OperatorPasswor), 4);
                     this.Error = string.Empty;
                     lRegisters = this.RunCommand(86, lStream, true);
-                    if (lRegisters.Length > 0 && lRegisters[1] != 0) 
+                    if (lRegisters.Length > 1 && lRegisters[1] != 0) 
                     {
                         if (lErrCount > 0) 
                         {
@@ -397,11 +401,11 @@ namespace NordeTo
             byte[] lRegisters = this.RunCommand(193, lStream, true);
             if (lRegisters.Length > 0 && this.IsCommandBad(null, lRegisters, false, false, "Ошибка печати штриход кода")) 
             {
-                this.Error = string.Empty;
                 // Error code 122 from command 193 makes it retry as a raster picture through
-                // PrintBarCodeGR. Any other error ends with false, and this.Error is cleared.
+                // PrintBarCodeGR. Any other error ends with false, and this.Error keeps its text.
                 if (lRegisters[1] == 122) 
                 {
+                    this.Error = string.Empty;
                     return this.PrintBarCodeGR(PrintBarCode);
                 }
                 return false;
@@ -696,64 +700,66 @@ namespace NordeTo
             byte[] lDecodeByteArray = Convert.FromBase64String(PrintImage.Image);
             MemoryStream FromStream = new MemoryStream(lDecodeByteArray, 0, lDecodeByteArray.Length);
             FromStream.Write(lDecodeByteArray, 0, lDecodeByteArray.Length);
-            Image lBitMap = Image.FromStream(FromStream, true);
-            Bitmap lConvert = new Bitmap(lBitMap);
-            int lRow = lBitMap.Width / 8;
-            int lStart = 0;
-            int lLast = lBitMap.Height;
-            // Printing pictures is refused, returning false, on models with graphics flag 32.
-            if (lDeviceFont != 0x1) 
+            using (Image lBitMap = Image.FromStream(FromStream, true))
+            using (Bitmap lConvert = new Bitmap(lBitMap))
             {
-                return false;
-            }
-            int lJ = lStart;
-            while (lJ < lLast)
-            {
-                MemoryStream lStream = new MemoryStream();
-                BinaryWriter lWriter = new BinaryWriter(lStream);
-                lWriter.Write((byte)1);
-                lWriter.Write((byte)0);
-                lWriter.Write(lDeviceFont);
-                lWriter.Write((byte)0);
-                lWriter.Write((byte)((lMaxWidth * 8 - lBitMap.Width) / 2));
-                i = 0;
-                while (i < lRow)
+                int lRow = lBitMap.Width / 8;
+                int lStart = 0;
+                int lLast = lBitMap.Height;
+                // Printing pictures is refused, returning false, on models with graphics flag 32.
+                if (lDeviceFont != 0x1) 
                 {
-                    int lByte = 0;
-                    lBitIndex = 0;
-                    while (lBitIndex < 8)
-                    {
-                        // A pixel is printed as a dot when its brightness is 0.5 or less. Bits are
-                        // packed with the lowest bit first and then reversed below.
-                        int lBit = lConvert.GetPixel((i * 8 + lBitIndex), lJ).GetBrightness() > 0.5 ? (0) : (1);
-                        lByte = (byte)(lByte + (lBit << lBitIndex));
-                        lBitIndex++;
-                    }
-                    int lADD = 0;
-                    lADD += (lByte & 0x1) != 0 ? 0x80 : 0;
-                    lADD += (lByte & 0x2) != 0 ? 0x40 : 0;
-                    lADD += (lByte & 0x4) != 0 ? 0x20 : 0;
-                    lADD += (lByte & 0x8) != 0 ? 0x10 : 0;
-                    lADD += (lByte & 0x10) != 0 ? 0x8 : 0;
-                    lADD += (lByte & 0x20) != 0 ? 0x4 : 0;
-                    lADD += (lByte & 0x40) != 0 ? 0x2 : 0;
-                    lADD += (lByte & 0x80) == 0 ? 0 : 1;
-                    lWriter.Write((byte)lADD);
-                    i++;
+                    return false;
                 }
-                // The answer to each line is checked only when the printer returns one. The first
-                // failed line stops printing and returns false.
-                lDecodeByteArray = this.RunCommand(142, lStream, false);
-                if (lDecodeByteArray.Length > 0)
+                int lJ = lStart;
+                while (lJ < lLast)
                 {
-                    if (this.IsCommandBad(null, lDecodeByteArray, false, true, "Ошибка печати огтрисовки"))
+                    MemoryStream lStream = new MemoryStream();
+                    BinaryWriter lWriter = new BinaryWriter(lStream);
+                    lWriter.Write((byte)1);
+                    lWriter.Write((byte)0);
+                    lWriter.Write(lDeviceFont);
+                    lWriter.Write((byte)0);
+                    lWriter.Write((byte)((lMaxWidth * 8 - lBitMap.Width) / 2));
+                    i = 0;
+                    while (i < lRow)
                     {
-                        return false;
+                        int lByte = 0;
+                        lBitIndex = 0;
+                        while (lBitIndex < 8)
+                        {
+                            // A pixel is printed as a dot when its brightness is 0.5 or less. Bits are
+                            // packed with the lowest bit first and then reversed below.
+                            int lBit = lConvert.GetPixel((i * 8 + lBitIndex), lJ).GetBrightness() > 0.5 ? (0) : (1);
+                            lByte = (byte)(lByte + (lBit << lBitIndex));
+                            lBitIndex++;
+                        }
+                        int lADD = 0;
+                        lADD += (lByte & 0x1) != 0 ? 0x80 : 0;
+                        lADD += (lByte & 0x2) != 0 ? 0x40 : 0;
+                        lADD += (lByte & 0x4) != 0 ? 0x20 : 0;
+                        lADD += (lByte & 0x8) != 0 ? 0x10 : 0;
+                        lADD += (lByte & 0x10) != 0 ? 0x8 : 0;
+                        lADD += (lByte & 0x20) != 0 ? 0x4 : 0;
+                        lADD += (lByte & 0x40) != 0 ? 0x2 : 0;
+                        lADD += (lByte & 0x80) == 0 ? 0 : 1;
+                        lWriter.Write((byte)lADD);
+                        i++;
                     }
+                    // The answer to each line is checked only when the printer returns one. The first
+                    // failed line stops printing and returns false.
+                    lDecodeByteArray = this.RunCommand(142, lStream, false);
+                    if (lDecodeByteArray.Length > 0)
+                    {
+                        if (this.IsCommandBad(null, lDecodeByteArray, false, true, "Ошибка печати огтрисовки"))
+                        {
+                            return false;
+                        }
+                    }
+                    lJ++;
                 }
-                lJ++;
+                return true;
             }
-            return true;
         }
 
         #endregion Команды ККМ

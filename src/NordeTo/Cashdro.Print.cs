@@ -127,7 +127,8 @@ namespace NordeTo
 					if (mask == 0) return (byte)(0);
 					return (byte)(reply[7]);
 				}
-				if (Type == typeof(int))
+				// The data length tells a two-byte int from a four-byte one.
+				if (Type == typeof(int) && ti == 2)
 				{
 					if (mask == 0) return 0;
 					return ((reply[7] << 8) + reply[8]);
@@ -222,10 +223,12 @@ namespace NordeTo
 					{
 						ms = new System.IO.MemoryStream();
 						sw = new BinaryWriter(ms);
+						sw.Write((byte)0x44);
+						sw.Write((byte)0x00);
 						sw.Write((byte)(Teg & 0xff));
 						sw.Write((byte)(Teg >> 8));
 						sw.Write((byte)i);
-						reply = RunCommand(0xE9, ms, true, 0, 5000);
+						reply = RunCommand(0xA4, ms, true, 0, 5000);
 						if (IsCommandBad(null, reply, false, false, "Ошибка чтения свойств", false))
 						{
 							return null;
@@ -240,7 +243,8 @@ namespace NordeTo
 					if (mask == 0) return (byte)(0);
 					return (byte)(reply[7]);
 				}
-				if (Type == typeof(int))
+				// The data length tells a two-byte int from a four-byte one.
+				if (Type == typeof(int) && ti == 2)
 				{
 					if (mask == 0) return 0;
 					return ((reply[7] << 8) + reply[8]);

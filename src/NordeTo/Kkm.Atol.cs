@@ -40,12 +40,13 @@ namespace NordeTo
             InitDevice(true, false);
             if (IsCommandBad(RezultCommand, null, IsOpenIO, false)) return;
 
-            // An open shift or one left open too long is reported as an error, but execution
-            // continues, so the registration is still attempted.
+            // An open shift or one left open too long is reported as an error, and the
+            // registration is not attempted.
             if (SessionOpen == 2 || SessionOpen == 3)
             {
                 RezultCommand.Status = ExecuteStatus.Error;
                 Error = "Ошибка. Закончите работу кассы. Сформируйте и распечатайте отчет о закрытии кассы, выполните печать z-отчета.";
+                if (IsCommandBad(RezultCommand, null, IsOpenIO, false)) return;
             }
 
 
@@ -70,16 +71,15 @@ namespace NordeTo
                         BackData = GetValueInRegistr(54, 0, 0, typeof(byte[]), 0);
 
                         if (Error == string.Empty && BackData.Length >= 3)
-                            FfdCurrentVersion = BackData[2];
+                            CurrentVersion = FfdCurrentVersion = BackData[2];
 
                         if (DataCommand.RegKkmOfd.SetFfdVersion == 0)
                         {
                             DataCommand.RegKkmOfd.SetFfdVersion = Kkm.FfdMinimumVersion;
                         }
 
-                        // The format switch reads the register's current version but never copies
-                        // it into CurrentVersion, so CurrentVersion stays 0, and only the request
-                        // for version 1 changes it to 1.
+                        // CurrentVersion holds the register's current version, 0 when it was not
+                        // read; the requested version then decides the value written below.
                         if (CurrentVersion == 1 && DataCommand.RegKkmOfd.SetFfdVersion == 2)
                             CurrentVersion = 0;
                         else if (CurrentVersion == 0 && DataCommand.RegKkmOfd.SetFfdVersion == 1)
@@ -150,6 +150,7 @@ namespace NordeTo
                 else
                 {
                     Error = "Не удалось перевести ККТ в режим ФН2";
+                    if (IsOpenIO) PortClose();
                     return;
                 }
 

@@ -474,9 +474,9 @@ namespace NordeTo
                         // 0x4a and 0xa6 below see the failed command. If the read throws, this
                         // line is skipped and control goes to the catch.
                         lastCommand = ECHO;
-                        // If the returned data is shorter than this, no detailed message is built.
-                        // The method then returns true below without assigning Error here.
-                        if (ED.Length >= 7)
+                        // If the returned data is shorter than this, no detailed message is built
+                        // and the generic message below is given.
+                        if (ED.Length >= 8)
                         {
                             // Bytes 4 and 5 hold the extended error code, high byte first. For
                             // example, ED[4] = 0x02 and ED[5] = 0x05 give (2 << 8) + 5 = 0x205,
@@ -608,12 +608,11 @@ namespace NordeTo
                             // as "код 517".
                             Error = TextError + ": ошибка " + ErrorByte + ", код " + ErrorCode.ToString() + " - " +
                                     ErrorText;
+                            // Return here so the generic message below does not overwrite the
+                            // detailed one.
+                            return true;
                         }
-
-                        // Return here so the generic message below does not overwrite the detailed
-                        // one. This return is reached both when the detailed message was built and
-                        // when the data was too short.
-                        return true;
+                        break;
                     }
                     catch
                     {
