@@ -403,7 +403,7 @@ namespace NordeTo
             {
                 // Error code 122 from command 193 makes it retry as a raster picture through
                 // PrintBarCodeGR. Any other error ends with false, and this.Error keeps its text.
-                if (lRegisters[1] == 122) 
+                if (lRegisters.Length > 1 && lRegisters[1] == 122) 
                 {
                     this.Error = string.Empty;
                     return this.PrintBarCodeGR(PrintBarCode);

@@ -117,7 +117,7 @@ namespace NordeTo
 
 
                 EnterMode(3);
-                if (RunCommand(206, new MemoryStream(new byte[] { 0x41 }), false, 0, 5000)[1] == 0)
+                if ((rz = RunCommand(206, new MemoryStream(new byte[] { 0x41 }), false, 0, 5000)).Length > 1 && rz[1] == 0)
                 {
                     if (IsOpenIO) PortClose();
                     Thread.Sleep(PeriodDelayPrint);
