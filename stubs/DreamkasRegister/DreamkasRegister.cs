@@ -79,6 +79,7 @@ namespace DreamkasStandIn
                 }
                 catch (SocketException) { }
                 catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
 
