@@ -30,7 +30,7 @@ namespace NordeTo.Tests
         {
             Global.Settings = new clsSettings();
 
-            Program2.ApplyCommandLineArgs(new[] { "app", "p40000" });
+            Program.ApplyCommandLineArgs(new[] { "app", "p40000" });
 
             Assert.Equal(clsSettings.typeRunAsApp, Global.Settings.TypeRun);
             Global.LoadSettings(false);

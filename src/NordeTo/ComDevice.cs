@@ -3,19 +3,6 @@ using System.Text;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDriverBase
-    {
-        public enum enProtocol
-        {
-            Null = 0x00,
-            Protocol20 = 0x02,
-            Protocol30 = 0x03
-        };
-    }
-}
-
-namespace NordeTo
-{
     public static class ComDevice
     {
         /// <summary>

@@ -14,6 +14,13 @@ namespace NordeTo
     /// </summary>
     public partial class Atol : KkmDriverBase
     {
+        public enum enProtocol
+        {
+            Null = 0x00,
+            Protocol20 = 0x02,
+            Protocol30 = 0x03
+        };
+
         /// <summary>
         /// 
         /// Принимает фрейм (по протоколу 2.0)

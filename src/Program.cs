@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography;
 
-public sealed class Program2
+public sealed class Program
 {
     [STAThread]
     static public void Main(string[] args)
@@ -12,7 +12,7 @@ public sealed class Program2
 
         NordeTo.Global.LoadSettings(true);
 
-        Program2.ApplyCommandLineArgs(args);
+        Program.ApplyCommandLineArgs(args);
 
 
         NordeTo.Global.DateStart = DateTime.Now;
