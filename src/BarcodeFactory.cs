@@ -10,17 +10,17 @@ using Spire.Barcode;
 public static class BarcodeFactory
 {
 	/// <summary>
-	/// Maps a barcode type name to one of the five builders and sets the printable image in ju.
+	/// Maps a barcode type name to one of the five builders and sets the printable image in DisplayImage.
 	/// Unknown type names match no branch, and a barcode that is not made gives null.
 	/// </summary>
 	public static BarcodeResult GenerateBarcode(string barcodeType, string data, int width, int height)
 	{
 		// The flag is set only after Load returns, so a load that throws is tried again on the
 		// next call.
-		if (!BarcodeFactory.libraryLoaded)
+		if (!libraryLoaded)
 		{
 			Assembly.Load(StringTable.ajl(1640636978));
-			BarcodeFactory.libraryLoaded = true;
+			libraryLoaded = true;
 		}
 		barcodeType = barcodeType.ToUpper();
 		BarcodeResult result = null;
@@ -34,54 +34,53 @@ public static class BarcodeFactory
 					{
 						if (barcodeType == StringTable.ajl(1640655006))
 						{
-							result = BarcodeFactory.CreateSquareBarcode(data, width, height);
+							result = CreateQrCodeBarcode(data, width, height);
 						}
 					}
 					else
 					{
-						result = BarcodeFactory.CreateColumnBarcode(data, width, height);
+						result = CreatePdf417Barcode(data, width, height);
 					}
 				}
 				else
 				{
-					result = BarcodeFactory.CreateCompactBarcode(data, width, height);
+					result = CreateCode128Barcode(data, width, height);
 				}
 			}
 			else
 			{
-				result = BarcodeFactory.CreateTextlessBarcode(data, width, height);
+				result = CreateCode39Barcode(data, width, height);
 			}
 		}
 		else
 		{
 			// This type is rendered at twice the requested height.
-			result = BarcodeFactory.CreateBarcodeImage(data, width, height * 2);
+			result = CreateEan13Barcode(data, width, height * 2);
 		}
 		if (result == null)
 		{
 			return null;
 		}
-		System.Drawing.Bitmap image = new System.Drawing.Bitmap(result.js, result.js.Width, result.js.Height);
+		Bitmap image = new Bitmap(result.CroppedImage, result.CroppedImage.Width, result.CroppedImage.Height);
 		if (barcodeType == StringTable.ajl(1640654994))
 		{
-			result.ju = image;
+			result.DisplayImage = image;
 		}
 		else if (barcodeType == StringTable.ajl(1640655006))
 		{
 			// This type's printable image is twice the raster's size on both axes, e.g. 120x120
 			// becomes 240x240.
-			System.Drawing.Bitmap pictureBox2DMatrixBarcode = new System.Drawing.Bitmap(result.js, result.js.Width * 2, result.js.Height * 2);
-			result.ju = pictureBox2DMatrixBarcode;
+			result.DisplayImage = new Bitmap(result.CroppedImage, result.CroppedImage.Width * 2, result.CroppedImage.Height * 2);
 			image.Dispose();
 		}
 		else
 		{
-			result.ju = image;
+			result.DisplayImage = image;
 		}
 		return result;
 	}
 
-	public static BarcodeResult CreateBarcodeImage(string data, int width, int height)
+	public static BarcodeResult CreateEan13Barcode(string data, int width, int height)
 	{
 		BarcodeSettings settings = new BarcodeSettings();
 		settings.Data = data;
@@ -89,9 +88,9 @@ public static class BarcodeFactory
 		settings.LeftMargin = 3f;
 		settings.RightMargin = 1f;
 		settings.BarHeight = 18f;
-		settings.TextFont = new System.Drawing.Font(settings.TextFont.FontFamily, 14f);
+		settings.TextFont = new Font(settings.TextFont.FontFamily, 14f);
 		BarCodeGenerator barCodeGenerator = new BarCodeGenerator(settings);
-		System.Drawing.Image barcodeImage = null;
+		Image barcodeImage = null;
 		try
 		{
 			barcodeImage = barCodeGenerator.GenerateImage();
@@ -101,10 +100,10 @@ public static class BarcodeFactory
 			Global.WriteError(StringTable.ajl(1640637126) + ex.Message);
 			return null;
 		}
-		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, 44);
+		return BuildBitmapData(barcodeImage, width, height, 44);
 	}
 
-	public static BarcodeResult CreateTextlessBarcode(string data, int width, int height)
+	public static BarcodeResult CreateCode39Barcode(string data, int width, int height)
 	{
 		BarCodeGenerator barCodeGenerator = new BarCodeGenerator(new BarcodeSettings
 		{
@@ -112,7 +111,7 @@ public static class BarcodeFactory
 			Type = BarCodeType.Code39,
 			ShowText = false
 		});
-		System.Drawing.Image barcodeImage = null;
+		Image barcodeImage = null;
 		try
 		{
 			barcodeImage = barCodeGenerator.GenerateImage();
@@ -122,10 +121,10 @@ public static class BarcodeFactory
 			Global.WriteError(StringTable.ajl(1640637126) + ex.Message);
 			return null;
 		}
-		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, 14);
+		return BuildBitmapData(barcodeImage, width, height, 14);
 	}
 
-	public static BarcodeResult CreateCompactBarcode(string data, int width, int height)
+	public static BarcodeResult CreateCode128Barcode(string data, int width, int height)
 	{
 		BarCodeGenerator barCodeGenerator = new BarCodeGenerator(new BarcodeSettings
 		{
@@ -133,7 +132,7 @@ public static class BarcodeFactory
 			Type = BarCodeType.Code128,
 			ShowText = false
 		});
-		System.Drawing.Image barcodeImage = null;
+		Image barcodeImage = null;
 		try
 		{
 			barcodeImage = barCodeGenerator.GenerateImage();
@@ -143,10 +142,10 @@ public static class BarcodeFactory
 			Global.WriteError(StringTable.ajl(1640637126) + ex.Message);
 			return null;
 		}
-		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, 14);
+		return BuildBitmapData(barcodeImage, width, height, 14);
 	}
 
-	public static BarcodeResult CreateColumnBarcode(string data, int width, int height)
+	public static BarcodeResult CreatePdf417Barcode(string data, int width, int height)
 	{
 		BarCodeGenerator barCodeGenerator = new BarCodeGenerator(new BarcodeSettings
 		{
@@ -157,7 +156,7 @@ public static class BarcodeFactory
 			LeftMargin = 1f,
 			RightMargin = 1f
 		});
-		System.Drawing.Image barcodeImage = null;
+		Image barcodeImage = null;
 		try
 		{
 			barcodeImage = barCodeGenerator.GenerateImage();
@@ -170,11 +169,11 @@ public static class BarcodeFactory
 		// Height follows the rendered aspect ratio minus the cropped rows. For example, width 300
 		// and a 150x100 render give 300/150*100 - 14 - 40 = 146.
 		int cropTop = 14;
-		height = (int)((float)width / (float)barcodeImage.Width * (float)barcodeImage.Height - (float)cropTop - 40f);
-		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, cropTop);
+		height = (int)((float)width / barcodeImage.Width * barcodeImage.Height - cropTop - 40f);
+		return BuildBitmapData(barcodeImage, width, height, cropTop);
 	}
 
-	public static BarcodeResult CreateSquareBarcode(string data, int width, int height)
+	public static BarcodeResult CreateQrCodeBarcode(string data, int width, int height)
 	{
 		BarCodeGenerator barCodeGenerator = new BarCodeGenerator(new BarcodeSettings
 		{
@@ -184,7 +183,7 @@ public static class BarcodeFactory
 			LeftMargin = 1f,
 			RightMargin = 1f
 		});
-		System.Drawing.Image barcodeImage = null;
+		Image barcodeImage = null;
 		try
 		{
 			barcodeImage = barCodeGenerator.GenerateImage();
@@ -196,53 +195,53 @@ public static class BarcodeFactory
 		}
 		// Cropping the extra top rows leaves the code square.
 		int cropTop = barcodeImage.Height - barcodeImage.Width;
-		return BarcodeFactory.BuildBitmapData(barcodeImage, width, height, cropTop);
+		return BuildBitmapData(barcodeImage, width, height, cropTop);
 	}
 
 	/// <summary>
 	/// Drops the top cropTop rows, scales to width x height and packs the pixels into a 1-bit
-	/// buffer in jr. A bit of 1 means a dark pixel.
+	/// buffer in Bits. A bit of 1 means a dark pixel.
 	/// </summary>
-	public static BarcodeResult BuildBitmapData(System.Drawing.Image source, int width, int height, int cropTop)
+	public static BarcodeResult BuildBitmapData(Image source, int width, int height, int cropTop)
 	{
-		System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(source.Width, source.Height - cropTop);
-		using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+		Bitmap bitmap = new Bitmap(source.Width, source.Height - cropTop);
+		using (Graphics graphics = Graphics.FromImage(bitmap))
 		{
 			// Drawing at -cropTop shifts the image up, so its first cropTop rows fall outside the
 			// bitmap.
 			graphics.DrawImage(source, 0, -cropTop, source.Width, source.Height);
 		}
 		IntPtr hbitmap = bitmap.GetHbitmap();
-		System.Drawing.Image image = System.Drawing.Image.FromHbitmap(hbitmap);
+		Image cropped = Image.FromHbitmap(hbitmap);
 		DeleteObject(hbitmap);
 		bitmap.Dispose();
 		BarcodeResult result = new BarcodeResult();
-		System.Drawing.Bitmap image2 = new System.Drawing.Bitmap(image, width, height);
-		result.jp = width;
-		result.jq = height;
+		Bitmap scaled = new Bitmap(cropped, width, height);
+		result.Width = width;
+		result.Height = height;
 		// Rounds up to whole bytes. For example, 10x3 = 30 bits needs 4 bytes. Rows are not
 		// padded, so a row can start mid-byte.
-		int byteCount = result.jp * result.jq / 8;
-		if (byteCount * 8 < result.jp * result.jq)
+		int byteCount = result.Width * result.Height / 8;
+		if (byteCount * 8 < result.Width * result.Height)
 		{
 			byteCount++;
 		}
-		result.js = image;
-		result.jt = image2;
-		result.jr = new byte[byteCount];
+		result.CroppedImage = cropped;
+		result.ScaledImage = scaled;
+		result.Bits = new byte[byteCount];
 		int byteIndex = 0;
 		int bitIndex = 0;
-		for (int y = 0; y < result.jq; y++)
+		for (int y = 0; y < result.Height; y++)
 		{
-			for (int x = 0; x < result.jp; x++)
+			for (int x = 0; x < result.Width; x++)
 			{
-				System.Drawing.Color pixel = image2.GetPixel(x, y);
+				Color pixel = scaled.GetPixel(x, y);
 				// A pixel counts as dark when R+G+B is below 386, about half of the 765 maximum.
 				if (pixel.R + pixel.G + pixel.B < 386)
 				{
 					// Bits fill each byte from the least significant bit first, row by row.
 					int bit = 1 << bitIndex;
-					result.jr[byteIndex] = (byte)(result.jr[byteIndex] + (byte)bit);
+					result.Bits[byteIndex] = (byte)(result.Bits[byteIndex] + bit);
 				}
 				bitIndex++;
 				if (bitIndex > 7)
@@ -274,34 +273,34 @@ public static class BarcodeFactory
 					{
 						if (text == StringTable.ajl(1640655006))
 						{
-							widthPercent = settings.Slot8;
-							heightPercent = settings.Slot9;
+							widthPercent = settings.QrCodeWidthPercent;
+							heightPercent = settings.QrCodeHeightPercent;
 						}
 					}
 					else
 					{
-						widthPercent = settings.Slot6;
+						widthPercent = settings.Pdf417WidthPercent;
 						// This type's height percentage is offset by -50, so a setting of 50
 						// leaves the height unchanged.
-						heightPercent = settings.Slot7 - 50f;
+						heightPercent = settings.Pdf417HeightPercent - 50f;
 					}
 				}
 				else
 				{
-					widthPercent = settings.Slot4;
-					heightPercent = settings.Slot5;
+					widthPercent = settings.Code128WidthPercent;
+					heightPercent = settings.Code128HeightPercent;
 				}
 			}
 			else
 			{
-				widthPercent = settings.Slot2;
-				heightPercent = settings.Slot3;
+				widthPercent = settings.Code39WidthPercent;
+				heightPercent = settings.Code39HeightPercent;
 			}
 		}
 		else
 		{
-			widthPercent = settings.Slot0;
-			heightPercent = settings.Slot1;
+			widthPercent = settings.Ean13WidthPercent;
+			heightPercent = settings.Ean13HeightPercent;
 		}
 		width += width / 100f * widthPercent;
 		// Only the width is clamped to maxWidth; the height has no limit.

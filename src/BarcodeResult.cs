@@ -1,14 +1,14 @@
 /// <summary>
-/// A barcode made by BarcodeFactory: jp x jq pixels packed one bit a pixel into jr (1 = dark,
-/// least significant bit first, rows not padded); js is the cropped render, jt the scaled one and
-/// ju the picture to show or print.
+/// A barcode made by BarcodeFactory: Width x Height pixels packed one bit a pixel into Bits (1 = dark,
+/// least significant bit first, rows not padded); CroppedImage is the cropped render, ScaledImage the
+/// scaled one and DisplayImage the picture to show or print.
 /// </summary>
 public class BarcodeResult
 {
-    public int jp;
-    public int jq;
-    public byte[] jr;
-    public System.Drawing.Image js;
-    public System.Drawing.Image jt;
-    public System.Drawing.Image ju;
+    public int Width;
+    public int Height;
+    public byte[] Bits;
+    public System.Drawing.Image CroppedImage;
+    public System.Drawing.Image ScaledImage;
+    public System.Drawing.Image DisplayImage;
 }

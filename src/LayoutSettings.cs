@@ -1,18 +1,19 @@
 /// <summary>
-/// Ten integer slots, all zero after construction.
+/// How much BarcodeFactory.ApplyBarcodeScale grows each barcode type's width and height, in
+/// percent; all zero after construction.
 /// </summary>
 public sealed class LayoutSettings
 {
-    public int Slot0;
-    public int Slot1;
-    public int Slot2;
-    public int Slot3;
-    public int Slot4;
-    public int Slot5;
-    public int Slot6;
-    public int Slot7;
-    public int Slot8;
-    public int Slot9;
+    public int Ean13WidthPercent;
+    public int Ean13HeightPercent;
+    public int Code39WidthPercent;
+    public int Code39HeightPercent;
+    public int Code128WidthPercent;
+    public int Code128HeightPercent;
+    public int Pdf417WidthPercent;
+    public int Pdf417HeightPercent;
+    public int QrCodeWidthPercent;
+    public int QrCodeHeightPercent;
 
     public LayoutSettings()
     {

@@ -586,12 +586,12 @@ namespace NordeTo
                 }
                 if (lBarcode != null) 
                 {
-                    // Each line of the picture is jp/8 bytes long, and jq is the number of lines.
+                    // Each line of the picture is Width/8 bytes long, and Height is the number of lines.
                     // Each line goes out with command 142, with a left offset that centres it:
-                    // (width in dots − jp) / 2.
-                    int lRow = lBarcode.jp / 8;
+                    // (width in dots − Width) / 2.
+                    int lRow = lBarcode.Width / 8;
                     i = 0;
-                    lLast = lBarcode.jq;
+                    lLast = lBarcode.Height;
                     if (lDeviceFont != 1) 
                     {
                         i = lLast / 2;
@@ -605,10 +605,10 @@ namespace NordeTo
                         lWriter.Write((byte)0x0);
                         lWriter.Write(lDeviceFont);
                         lWriter.Write((byte)0x0);
-                        lWriter.Write((byte)((lMaxWidth * 8 - lBarcode.jp) / 2));
+                        lWriter.Write((byte)((lMaxWidth * 8 - lBarcode.Width) / 2));
                         for (int j = 0; j < lRow; j++)
                         {
-                            int lB1 = lBarcode.jr[lTopLabel * lRow + j];
+                            int lB1 = lBarcode.Bits[lTopLabel * lRow + j];
                             int lADD = 0;
                             // The bits of each byte are reversed to match the printer's bit order.
                             // Example: 0x01 becomes 0x80, and 0x03 becomes 0xC0.
