@@ -60,19 +60,19 @@ public partial class KkmDriverBase : Unit
             this.owner = owner;
         }
         /// <summary>A line of text into the command's log.</summary>
-        public void alm(string text)
+        public void WriteLine(string text)
         {
             EndLine();
             owner.NetLogs.AppendLine(text);
         }
         /// <summary>Bytes sent, as one line.</summary>
-        public void alm(byte[] data)
+        public void WriteSent(byte[] data)
         {
             EndLine();
             owner.NetLogs.AppendLine(">> " + BitConverter.ToString(data).Replace('-', owner.Connection.Delimiter));
         }
         /// <summary>Bytes received; they run on one line until the next line is written.</summary>
-        public void aln(byte[] data)
+        public void WriteReceived(byte[] data)
         {
             owner.NetLogs.Append(counter == 0 ? "<< " : owner.Connection.Delimiter.ToString());
             owner.NetLogs.Append(BitConverter.ToString(data).Replace('-', owner.Connection.Delimiter));
@@ -224,12 +224,12 @@ public partial class KkmDriverBase : Unit
         if (text != string.Empty)
         {
             Error = text;
-            Log.alm(Error);
+            Log.WriteLine(Error);
             Connection.IsOpen = false;
             return false;
         }
         Connection.IsOpen = true;
-        Log.alm("Подключено");
+        Log.WriteLine("Подключено");
         return true;
     }
     /// <summary>
@@ -245,7 +245,7 @@ public partial class KkmDriverBase : Unit
                 Connection.TcpSocket.Shutdown(SocketShutdown.Both);
                 Connection.TcpSocket.Close();
                 Connection.TcpSocket.Dispose();
-                Log.alm("Остановлено");
+                Log.WriteLine("Остановлено");
             }
             catch (Exception)
             {
@@ -319,12 +319,12 @@ public partial class KkmDriverBase : Unit
         if (text != string.Empty)
         {
             Error = text;
-            Log.alm(Error);
+            Log.WriteLine(Error);
             Connection.IsOpen = false;
             return false;
         }
         Connection.IsOpen = true;
-        Log.alm("Порт открыт");
+        Log.WriteLine("Порт открыт");
         return true;
     }
     public virtual bool CloseSerial()
@@ -333,7 +333,7 @@ public partial class KkmDriverBase : Unit
         {
             Connection.Serial.Close();
             Connection.Serial.Dispose();
-            Log.alm("Порт закрыт");
+            Log.WriteLine("Порт закрыт");
         }
         Connection.IsOpen = false;
         return true;
@@ -393,7 +393,7 @@ public partial class KkmDriverBase : Unit
         return 0;
     }
     /// <summary>
-    /// Log.alm receives the whole array, regardless of offset and size.
+    /// Log.WriteSent receives the whole array, regardless of offset and size.
     /// </summary>
     public virtual void WriteBytes(byte[] data, int offset, int size)
     {
@@ -407,7 +407,7 @@ public partial class KkmDriverBase : Unit
         {
             Connection.TcpSocket.Send(data, offset, size, socketFlags);
         }
-        Log.alm(data);
+        Log.WriteSent(data);
     }
     /// <summary>
     /// fast uses ReadTimeout 0 on serial and 1 ms on TCP, because a socket timeout of 0 means wait
@@ -428,7 +428,7 @@ public partial class KkmDriverBase : Unit
             try
             {
                 result = (byte)Connection.Serial.ReadByte();
-                Log.aln(new byte[]
+                Log.WriteReceived(new byte[]
                 {
                     result
                 });
@@ -463,7 +463,7 @@ public partial class KkmDriverBase : Unit
                 bytesRead = Connection.TcpSocket.Receive(array, 1, socketFlags);
                 if (bytesRead == 1)
                 {
-                    Log.aln(new byte[]
+                    Log.WriteReceived(new byte[]
                     {
                         array[0]
                     });

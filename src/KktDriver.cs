@@ -1263,7 +1263,7 @@ internal sealed class KktDriver : KkmDriverBase
                 if (close_port) break;
             }
             if (i > 0)
-                Log.alm(StringTable.ajl(1640499196) + i.ToString());
+                Log.WriteLine(StringTable.ajl(1640499196) + i.ToString());
             if (Error != string.Empty)
             {
                 return new byte[0];
@@ -1401,7 +1401,7 @@ internal sealed class KktDriver : KkmDriverBase
                 if (received != 6)
                 {
                     Error = StringTable.ajl(1640635331);
-                    Log.alm(Error);
+                    Log.WriteLine(Error);
                     return false;
                 }
             }
@@ -1409,7 +1409,7 @@ internal sealed class KktDriver : KkmDriverBase
         catch
         {
             Error = StringTable.ajl(1640695987);
-            Log.alm(Error);
+            Log.WriteLine(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
             return false;
         }
@@ -1441,14 +1441,14 @@ internal sealed class KktDriver : KkmDriverBase
             catch (Exception)
             {
                 Error = StringTable.ajl(1640635327);
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
             if (received != 0x02)
             {
                 Error = StringTable.ajl(1640634886);
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
@@ -1460,7 +1460,7 @@ internal sealed class KktDriver : KkmDriverBase
         catch (Exception e)
         {
             Error = StringTable.ajl(1640498719) + e.Message;
-            Log.alm(Error);
+            Log.WriteLine(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
             return s1.ToArray();
         }
@@ -1475,7 +1475,7 @@ internal sealed class KktDriver : KkmDriverBase
             catch (Exception)
             {
                 Error = StringTable.ajl(1640635028);
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
@@ -1490,7 +1490,7 @@ internal sealed class KktDriver : KkmDriverBase
             catch (Exception)
             {
                 Error = StringTable.ajl(1640634723);
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
                 return s1.ToArray();
             }
@@ -1509,7 +1509,7 @@ internal sealed class KktDriver : KkmDriverBase
             else
             {
                 Error = StringTable.ajl(1640695791);
-                Log.alm(Error);
+                Log.WriteLine(Error);
             }
         }
         return s1.ToArray();
@@ -1525,7 +1525,7 @@ internal sealed class KktDriver : KkmDriverBase
 		if ((int)Connection.Mode == 0)
 		{
 			Error = StringTable.ajl(1640635203);
-			Log.alm(Error);
+			Log.WriteLine(Error);
 			return false;
 		}
 		return base.PortOpen(par);
@@ -1538,7 +1538,7 @@ internal sealed class KktDriver : KkmDriverBase
         if ((int)Connection.Mode == 0)
         {
             Error = StringTable.ajl(1640635203);
-            Log.alm(Error);
+            Log.WriteLine(Error);
             return false;
         }
         return base.PortClose();

@@ -64,7 +64,7 @@ namespace NordeTo
             if (B != 0x05)
             {
                 Error = "Не удалось инициализировать команду. Нет подтверждения ККМ";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return MS.ToArray();
@@ -89,7 +89,7 @@ namespace NordeTo
                 catch (Exception)
                 {
                     Error = "Не удалось получить первый байт ответа на команду.";
-                    Log.alm(Error);
+                    Log.WriteLine(Error);
                     if (Global.Settings.SetNotActiveOnError)
                         IsInit = false;
                     return MS.ToArray();
@@ -99,7 +99,7 @@ namespace NordeTo
                 if (B != 2)
                 {
                     Error = "Первый символ в ответе отсутствует STX. Ответ от ККМ для разбора не может быть использован.";
-                    Log.alm(Error);
+                    Log.WriteLine(Error);
                     if (Global.Settings.SetNotActiveOnError)
                         IsInit = false;
                     return MS.ToArray();
@@ -117,7 +117,7 @@ namespace NordeTo
                     catch (Exception)
                     {
                         Error = "Не удалось получить данные.";
-                        Log.alm(Error);
+                        Log.WriteLine(Error);
                         if (Global.Settings.SetNotActiveOnError)
                             IsInit = false;
                         return MS.ToArray();
@@ -141,7 +141,7 @@ namespace NordeTo
                 catch (Exception)
                 {
                     Error = "Не получен контрольный байт.";
-                    Log.alm(Error);
+                    Log.WriteLine(Error);
                     if (Global.Settings.SetNotActiveOnError)
                         IsInit = false;
                     return MS.ToArray();
@@ -168,7 +168,7 @@ namespace NordeTo
             if (Ack[0] != 0x06)
             {
                 Error = "Неверная контрольная сумма ответа ККМ.";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return MS.ToArray();
@@ -183,7 +183,7 @@ namespace NordeTo
             catch (Exception)
             {
                 Error = "Не получен последний байт.";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return MS.ToArray();
@@ -335,7 +335,7 @@ namespace NordeTo
             catch (Exception E)
             {
                 Error = "Не удалось отправить фрейм в ККМ по протоколу 3.0." + Global.GetErrorMessagee(E);
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (Global.Settings.SetNotActiveOnError)
                     IsInit = false;
                 return null;
@@ -396,7 +396,7 @@ namespace NordeTo
                     // with that id and receiving starts over.
                     if (TIdFrame != 0xFF & (OpenPortErr == 1 | OpenPortErr == 2))
                     {
-                        Log.alm("ККМ не отвечает, повторная отправка NACK.");
+                        Log.WriteLine("ККМ не отвечает, повторная отправка NACK.");
                         v3SendFrame(0, 0xC3, TIdFrame, null);
                         OpenPortErr = 3;
                         LC++;
@@ -405,26 +405,26 @@ namespace NordeTo
                     {
                         OpenPortErr = 3;
                         LC++;
-                        Log.alm("ККМ не отвечает. Отправка фрейма ENQ");
+                        Log.WriteLine("ККМ не отвечает. Отправка фрейма ENQ");
                     }
                     else if (TIdFrame == 0xFF & OpenPortErr == 3 & LC < 5)
                     {
                         LC++;
-                        Log.alm("ККМ не отвечает. Отправка фрейма ENQ");
+                        Log.WriteLine("ККМ не отвечает. Отправка фрейма ENQ");
                     }
                     else
                     {
                         if (E != null)
                         {
                             Error = "Обнаружена ошибка при разборе ответа от ККМ: " + E.Message;
-                            Log.alm(Error);
+                            Log.WriteLine(Error);
                             if (Global.Settings.SetNotActiveOnError)
                                 IsInit = false;
                         }
                         else
                         {
                             Error = "Обнаружена ошибка при разборе данных, полученных от ККМ.";
-                            Log.alm(Error);
+                            Log.WriteLine(Error);
                             if (Global.Settings.SetNotActiveOnError)
                                 IsInit = false;
                         }
@@ -437,7 +437,7 @@ namespace NordeTo
                                     IsInitDate = DateTime.Now;
                                     IsInit = false;
                                 }
-                        Log.alm(Error);
+                        Log.WriteLine(Error);
                         return BS;
                     }
                 }
@@ -482,7 +482,7 @@ namespace NordeTo
                         // frame is sent and the loop reads again.
                         if (TrCommand == 0xC4)
                             return MS.ToArray();
-                        Log.alm("Ошибка приема фрейма ККМ");
+                        Log.WriteLine("Ошибка приема фрейма ККМ");
                         v3SendFrame(0, 0xC3, TeP, null);
                         OpenPortErr = 3;
                     }
@@ -492,7 +492,7 @@ namespace NordeTo
 
                         if (Global.Settings.SetNotActiveOnError)
                             IsInit = false;
-                        Log.alm(Error);
+                        Log.WriteLine(Error);
                         return BS;
                     }
                     else if (BSF == 0xB1)
@@ -501,7 +501,7 @@ namespace NordeTo
                         // repeat requests a 0xC4 frame is also sent before each resend.
                         if (OldMs != null)
                         {
-                            Log.alm("Запрошен повтор фрейма.");
+                            Log.WriteLine("Запрошен повтор фрейма.");
                             Thread.Sleep(200);
                             ReCount++;
                             if (ReCount > 10)
@@ -512,20 +512,20 @@ namespace NordeTo
                         else
                         {
                             Error = "Запрошен повтор фрейма, но фрейм не указан.";
-                            Log.alm(Error);
+                            Log.WriteLine(Error);
                             if (Global.Settings.SetNotActiveOnError)
                                 IsInit = false;
-                            Log.alm(Error);
+                            Log.WriteLine(Error);
                             return BS;
                         }
                     }
                     else if (BSF != 0)
                     {
                         Error = "Первый символ в ответе отсутствует STX3. Ответ от ККМ для разбора не может быть использован.";
-                        Log.alm(Error);
+                        Log.WriteLine(Error);
                         if (Global.Settings.SetNotActiveOnError)
                             IsInit = false;
-                        Log.alm(Error);
+                        Log.WriteLine(Error);
                         return BS;
                     }
                 }
@@ -584,7 +584,7 @@ namespace NordeTo
                                     break;
                                 LException = true;
                                 Error = "Ошибка получениия фрейма от ККМ. ККМ вернула команду 'DLE', но следующий байт не является '0x1E' или '0x1D'";
-                                Log.alm(Error);
+                                Log.WriteLine(Error);
                             }
                         }
                         // Bytes are added to the CRC only while CountByte > 0, so the trailing CRC
@@ -627,7 +627,7 @@ namespace NordeTo
                                 {
                                     LException = true;
                                     Error = "Ошибка получениия фрейма от ККМ. Неверная контрольная сумма";
-                                    Log.alm(Error);
+                                    Log.WriteLine(Error);
                                     break;
                                 }
                                 else
@@ -683,7 +683,7 @@ namespace NordeTo
             if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Нельзя открыть порт с кассой. В настройках программы отключено использование ККМ.";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 return false;
             }
             // The state before opening tells a fresh open apart from a port that was already open.
@@ -707,7 +707,7 @@ namespace NordeTo
             if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Нельзя закрыть порт с кассой. В настройках программы отключено использование ККМ.";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 return false;
             }
 

@@ -463,7 +463,7 @@ namespace NordeTo
                             write_byte[0] = (byte)0x04;
                             WriteBytes(write_byte, 0, 1);
                             Error = "KKM not recieve data next";
-                            Log.alm(Error);
+                            Log.WriteLine(Error);
                             if (Global.Settings.SetNotActiveOnError) { IsInit = false; }
                             return false;
                         }
@@ -490,7 +490,7 @@ namespace NordeTo
                         if (RByte != 0x06)
                         {
                             Error = "KKM not recieve data repeat";
-                            Log.alm(Error);
+                            Log.WriteLine(Error);
                             if (Global.Settings.SetNotActiveOnError) { IsInit = false; }
                             return false;
                         }
@@ -500,7 +500,7 @@ namespace NordeTo
             catch
             {
                 Error = "Unknow error";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 if (Global.Settings.SetNotActiveOnError) { IsInit = false; }
                 return false;
             }

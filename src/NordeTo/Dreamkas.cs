@@ -2497,7 +2497,7 @@ namespace NordeTo
             if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Устройство отключено";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 return false;
             }
             return base.PortOpen(Parity);
@@ -2508,7 +2508,7 @@ namespace NordeTo
             if (Connection.Mode == ConnectionParams.ConnectionState.None)
             {
                 Error = "Устройство отключено";
-                Log.alm(Error);
+                Log.WriteLine(Error);
                 return false;
             }
             if (Connection.IsOpen)
