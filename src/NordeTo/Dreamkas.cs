@@ -97,14 +97,14 @@ namespace NordeTo
             UnitIntegrationLibrary = false;
             UnitMainDriverInstalled = true;
             UnitDownloadURL = "http://drivers.example/drivers_kassa/DreamdPOS_6.6.16.0.exe";
-            string param = Global.Order;
+            string param = Global.DreamkasParametersXml;
             string[] buff = SerialPort.GetPortNames();
-            string str2 = string.Empty;
-            foreach (string str3 in buff)
+            string portOptions = string.Empty;
+            foreach (string portName in buff)
             {
-                str2 = str2 + "    <SwitchOption Text=\"" + str3 + "\" Value=\"" + str3 + "\" />\r\n";
+                portOptions = portOptions + "    <SwitchOption Text=\"" + portName + "\" Value=\"" + portName + "\" />\r\n";
             }
-            param = param.Replace("<--Port-->", str2);
+            param = param.Replace("<--Port-->", portOptions);
             LoadParametsFromXML(param);
             LoadAdditionalActionsFromXML(string.Empty);
         }
@@ -113,14 +113,14 @@ namespace NordeTo
         {
             base.InitDevice(FullInit, Program);
             base.Error = string.Empty;
-            bool flag = PortOpen(Parity.None);
+            bool needClose = PortOpen(Parity.None);
             if (Error != string.Empty)
             {
                 LastError = Error;
                 return false;
             }
             string[] vs = RunCommand(0, new string[0]);
-            if (IsCommandBad(null, vs, flag, false, "Проверка готовности ККТ"))
+            if (IsCommandBad(null, vs, needClose, false, "Проверка готовности ККТ"))
             {
                 if (IsInit)
                 {
@@ -133,7 +133,7 @@ namespace NordeTo
             if ((IntFromStream(vs[4]) & 1) > 0)
             {
                 vs = RunCommand(16, new string[] { DateToStream(DateTime.Now), TimeToStream(DateTime.Now) });
-                if (IsCommandBad(null, vs, flag, false, "Проверка готовности ККТ"))
+                if (IsCommandBad(null, vs, needClose, false, "Проверка готовности ККТ"))
                 {
                     if (IsInit)
                     {
@@ -147,27 +147,27 @@ namespace NordeTo
             Kkm.NumberKkm = "Нет данных";
             for (int j = 0; j <= 3; j++)
             {
-                string str2 = string.Empty;
+                string paramName = string.Empty;
                 switch (j)
                 {
                     case 0:
-                        str2 = "Подтипа модели устройства";
+                        paramName = "Подтипа модели устройства";
                         break;
 
                     case 1:
-                        str2 = "Серийного номера";
+                        paramName = "Серийного номера";
                         break;
 
                     case 2:
-                        str2 = "ИНН";
+                        paramName = "ИНН";
                         break;
 
                     case 3:
-                        str2 = "Системы налогооблажения";
+                        paramName = "Системы налогооблажения";
                         break;
                 }
-                vs = RunCommand(2, new string[] { str2 });
-                if (IsCommandBad(null, vs, flag, false, "Проверка готовности ККТ"))
+                vs = RunCommand(2, new string[] { paramName });
+                if (IsCommandBad(null, vs, needClose, false, "Проверка готовности ККТ"))
                 {
                     Error = "Ошибка проверки готовности ККТ." + Error + "\r\n";
                     if (IsInit)
@@ -251,7 +251,7 @@ namespace NordeTo
             }
             SessionOpen = 1;
             vs = RunCommand(0, new string[0]);
-            if (IsCommandBad(null, vs, flag, false, "Проверка готовности ККТ"))
+            if (IsCommandBad(null, vs, needClose, false, "Проверка готовности ККТ"))
             {
                 Error = "Ошибка проверки готовности ККТ." + Error + "\r\n";
                 if (IsInit)
@@ -298,7 +298,7 @@ namespace NordeTo
                     IsInit = false;
                 }
                 LastError = Error;
-                if (flag)
+                if (needClose)
                 {
                     PortClose();
                 }
@@ -306,7 +306,7 @@ namespace NordeTo
             }
             Kkm.PaperOver = false;
             vs = RunCommand(4, new string[0]);
-            if (IsCommandBad(null, vs, flag, false, "Проверка готовности ККТ"))
+            if (IsCommandBad(null, vs, needClose, false, "Проверка готовности ККТ"))
             {
                 Error = "Ошибка проверки готовности ККТ." + Error + "\r\n";
                 if (IsInit)
@@ -324,12 +324,12 @@ namespace NordeTo
             if (SessionOpen == 1)
             {
                 vs = RunCommand(19, new string[0]);
-                if (!IsCommandBad(null, vs, flag, false, "Проверка текущих даты и времени ККТ"))
+                if (!IsCommandBad(null, vs, needClose, false, "Проверка текущих даты и времени ККТ"))
                 {
                     if (DateTimeFromStream(vs[3], vs[4]) < DateTime.Now)
                     {
                         vs = RunCommand(20, new string[] { DateToStream(DateTime.Now), TimeToStream(DateTime.Now) });
-                        if (IsCommandBad(null, vs, flag, false, "Устаноаки текущих даты и времени ККТ"))
+                        if (IsCommandBad(null, vs, needClose, false, "Устаноаки текущих даты и времени ККТ"))
                         {
                             return false;
                         }
@@ -339,7 +339,7 @@ namespace NordeTo
             for (int i = 0; i <= 6; i++)
             {
                 vs = RunCommand(2, new string[] { "Системы налогооблажения", i.ToString() });
-                if (!IsCommandBad(null, vs, flag, false, ""))
+                if (!IsCommandBad(null, vs, needClose, false, ""))
                 {
                     PrintingWidth[i] = int.Parse(vs[4]);
                 }
@@ -347,7 +347,7 @@ namespace NordeTo
             if (PrintingWidth.ContainsKey(0)) Kkm.PrintingWidth = PrintingWidth[0];
             if (!FullInit && IsInit)
             {
-                if (flag)
+                if (needClose)
                 {
                     PortClose();
                 }
@@ -364,10 +364,10 @@ namespace NordeTo
             vs = RunCommand(2, new string[] { "Системы налогообложения" });
             if (!IsCommandBad(null, vs, false, false, "Чтение системы налогообложения"))
             {
-                byte num2 = byte.Parse(vs[4]);
+                byte taxSystems = byte.Parse(vs[4]);
                 for (int k = 0; k <= 5; k++)
                 {
-                    if (((num2 >> k) & 1) == 1)
+                    if (((taxSystems >> k) & 1) == 1)
                     {
                         if (Kkm.TaxVariant != string.Empty)
                         {
@@ -395,52 +395,51 @@ namespace NordeTo
             Nalogs.Clear();
             for (int j = 0; j <= 5; j++)
             {
-                decimal num2 = (decimal)GetValueInTable(41, j, typeof(decimal));
-                if ((num2 == 0M) && Nalogs.ContainsKey(0))
+                decimal taxRate = (decimal)GetValueInTable(41, j, typeof(decimal));
+                if ((taxRate == 0M) && Nalogs.ContainsKey(0))
                 {
-                    num2 = -1M;
+                    taxRate = -1M;
                 }
-                if ((num2 == 10M) && Nalogs.ContainsKey(10))
+                if ((taxRate == 10M) && Nalogs.ContainsKey(10))
                 {
-                    num2 = 110M;
+                    taxRate = 110M;
                 }
-                if ((num2 == 18M) && Nalogs.ContainsKey(18))
+                if ((taxRate == 18M) && Nalogs.ContainsKey(18))
                 {
-                    num2 = 118M;
+                    taxRate = 118M;
                 }
-                if (!Nalogs.ContainsKey((int)num2))
+                if (!Nalogs.ContainsKey((int)taxRate))
                 {
-                    Nalogs.Add((int)num2, (byte)j);
+                    Nalogs.Add((int)taxRate, (byte)j);
                 }
-                int item = 0;
-                decimal num3 = num2;
-                if (num3 == 0M)
+                int vatTag = 0;
+                if (taxRate == 0M)
                 {
-                    item = 1104;
+                    vatTag = 1104;
                 }
-                else if (num3 == 10M)
+                else if (taxRate == 10M)
                 {
-                    item = 1103;
+                    vatTag = 1103;
                 }
-                else if (num3 == 18M)
+                else if (taxRate == 18M)
                 {
-                    item = 1102;
+                    vatTag = 1102;
                 }
-                else if (num3 == decimal.MinusOne)
+                else if (taxRate == decimal.MinusOne)
                 {
-                    item = 1105;
+                    vatTag = 1105;
                 }
-                else if (num3 == 110M)
+                else if (taxRate == 110M)
                 {
-                    item = 1106;
+                    vatTag = 1106;
                 }
-                else if (num3 == 118M)
+                else if (taxRate == 118M)
                 {
-                    item = 1107;
+                    vatTag = 1107;
                 }
-                if (!Nalogs.ContainsKey(item))
+                if (!Nalogs.ContainsKey(vatTag))
                 {
-                    Nalogs.Add(item, (byte)j);
+                    Nalogs.Add(vatTag, (byte)j);
                 }
             }
             ReadStatusOFD(FullInit, false, false);
@@ -450,7 +449,7 @@ namespace NordeTo
                 SetValueInTable(32, 3, UnitParamets["ForFieldMode"]);
                 SetValueInTable(32, 4, UnitParamets["TypeTransferMode"]);
             }
-            if ((((bool?)Global.Settings.SetNotActiveOnPaperOver) != null) && (bool)Global.Settings.SetNotActiveOnPaperOver)
+            if (Global.Settings.SetNotActiveOnPaperOver)
             {
                 IsInit = !Kkm.PaperOver;
             }
@@ -459,7 +458,7 @@ namespace NordeTo
                 IsInit = true;
             }
             IsFullInitDate = DateTime.Now;
-            if (flag)
+            if (needClose)
             {
                 PortClose();
             }
@@ -585,7 +584,7 @@ namespace NordeTo
             {
                 return;
             }
-            int num = IntFromStream(vs[3]);
+            int ofdStatus = IntFromStream(vs[3]);
             Unit.DataCommand command = new Unit.DataCommand();
             command.Command = "LINE";
             command.IsFiscalCheck = false;
@@ -601,28 +600,28 @@ namespace NordeTo
             command.CheckStrings[1].PrintText.Text = string.Empty.PadRight(Kkm.PrintingWidth, '-');
             command.CheckStrings[2] = new Unit.DataCommand.CheckString();
             command.CheckStrings[2].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[2].PrintText.Text = "Транспортное соединение установленно " + ((num & 1) > 0 ? "Да" : "Нет");
+            command.CheckStrings[2].PrintText.Text = "Транспортное соединение установленно " + ((ofdStatus & 1) > 0 ? "Да" : "Нет");
             command.CheckStrings[3] = new Unit.DataCommand.CheckString();
             command.CheckStrings[3].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[3].PrintText.Text = "ОФД получил сообщение от ККТ         " + ((num & 2) > 0 ? "Да" : "Нет");
+            command.CheckStrings[3].PrintText.Text = "ОФД получил сообщение от ККТ         " + ((ofdStatus & 2) > 0 ? "Да" : "Нет");
             command.CheckStrings[4] = new Unit.DataCommand.CheckString();
             command.CheckStrings[4].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[4].PrintText.Text = "ККТ получила ответ от ОФД         " + ((num & 4) > 0 ? "Да" : "Нет");
+            command.CheckStrings[4].PrintText.Text = "ККТ получила ответ от ОФД         " + ((ofdStatus & 4) > 0 ? "Да" : "Нет");
             command.CheckStrings[5] = new Unit.DataCommand.CheckString();
             command.CheckStrings[5].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[5].PrintText.Text = "Ошибка транспортного соединения   " + ((num & 8) > 0 ? "Да" : "Нет");
+            command.CheckStrings[5].PrintText.Text = "Ошибка транспортного соединения   " + ((ofdStatus & 8) > 0 ? "Да" : "Нет");
             command.CheckStrings[6] = new Unit.DataCommand.CheckString();
             command.CheckStrings[6].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[6].PrintText.Text = "Ресурс ключей криптографии истек " + ((num & 0x10) > 0 ? "Да" : "Нет");
+            command.CheckStrings[6].PrintText.Text = "Ресурс ключей криптографии истек " + ((ofdStatus & 0x10) > 0 ? "Да" : "Нет");
             command.CheckStrings[7] = new Unit.DataCommand.CheckString();
             command.CheckStrings[7].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[7].PrintText.Text = "Ошибка криптографии               " + ((num & 0x20) > 0 ? "Да" : "Нет");
+            command.CheckStrings[7].PrintText.Text = "Ошибка криптографии               " + ((ofdStatus & 0x20) > 0 ? "Да" : "Нет");
             command.CheckStrings[8] = new Unit.DataCommand.CheckString();
             command.CheckStrings[8].PrintText = new Unit.DataCommand.PrintString();
             command.CheckStrings[8].PrintText.Text = string.Empty.PadRight(Kkm.PrintingWidth, '-');
             command.CheckStrings[9] = new Unit.DataCommand.CheckString();
             command.CheckStrings[9].PrintText = new Unit.DataCommand.PrintString();
-            command.CheckStrings[9].PrintText.Text = "Сообщение будет передаваться   " + ((num & 0x40) > 0 ? "Да" : "Нет");
+            command.CheckStrings[9].PrintText.Text = "Сообщение будет передаваться   " + ((ofdStatus & 0x40) > 0 ? "Да" : "Нет");
             command.CheckStrings[10] = new Unit.DataCommand.CheckString();
             command.CheckStrings[10].PrintText = new Unit.DataCommand.PrintString();
             command.CheckStrings[10].PrintText.Text = "Номер документа                " + vs[4];
@@ -883,34 +882,34 @@ namespace NordeTo
                 regData[0] = (DataCommand.RegKkmOfd.Command == "341") ? "1" : "\0";
                 regData[1] = DataCommand.RegKkmOfd.RegNumber.Trim();
                 regData[2] = DataCommand.RegKkmOfd.InnOrganization.Trim();
-                string[] strArray2 = DataCommand.RegKkmOfd.TaxVariant.Split(new char[] { ',' });
-                byte num2 = 0;
-                foreach (string str in strArray2)
+                string[] taxVariants = DataCommand.RegKkmOfd.TaxVariant.Split(new char[] { ',' });
+                byte taxSystems = 0;
+                foreach (string str in taxVariants)
                 {
-                    num2 = (byte)(num2 + ((byte)(((int)1) << int.Parse(str))));
+                    taxSystems = (byte)(taxSystems + (1 << int.Parse(str)));
                 }
-                regData[3] = IntToStream((int)num2);
-                int num3 = 0;
-                num3 += DataCommand.RegKkmOfd.EncryptionMode ? 1 : 0;
-                num3 += DataCommand.RegKkmOfd.OfflineMode ? 2 : 0;
-                num3 += DataCommand.RegKkmOfd.AutomaticMode ? 4 : 0;
-                num3 += DataCommand.RegKkmOfd.ServiceMode ? 8 : 0;
-                num3 += DataCommand.RegKkmOfd.BSOMode ? 0x10 : 0;
-                num3 += DataCommand.RegKkmOfd.InternetMode ? 0x20 : 0;
+                regData[3] = IntToStream(taxSystems);
+                int workModes = 0;
+                workModes += DataCommand.RegKkmOfd.EncryptionMode ? 1 : 0;
+                workModes += DataCommand.RegKkmOfd.OfflineMode ? 2 : 0;
+                workModes += DataCommand.RegKkmOfd.AutomaticMode ? 4 : 0;
+                workModes += DataCommand.RegKkmOfd.ServiceMode ? 8 : 0;
+                workModes += DataCommand.RegKkmOfd.BSOMode ? 0x10 : 0;
+                workModes += DataCommand.RegKkmOfd.InternetMode ? 0x20 : 0;
                 if (Kkm.FfdSupportVersion >= 2)
                 {
-                    num3 += DataCommand.RegKkmOfd.SaleExcisableGoods ? 0x40 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfGambling ? 0x80 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("1") != -1 ? 0x100 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("2") != -1 ? 0x200 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("3") != -1 ? 0x400 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("4") != -1 ? 0x800 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("5") != -1 ? 0x1000 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("6") != -1 ? 0x2000 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("7") != -1 ? 0x4000 : 0;
-                    num3 += DataCommand.RegKkmOfd.SignOfLottery ? 0x8000 : 0;
+                    workModes += DataCommand.RegKkmOfd.SaleExcisableGoods ? 0x40 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfGambling ? 0x80 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("1") != -1 ? 0x100 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("2") != -1 ? 0x200 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("3") != -1 ? 0x400 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("4") != -1 ? 0x800 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("5") != -1 ? 0x1000 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("6") != -1 ? 0x2000 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfAgent.IndexOf("7") != -1 ? 0x4000 : 0;
+                    workModes += DataCommand.RegKkmOfd.SignOfLottery ? 0x8000 : 0;
                 }
-                regData[4] = IntToStream(num3);
+                regData[4] = IntToStream(workModes);
                 regData[5] = CashierToStream(DataCommand.CashierName, DataCommand.CashierVATIN);
                 regData[6] = DateToStream(DateTime.Now);
                 regData[7] = TimeToStream(DateTime.Now);
@@ -961,9 +960,9 @@ namespace NordeTo
                     throw new ArgumentException(base.Error);
                 }
                 string fiscalName = vsNew[4];
-                string str7 = string.Empty;
+                string documentNumber = string.Empty;
                 DateTime regDate = new DateTime();
-                string str8 = string.Empty;
+                string fiscalSign = string.Empty;
                 vsNew = RunCommand(120, new string[] { "Регистрация ККТ", fiscalName, string.Empty });
                 if (IsCommandBad(null, vsNew, false, false, "Чтение информации о регистрации ККТ"))
                 {
@@ -975,39 +974,39 @@ namespace NordeTo
                 }
                 else
                 {
-                    int num5 = int.Parse(vsNew[5]);
-                    int num6 = 0;
-                    for (int i = 0; i < num5; i++)
+                    int tlvCount = int.Parse(vsNew[5]);
+                    int found = 0;
+                    for (int i = 0; i < tlvCount; i++)
                     {
                         vsNew = RunCommand(0x78, new string[] { "TLV", i.ToString(), string.Empty });
                         if (IsCommandBad(null, vsNew, false, false, "Запрос TLV-структуры"))
                         {
                             throw new ArgumentException(Error);
                         }
-                        int num7 = IntFromTLV(vsNew[3], 0, 2);
+                        int tag = IntFromTLV(vsNew[3], 0, 2);
                         int len = IntFromTLV(vsNew[3], 4, 2);
-                        switch (num7)
+                        switch (tag)
                         {
                             case 0x410:
-                                str7 = LongFromTLV(vsNew[3], 8, len).ToString();
-                                num6++;
+                                documentNumber = LongFromTLV(vsNew[3], 8, len).ToString();
+                                found++;
                                 break;
                             case 0x3f4:
                                 regDate = DateTimeFromTLV(vsNew[3], 8, len);
-                                num6++;
+                                found++;
                                 break;
 
                             case 0x431:
-                                str8 = Convert.ToInt64(vsNew[3].Substring(12, 8), 16).ToString("D16");
-                                num6++;
+                                fiscalSign = Convert.ToInt64(vsNew[3].Substring(12, 8), 16).ToString("D16");
+                                found++;
                                 break;
                         }
-                        if (num6 == 3)
+                        if (found == 3)
                         {
                             break;
                         }
                     }
-                    Kkm.InfoRegKkt = "RNM=" + regDate.ToString("dd.MM.yyyy") + "|FN=" + str7 + "|FM=" + str8;
+                    Kkm.InfoRegKkt = "RNM=" + regDate.ToString("dd.MM.yyyy") + "|FN=" + documentNumber + "|FM=" + fiscalSign;
                 }
             }
             catch (Exception)
@@ -1106,29 +1105,29 @@ namespace NordeTo
             {
                 Kkm.OFD_NumErrorDoc = IntFromStream(vs[5]);
                 Kkm.OFD_DateErrorDoc = DateFromStream(vs[7]);
-                int num = IntFromStream(vs[4]);
+                int ofdStatus = IntFromStream(vs[4]);
                 StringBuilder builder = new StringBuilder();
-                if ((num & 2) > 0)
+                if ((ofdStatus & 2) > 0)
                 {
                     builder.Append("Транспортное соединение не установленно  ");
                 }
-                if ((num & 4) > 0)
+                if ((ofdStatus & 4) > 0)
                 {
                     builder.Append("Нет неотправленных сообщений в ККТ        ");
                 }
-                if ((num & 8) > 0)
+                if ((ofdStatus & 8) > 0)
                 {
                     builder.Append("Ошибка транспортного соединения           ");
                 }
-                if ((num & 0x10) > 0)
+                if ((ofdStatus & 0x10) > 0)
                 {
                     builder.Append("Ресурс ключей криптографии истек          ");
                 }
-                if ((num & 0x20) > 0)
+                if ((ofdStatus & 0x20) > 0)
                 {
                     builder.Append("Ошибка криптографии                       ");
                 }
-                if ((num & 0x40) > 0)
+                if ((ofdStatus & 0x40) > 0)
                 {
                     builder.Append("Ошибка чтения BST модема                  ");
                 }
@@ -1138,7 +1137,7 @@ namespace NordeTo
                     Kkm.OFD_Error = string.Empty;
                 }
             }
-            if ((((bool?)Global.Settings.SetNotActiveOnPaperOver) != null) && (bool)Global.Settings.SetNotActiveOnPaperOver)
+            if (Global.Settings.SetNotActiveOnPaperOver)
             {
                 IsInit = !Kkm.PaperOver;
             }
@@ -1163,8 +1162,8 @@ namespace NordeTo
         public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
         {
             string[] vs = null;
-            bool flag = PortOpen(Parity.None);
-            if (IsCommandBad(null, null, flag, false, ""))
+            bool needClose = PortOpen(Parity.None);
+            if (IsCommandBad(null, null, needClose, false, ""))
             {
                 return;
             }
@@ -1198,10 +1197,10 @@ namespace NordeTo
                 vs = RunCommand(2, new string[] { "Системы налогообложения" });
                 if (!IsCommandBad(null, vs, false, false, "Чтение системы налогообложения"))
                 {
-                    byte num2 = byte.Parse(vs[4]);
+                    byte taxSystems = byte.Parse(vs[4]);
                     for (int i = 0; i <= 5; i++)
                     {
-                        if (((num2 >> i) & 1) == 1)
+                        if (((taxSystems >> i) & 1) == 1)
                         {
                             if (Kkm.TaxVariant != string.Empty)
                             {
@@ -1216,10 +1215,10 @@ namespace NordeTo
                 vs = RunCommand(2, new string[] { "Системы налогообложения" });
                 if (!IsCommandBad(null, vs, false, false, "Чтение системы налогообложения"))
                 {
-                    byte token = byte.Parse(vs[4]);
+                    byte taxSystems = byte.Parse(vs[4]);
                     for (int i = 0; i <= 5; i++)
                     {
-                        if (((token >> i) & 0x1) == 0x1)
+                        if (((taxSystems >> i) & 0x1) == 0x1)
                         {
                             if (Kkm.TaxVariant != string.Empty)
                             {
@@ -1228,53 +1227,53 @@ namespace NordeTo
                             Kkm.TaxVariant = Kkm.TaxVariant + i.ToString();
                         }
                     }
-                    long num5 = long.Parse(vs[5]);
+                    long workModes = long.Parse(vs[5]);
 
-                    Kkm.EncryptionMode = (num5 & 0x1L) > 0L;
-                    Kkm.OfflineMode = (num5 & 0x2L) > 0L;
-                    Kkm.AutomaticMode = (num5 & 0x4L) > 0L;
-                    Kkm.ServiceMode = (num5 & 0x8L) > 0L;
-                    Kkm.BSOMode = (num5 & 0x10L) > 0L;
-                    Kkm.InternetMode = (num5 & 0x20L) > 0L;
+                    Kkm.EncryptionMode = (workModes & 0x1L) > 0L;
+                    Kkm.OfflineMode = (workModes & 0x2L) > 0L;
+                    Kkm.AutomaticMode = (workModes & 0x4L) > 0L;
+                    Kkm.ServiceMode = (workModes & 0x8L) > 0L;
+                    Kkm.BSOMode = (workModes & 0x10L) > 0L;
+                    Kkm.InternetMode = (workModes & 0x20L) > 0L;
                     Kkm.AutomaticNumber = Convert.ToString(GetValueInTable(70, 0, typeof(string)));
                     Kkm.PrinterAutomatic = Kkm.AutomaticNumber.Length > 0;
                     if (Kkm.FfdVersion >= 2)
                     {
                         Kkm.SignOfAgent = string.Empty;
-                        if ((num5 & 0x100L) > 0L)
+                        if ((workModes & 0x100L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "1";
                         }
-                        if ((num5 & 0x200L) > 0L)
+                        if ((workModes & 0x200L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "2";
                         }
-                        if ((num5 & 0x400L) > 0L)
+                        if ((workModes & 0x400L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "3";
                         }
-                        if ((num5 & 0x800L) > 0L)
+                        if ((workModes & 0x800L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "4";
                         }
-                        if ((num5 & 0x1000L) > 0L)
+                        if ((workModes & 0x1000L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "5";
                         }
-                        if ((num5 & 0x2000L) > 0L)
+                        if ((workModes & 0x2000L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "6";
                         }
-                        if ((num5 & 0x4000L) > 0L)
+                        if ((workModes & 0x4000L) > 0L)
                         {
                             Kkm.SignOfAgent = Kkm.SignOfAgent + ((Kkm.SignOfAgent == string.Empty) ? string.Empty : ",") + "7";
                         }
                     }
                     if (Kkm.FfdVersion >= 3)
                     {
-                        Kkm.SignOfLottery = (num5 & 0x8000L) > 0L;
-                        Kkm.SaleExcisableGoods = (num5 & 0x40L) > 0L;
-                        Kkm.SignOfGambling = (num5 & 0x80L) > 0L;
+                        Kkm.SignOfLottery = (workModes & 0x8000L) > 0L;
+                        Kkm.SaleExcisableGoods = (workModes & 0x40L) > 0L;
+                        Kkm.SignOfGambling = (workModes & 0x80L) > 0L;
                     }
                 }
                 Kkm.InnOfd = Convert.ToString(GetValueInTable(0x47, 0, typeof(string)));
@@ -1314,7 +1313,7 @@ namespace NordeTo
                 }
                 Kkm.FN_DateEnd = new DateTime();
                 vs = RunCommand(2, new string[] { "Версия" });
-                if (!IsCommandBad(null, vs, flag, false, "Чтение времени до окончания срока действия ФН"))
+                if (!IsCommandBad(null, vs, needClose, false, "Чтение времени до окончания срока действия ФН"))
                 {
                     Kkm.FN_DateEnd = DateFromStream(vs[4]);
                 }
@@ -1325,9 +1324,9 @@ namespace NordeTo
             vs = RunCommand(120, new string[] { "Статус", "\0", "\0" });
             if (!IsCommandBad(null, vs, false, false, "Чтение статуса ОФД"))
             {
-                byte num3 = byte.Parse(vs[4]);
-                Kkm.FN_Status = num3;
-                if (num3 == 3)
+                byte fnStatus = byte.Parse(vs[4]);
+                Kkm.FN_Status = fnStatus;
+                if (fnStatus == 3)
                 {
                     Kkm.FN_IsFiscal = true;
                 }
@@ -1344,29 +1343,29 @@ namespace NordeTo
             {
                 Kkm.OFD_NumErrorDoc = IntFromStream(vs[5]);
                 Kkm.OFD_DateErrorDoc = DateFromStream(vs[7]);
-                int num = IntFromStream(vs[4]);
+                int ofdStatus = IntFromStream(vs[4]);
                 StringBuilder builder = new StringBuilder();
-                if ((num & 2) > 0)
+                if ((ofdStatus & 2) > 0)
                 {
                     builder.Append("Транспортное соединение не установленно  ");
                 }
-                if ((num & 4) > 0)
+                if ((ofdStatus & 4) > 0)
                 {
                     builder.Append("Нет неотправленных сообщений в ККТ        ");
                 }
-                if ((num & 8) > 0)
+                if ((ofdStatus & 8) > 0)
                 {
                     builder.Append("Ошибка транспортного соединения           ");
                 }
-                if ((num & 0x10) > 0)
+                if ((ofdStatus & 0x10) > 0)
                 {
                     builder.Append("Ресурс ключей криптографии истек          ");
                 }
-                if ((num & 0x20) > 0)
+                if ((ofdStatus & 0x20) > 0)
                 {
                     builder.Append("Ошибка криптографии                       ");
                 }
-                if ((num & 0x40) > 0)
+                if ((ofdStatus & 0x40) > 0)
                 {
                     builder.Append("Ошибка чтения BST модема                  ");
                 }
@@ -1378,10 +1377,10 @@ namespace NordeTo
             }
             if (ReadInfoGer)
             {
-                string str2 = string.Empty;
-                long num4 = 0L;
+                string documentNumber = string.Empty;
+                long tlvValue = 0L;
                 DateTime time = new DateTime();
-                string str3 = string.Empty;
+                string fiscalSign = string.Empty;
                 vs = RunCommand(120, new string[] { "Регистрация ККТ", "\0", string.Empty });
                 if (IsCommandBad(null, vs, false, false, "Чтение информации о регистрации"))
                 {
@@ -1393,48 +1392,48 @@ namespace NordeTo
                 }
                 else
                 {
-                    int num6 = int.Parse(vs[5]);
-                    int num7 = 0;
-                    for (int i = 0; i < num6; i++)
+                    int tlvCount = int.Parse(vs[5]);
+                    int found = 0;
+                    for (int i = 0; i < tlvCount; i++)
                     {
                         int len;
-                        int num9;
+                        int tag;
                         vs = RunCommand(120, new string[] { "TLV", i.ToString(), string.Empty });
                         if (IsCommandBad(null, vs, false, false, "Запрос TLV-структуры"))
                         {
                             throw new ArgumentException(Error);
                         }
-                        num9 = IntFromTLV(vs[3], 0, 2);
+                        tag = IntFromTLV(vs[3], 0, 2);
                         len = IntFromTLV(vs[3], 4, 2);
-                        switch (num9)
+                        switch (tag)
                         {
                             case 0x410:
-                                num4 = LongFromTLV(vs[3], 8, len);
-                                str2 = num4.ToString();
-                                num7++;
+                                tlvValue = LongFromTLV(vs[3], 8, len);
+                                documentNumber = tlvValue.ToString();
+                                found++;
                                 break;
 
                             case 0x3f4:
                                 time = DateTimeFromTLV(vs[3], 8, len);
-                                num7++;
+                                found++;
                                 break;
 
                             case 0x431:
-                                num4 = Convert.ToInt64(vs[3].Substring(12, 8), 16);
-                                str3 = num4.ToString("D16");
-                                num7++;
+                                tlvValue = Convert.ToInt64(vs[3].Substring(12, 8), 16);
+                                fiscalSign = tlvValue.ToString("D16");
+                                found++;
                                 break;
                         }
-                        if (num7 == 3)
+                        if (found == 3)
                         {
                             break;
                         }
                     }
-                    Kkm.InfoRegKkt = "RNM=" + time.ToString("dd.MM.yyyy") + "|FN=" + str2 + "|FM=" + str3;
+                    Kkm.InfoRegKkt = "RNM=" + time.ToString("dd.MM.yyyy") + "|FN=" + documentNumber + "|FM=" + fiscalSign;
                 }
             }
             flag_isLoadParam = Full;
-            if (flag)
+            if (needClose)
             {
                 PortClose();
             }
@@ -1442,25 +1441,25 @@ namespace NordeTo
 
         public override void GetCheckAndSession(Unit.RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true)
         {
-            long num = 0L;
-            int num2 = 0;
+            long checkNumber = 0L;
+            int sessionNumber = 0;
             string[] vs = RunCommand(3, new string[] { "Состояние ругулярного чека" });
             if (!IsCommandBad(null, vs, false, false, "Чтения наомера чека из памяти БСО"))
             {
-                num = longFromStream(vs[6]);
+                checkNumber = longFromStream(vs[6]);
             }
             vs = RunCommand(120, new string[] { "Документ", "\0", "\0" });
             if (!IsCommandBad(null, vs, false, false, "Чтения наомера смены из памяти БСО"))
             {
-                num2 = IntFromStream(vs[4]);
+                sessionNumber = IntFromStream(vs[4]);
             }
             if (IsSessionNumber)
             {
-                RezultCommand.SessionNumber = num2;
+                RezultCommand.SessionNumber = sessionNumber;
             }
             if (IsCheckNumber)
             {
-                RezultCommand.CheckNumber = num;
+                RezultCommand.CheckNumber = checkNumber;
             }
         }
 
@@ -1656,10 +1655,10 @@ namespace NordeTo
             string[] vs = RunCommand(17, new string[] { Table.ToString(), Col.ToString() });
             if (!IsCommandBad(null, vs, false, false, "Чтение значения из таблицы"))
             {
-                bool flag = vs.Length <= 3;
+                bool noValue = vs.Length <= 3;
                 if (Type == typeof(byte))
                 {
-                    if (flag)
+                    if (noValue)
                     {
                         return (byte)0;
                     }
@@ -1667,7 +1666,7 @@ namespace NordeTo
                 }
                 if (Type == typeof(int))
                 {
-                    if (flag)
+                    if (noValue)
                     {
                         return 0;
                     }
@@ -1675,7 +1674,7 @@ namespace NordeTo
                 }
                 if (Type == typeof(string))
                 {
-                    if (flag)
+                    if (noValue)
                     {
                         return string.Empty;
                     }
@@ -1683,7 +1682,7 @@ namespace NordeTo
                 }
                 if (Type == typeof(decimal))
                 {
-                    if (flag)
+                    if (noValue)
                     {
                         return 0M;
                     }
@@ -1718,98 +1717,98 @@ namespace NordeTo
         {
             for (int i = 1; i <= 7; i++)
             {
-                string str = string.Empty;
-                int num2 = 0;
-                string str2 = string.Empty;
+                string value = string.Empty;
+                int tag = 0;
+                string caption = string.Empty;
                 switch (i)
                 {
                     case 1:
                         try
                         {
-                            str = AgentData.PayingAgentOperation;
+                            value = AgentData.PayingAgentOperation;
                         }
                         catch
                         {
                         }
-                        num2 = 1044;
-                        str2 = "Операция платежного агента";
+                        tag = 1044;
+                        caption = "Операция платежного агента";
                         break;
 
                     case 2:
                         try
                         {
-                            str = AgentData.PayingAgentPhone;
+                            value = AgentData.PayingAgentPhone;
                         }
                         catch
                         {
                         }
-                        num2 = 1073;
-                        str2 = "Телефон платежного агента";
+                        tag = 1073;
+                        caption = "Телефон платежного агента";
                         break;
 
                     case 3:
                         try
                         {
-                            str = AgentData.ReceivePaymentsOperatorPhone;
+                            value = AgentData.ReceivePaymentsOperatorPhone;
                         }
                         catch
                         {
                         }
-                        num2 = 1074;
-                        str2 = "Телефон оператора по приему платежей";
+                        tag = 1074;
+                        caption = "Телефон оператора по приему платежей";
                         break;
 
                     case 4:
                         try
                         {
-                            str = AgentData.MoneyTransferOperatorPhone;
+                            value = AgentData.MoneyTransferOperatorPhone;
                         }
                         catch
                         {
                         }
-                        num2 = 1075;
-                        str2 = "Телефон оператора перевода";
+                        tag = 1075;
+                        caption = "Телефон оператора перевода";
                         break;
 
                     case 5:
                         try
                         {
-                            str = AgentData.MoneyTransferOperatorName;
+                            value = AgentData.MoneyTransferOperatorName;
                         }
                         catch
                         {
                         }
-                        num2 = 1026;
-                        str2 = "Наименование оператора перевода";
+                        tag = 1026;
+                        caption = "Наименование оператора перевода";
                         break;
 
                     case 6:
                         try
                         {
-                            str = AgentData.MoneyTransferOperatorAddress;
+                            value = AgentData.MoneyTransferOperatorAddress;
                         }
                         catch
                         {
                         }
-                        num2 = 1005;
-                        str2 = "Адрес оператора перевода";
+                        tag = 1005;
+                        caption = "Адрес оператора перевода";
                         break;
 
                     case 7:
                         try
                         {
-                            str = AgentData.MoneyTransferOperatorVATIN.PadRight(12, ' ');
+                            value = AgentData.MoneyTransferOperatorVATIN.PadRight(12, ' ');
                         }
                         catch
                         {
                         }
-                        num2 = 1016;
-                        str2 = "ИНН оператора перевода";
+                        tag = 1016;
+                        caption = "ИНН оператора перевода";
                         break;
                 }
-                if ((num2 != 0) && (str != string.Empty))
+                if ((tag != 0) && (value != string.Empty))
                 {
-                    string[] vs = RunCommand(0x57, new string[] { num2.ToString(), "1", str2 + " <= ", str });
+                    string[] vs = RunCommand(0x57, new string[] { tag.ToString(), "1", caption + " <= ", value });
                     if (IsCommandBad(null, vs, OpenSerial, true, "Установка данных платежного агента"))
                     {
                         return false;
@@ -1824,50 +1823,50 @@ namespace NordeTo
         {
             for (int i = 1; i <= 3; i++)
             {
-                string str = string.Empty;
-                int num2 = 0;
-                string str2 = string.Empty;
+                string value = string.Empty;
+                int tag = 0;
+                string caption = string.Empty;
                 switch (i)
                 {
                     case 1:
                         try
                         {
-                            str = PurveyorData.PurveyorPhone;
+                            value = PurveyorData.PurveyorPhone;
                         }
                         catch
                         {
                         }
-                        num2 = 1171;
-                        str2 = "Телефон поставщика";
+                        tag = 1171;
+                        caption = "Телефон поставщика";
                         break;
 
                     case 2:
                         try
                         {
-                            str = PurveyorData.PurveyorVATIN.PadRight(12, ' ');
+                            value = PurveyorData.PurveyorVATIN.PadRight(12, ' ');
                         }
                         catch
                         {
                         }
-                        num2 = 1226;
-                        str2 = "ИНН поставщика";
+                        tag = 1226;
+                        caption = "ИНН поставщика";
                         break;
 
                     case 3:
                         try
                         {
-                            str = PurveyorData.PurveyorName;
+                            value = PurveyorData.PurveyorName;
                         }
                         catch
                         {
                         }
-                        num2 = 1225;
-                        str2 = "Наименование поставщика";
+                        tag = 1225;
+                        caption = "Наименование поставщика";
                         break;
                 }
-                if ((num2 != 0) && (str != string.Empty))
+                if ((tag != 0) && (value != string.Empty))
                 {
-                    string[] vs = RunCommand(0x57, new string[] { num2.ToString(), "1", str2 + " <= ", str });
+                    string[] vs = RunCommand(0x57, new string[] { tag.ToString(), "1", caption + " <= ", value });
                     if (IsCommandBad(null, vs, OpenSerial, true, "Установка данных платежного агента"))
                     {
                         return false;
@@ -2007,10 +2006,10 @@ namespace NordeTo
                 Error = string.Empty;
                 return;
             }
-            int num = IntFromStream(vs[5]);
-            int num2 = num & 0xf;
-            int num3 = (num >> 4) & 0xf;
-            if ((num2 != 0) || (num3 != 0))
+            int documentState = IntFromStream(vs[5]);
+            int documentType = documentState & 0xf;
+            int documentStage = (documentState >> 4) & 0xf;
+            if ((documentType != 0) || (documentStage != 0))
             {
                 vs = RunCommand(0x32, new string[0]);
             }
@@ -2142,7 +2141,7 @@ namespace NordeTo
 
         public override Dictionary<int, object> GetRegisterCheck(uint FiscalNumber, Dictionary<int, Type> Types)
         {
-            int num5;
+            int offset;
             bool needClose = PortOpen(Parity.None);
             if (IsCommandBad(null, null, needClose, false, ""))
             {
@@ -2157,12 +2156,12 @@ namespace NordeTo
                 Error = string.Empty;
                 return check;
             }
-            int num2 = int.Parse(vs[5]);
+            int tlvCount = int.Parse(vs[5]);
             check.Add(0, int.Parse(vs[4]));
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < tlvCount; i++)
             {
-                int num3;
-                int num4;
+                int tag;
+                int length;
                 vs = RunCommand(0x78, new string[] { "TLV", i.ToString(), string.Empty });
                 if (IsCommandBad(null, vs, needClose, false, "Запрос TLV-структуры"))
                 {
@@ -2170,17 +2169,17 @@ namespace NordeTo
                     return check;
                 }
                 string item = vs[3];
-                num4 = IntFromTLV(item, 4, 2);
-                num3 = IntFromTLV(item, 0, 2);
+                length = IntFromTLV(item, 4, 2);
+                tag = IntFromTLV(item, 0, 2);
                 List<string> list = new List<string>();
-                if (num3 == 0x423)
+                if (tag == 0x423)
                 {
-                    num5 = 8;
-                    while (num5 < item.Length)
+                    offset = 8;
+                    while (offset < item.Length)
                     {
-                        int strLen = IntFromTLV(item, num5 + 4, 2);
-                        string substitutionItem = item.Substring(num5, (strLen * 2) + 8);
-                        num5 += (strLen * 2) + 8;
+                        int strLen = IntFromTLV(item, offset + 4, 2);
+                        string substitutionItem = item.Substring(offset, (strLen * 2) + 8);
+                        offset += (strLen * 2) + 8;
                         list.Add(substitutionItem);
                     }
                     items = new Dictionary<int, object>();
@@ -2191,51 +2190,51 @@ namespace NordeTo
                     list.Add(item);
                     items = check;
                 }
-                foreach (string str2 in list)
+                foreach (string tlv in list)
                 {
-                    num3 = IntFromTLV(str2, 0, 2);
-                    num4 = IntFromTLV(str2, 4, 2);
-                    if (Types.ContainsKey(num3))
+                    tag = IntFromTLV(tlv, 0, 2);
+                    length = IntFromTLV(tlv, 4, 2);
+                    if (Types.ContainsKey(tag))
                     {
-                        if (Types[num3] == typeof(int))
+                        if (Types[tag] == typeof(int))
                         {
-                            items.Add(num3, IntFromTLV(str2, 8, num4));
+                            items.Add(tag, IntFromTLV(tlv, 8, length));
                         }
-                        else if (Types[num3] == typeof(uint))
+                        else if (Types[tag] == typeof(uint))
                         {
-                            items.Add(num3, (uint)LongFromTLV(str2, 8, num4));
-                            if (num3 == 0x431)
+                            items.Add(tag, (uint)LongFromTLV(tlv, 8, length));
+                            if (tag == 0x431)
                             {
-                                items[0x431] = (uint)Convert.ToInt64(str2.Substring(12, 8), 16);
+                                items[0x431] = (uint)Convert.ToInt64(tlv.Substring(12, 8), 16);
                             }
                         }
-                        else if (Types[num3] == typeof(byte))
+                        else if (Types[tag] == typeof(byte))
                         {
-                            items.Add(num3, (byte)IntFromTLV(str2, 8, num4));
+                            items.Add(tag, (byte)IntFromTLV(tlv, 8, length));
                         }
-                        else if (Types[num3] == typeof(decimal))
+                        else if (Types[tag] == typeof(decimal))
                         {
-                            decimal num6 = 0M;
-                            if (num3 == 0x3ff)
+                            decimal amount = 0M;
+                            if (tag == 0x3ff)
                             {
-                                num6 = (decimal)LongFromTLV(str2, 10, num4 - 1);
-                                long num7 = LongFromTLV(str2, 8, 1);
-                                num6 = num6 / ((decimal)Math.Pow(10.0, (double)num7));
+                                amount = LongFromTLV(tlv, 10, length - 1);
+                                long decimalPlaces = LongFromTLV(tlv, 8, 1);
+                                amount = amount / (decimal)Math.Pow(10.0, decimalPlaces);
                             }
                             else
                             {
-                                num6 = (decimal)LongFromTLV(str2, 8, num4);
-                                num6 = num6 / 100M;
+                                amount = LongFromTLV(tlv, 8, length);
+                                amount = amount / 100M;
                             }
-                            items.Add(num3, num6);
+                            items.Add(tag, amount);
                         }
-                        else if (Types[num3] == typeof(string))
+                        else if (Types[tag] == typeof(string))
                         {
-                            items.Add(num3, StringFromTLV(str2, 8, num4));
+                            items.Add(tag, StringFromTLV(tlv, 8, length));
                         }
-                        else if (Types[num3] == typeof(DateTime))
+                        else if (Types[tag] == typeof(DateTime))
                         {
-                            items.Add(num3, DateTimeFromTLV(str2, 8, num4));
+                            items.Add(tag, DateTimeFromTLV(tlv, 8, length));
                         }
                     }
                 }
@@ -2378,8 +2377,7 @@ namespace NordeTo
                 int LRC = 0;
                 for (i = 1; i < buff.Length; i++)
                 {
-                    int item = (int)buff[i];
-                    LRC = LRC ^ item;
+                    LRC = LRC ^ buff[i];
                 }
                 writer.Write(g_Enc.GetBytes(String.Format("{0:X2}", LRC)));
                 WriteBytes(basestream.ToArray(), 0, (int)basestream.Length);
@@ -2481,8 +2479,7 @@ namespace NordeTo
             LRC = 0;
             for (i = 0; i < buff.Length; i++)
             {
-                int item = (int)buff[i];
-                LRC = LRC ^ item;
+                LRC = LRC ^ buff[i];
             }
             if (LRC != LRC_h)
             {

@@ -23,7 +23,7 @@ namespace NordeTo
         /// <summary>The program's folder; the parameter XML lies under it.</summary>
         public static string UrlSite = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         /// <summary>Dreamkas' parameter XML; its &lt;--Port--&gt; is replaced by the serial port list.</summary>
-        public static string Order => File.ReadAllText(Path.Combine(UrlSite, "xml", "GalleryUnit", "DevDreamkas.xml"));
+        public static string DreamkasParametersXml => File.ReadAllText(Path.Combine(UrlSite, "xml", "GalleryUnit", "DevDreamkas.xml"));
 
         public static clsSettings Settings = new clsSettings();
         public static UnitManager UnitManager;
