@@ -273,13 +273,13 @@ internal sealed class KktDriver : KkmDriverBase
         //Таблица 1
         if (!SendCashierData(dataCommand)) return;
         //Сумма
-        MemoryStream stream1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(stream1);
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(stream);
         WriteNumber(bw, dataCommand.Amount * 100, 5);
         bw.Write((byte)1);
         //Способ оплаты НАЛИЧНЫМИ
         bw.Write((byte)0);
-        rx = ExecuteCommand(0xC7, CommandAddress, stream1, 40000);
+        rx = ExecuteCommand(0xC7, CommandAddress, stream, 40000);
         if (CheckResponseError(rezultCommand, rx, port_used, false, StringTable.ajl(1640658052))) return;
 
         GetCheckAndSession(rezultCommand);
@@ -309,13 +309,13 @@ internal sealed class KktDriver : KkmDriverBase
         //Таблица 1
         if (!SendCashierData(dataCommand)) return;
         //Сумма
-        MemoryStream stream1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(stream1);
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(stream);
         WriteNumber(bw, dataCommand.Amount * 100, 5);
         bw.Write((byte)0);
         //Способ оплаты НАЛИЧНЫМИ
         bw.Write((byte)0);
-        rx = ExecuteCommand(0xC7, CommandAddress, stream1, 40000);
+        rx = ExecuteCommand(0xC7, CommandAddress, stream, 40000);
         if (CheckResponseError(rezultCommand, rx, port_used, false, StringTable.ajl(1640658052))) return;
 
         GetCheckAndSession(rezultCommand);
@@ -367,15 +367,15 @@ internal sealed class KktDriver : KkmDriverBase
             if (CheckResponseError(rezultCommand, null, port_used, true, StringTable.ajl(1640500320))) return;
         }
         //Устанавливаем время
-        DateTime d1 = DateTime.Now;
+        DateTime now = DateTime.Now;
         byte[] rx = null;
-        rx = ExecuteCommand(0x22, FiscalAddress, new MemoryStream(new byte[] { (byte)d1.Day, (byte)d1.Month, (byte)(d1.Year - 2000) }), 40000);
+        rx = ExecuteCommand(0x22, FiscalAddress, new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }), 40000);
         CheckResponseError(null, rx, false, false, StringTable.ajl(1640739763));
         Error = string.Empty;
-        rx = ExecuteCommand(0x21, FiscalAddress, new MemoryStream(new byte[] { (byte)d1.Hour, (byte)d1.Minute, (byte)d1.Second }), 40000);
+        rx = ExecuteCommand(0x21, FiscalAddress, new MemoryStream(new byte[] { (byte)now.Hour, (byte)now.Minute, (byte)now.Second }), 40000);
         CheckResponseError(null, rx, false, false, StringTable.ajl(1640739763));
         Error = string.Empty;
-        rx = ExecuteCommand(0x23, FiscalAddress, new MemoryStream(new byte[] { (byte)d1.Day, (byte)d1.Month, (byte)(d1.Year - 2000) }), 40000);
+        rx = ExecuteCommand(0x23, FiscalAddress, new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }), 40000);
         CheckResponseError(null, rx, false, false, StringTable.ajl(1640739763));
         Error = string.Empty;
         //Адреса сервера OFD CCT
@@ -497,9 +497,9 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0xAA02, FiscalAddress, new MemoryStream(), 40000);
         if (CheckResponseError(rezultCommand, rx, port_used, false, StringTable.ajl(1640656474)))
         {
-            string s1 = Error;
+            string error = Error;
             InitDevice(true);
-            Error = s1;
+            Error = error;
             return;
         }
 
@@ -518,10 +518,10 @@ internal sealed class KktDriver : KkmDriverBase
             rx = ExecuteCommand(0xAA03, FiscalAddress, new MemoryStream(), 40000);
             if (!CheckResponseError(null, rx, false, false, string.Empty))
             {
-                DateTime d2 = new DateTime(2000 + rx[5], rx[4], rx[3], rx[6], rx[7], 0);
+                DateTime regDate = new DateTime(2000 + rx[5], rx[4], rx[3], rx[6], rx[7], 0);
                 SessionNumber = (uint)ReadDecimalValue(rx, 47, 4);
                 CheckNumber = (uint)ReadDecimalValue(rx, 43, 4);
-                rezultCommand.QRCode = StringTable.ajl(1640656439) + d2.ToString(StringTable.ajl(1640656580)) + StringTable.ajl(1640656605) + CheckNumber.ToString(StringTable.ajl(1640656626)) + StringTable.ajl(1640656633) + SessionNumber.ToString(StringTable.ajl(1640656626));
+                rezultCommand.QRCode = StringTable.ajl(1640656439) + regDate.ToString(StringTable.ajl(1640656580)) + StringTable.ajl(1640656605) + CheckNumber.ToString(StringTable.ajl(1640656626)) + StringTable.ajl(1640656633) + SessionNumber.ToString(StringTable.ajl(1640656626));
             }
             else
                 Error = string.Empty;
@@ -627,10 +627,10 @@ internal sealed class KktDriver : KkmDriverBase
     /// Статус OFD
     /// </summary>
     /// <param name="fullRead">Полное чтение</param>
-    public override void ReadStatusOFD(bool fullRead = false, bool flag1 = false, bool flag2 = false)
+    public override void ReadStatusOFD(bool fullRead = false, bool readInfoGer = false, bool noInit = false)
     {
         byte[] rx;
-        byte[] rx0 = null;
+        byte[] status = null;
         rx = null;
         bool port_used = false;
 
@@ -645,37 +645,37 @@ internal sealed class KktDriver : KkmDriverBase
             {
 
                 Kkm.TaxVariant = string.Empty;
-                byte b2 = (byte)ReadTypedValue(0x0064, 1, 0x04, typeof(byte), 0);
+                byte taxSystems = (byte)ReadTypedValue(0x0064, 1, 0x04, typeof(byte), 0);
                 for (int i = 0; i <= 5; i++)
                 {
                     //Проверка по каждоиу бит установлена ли система налогообложения
-                    if (((b2 >> i) & 1) == 1)
+                    if (((taxSystems >> i) & 1) == 1)
                     {
                         if (Kkm.TaxVariant != string.Empty) Kkm.TaxVariant += StringTable.ajl(1640660504);
                         Kkm.TaxVariant += i.ToString();
                     }
                 }
                 Kkm.SignOfAgent = string.Empty;
-                byte b1 = (byte)ReadTypedValue(0x0064, 1, 0x0E, typeof(byte), 0);
+                byte agentSigns = (byte)ReadTypedValue(0x0064, 1, 0x0E, typeof(byte), 0);
                 for (int i = 0; i <= 6; i++)
                 {
                     //Проверка по каждому биту установлен ли признак агента
-                    if (((b1 >> i) & 1) == 1)
+                    if (((agentSigns >> i) & 1) == 1)
                     {
                         if (Kkm.SignOfAgent != string.Empty) Kkm.SignOfAgent += StringTable.ajl(1640660504);
                         Kkm.SignOfAgent += i.ToString();
                     }
                 }
-                string s1 = (string)ReadTypedValue(0x0008, 1, 1, typeof(string), 0);
-                string[] s2 = s1.Split(new char[] { ':' });
-                if (s2.Length >= 2)
+                string ofdServer = (string)ReadTypedValue(0x0008, 1, 1, typeof(string), 0);
+                string[] hostAndPort = ofdServer.Split(new char[] { ':' });
+                if (hostAndPort.Length >= 2)
                 {
-                    Kkm.UrlServerOfd = s2[0];
-                    Kkm.PortServerOfd = s2[1];
+                    Kkm.UrlServerOfd = hostAndPort[0];
+                    Kkm.PortServerOfd = hostAndPort[1];
                 }
                 else
                 {
-                    Kkm.UrlServerOfd = s1;
+                    Kkm.UrlServerOfd = ofdServer;
                     Kkm.PortServerOfd = string.Empty;
                 }
                 Kkm.RegNumber = (string)ReadTypedValue(0x0064, 1, 0x03, typeof(string), 0);
@@ -683,32 +683,32 @@ internal sealed class KktDriver : KkmDriverBase
                 Kkm.AddressSettle = (string)ReadTypedValue(0x0064, 1, 0x07, typeof(string), 0);
                 Kkm.PlaceSettle = (string)ReadTypedValue(0x0064, 1, 0x0C, typeof(string), 0);
                 Kkm.SenderEmail = (string)ReadTypedValue(0x0064, 1, 0x11, typeof(string), 0);
-                byte b = (byte)ReadTypedValue(0x0064, 1, 0x05, typeof(byte), 1);
-                Kkm.EncryptionMode = (b & 0b0000_0001) == 0b0000_0001;
-                Kkm.OfflineMode = (b & 0b0000_0010) == 0b0000_0010;
-                Kkm.AutomaticMode = (b & 0b0000_0100) == 0b0000_0100;
-                Kkm.InternetMode = (b & 0b0010_0000) == 0b0010_0000;
-                Kkm.BSOMode = (b & 0b0001_0000) == 0b0001_0000;
-                Kkm.ServiceMode = (b & 0b0000_1000) == 0b0000_1000;
+                byte workModes = (byte)ReadTypedValue(0x0064, 1, 0x05, typeof(byte), 1);
+                Kkm.EncryptionMode = (workModes & 0b0000_0001) == 0b0000_0001;
+                Kkm.OfflineMode = (workModes & 0b0000_0010) == 0b0000_0010;
+                Kkm.AutomaticMode = (workModes & 0b0000_0100) == 0b0000_0100;
+                Kkm.InternetMode = (workModes & 0b0010_0000) == 0b0010_0000;
+                Kkm.BSOMode = (workModes & 0b0001_0000) == 0b0001_0000;
+                Kkm.ServiceMode = (workModes & 0b0000_1000) == 0b0000_1000;
                 Kkm.NameOFD = (string)ReadTypedValue(0x0064, 1, 0x0D, typeof(string), 0);
                 IsInitOfd = true;
             }
-            rx0 = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
-            if (CheckResponseError(null, rx0, port_used, false, StringTable.ajl(1640739868))) return;
-            Kkm.FN_Status = (byte)(rx0[15] & 0x0F);
+            status = ExecuteCommand(0x11, CommandAddress, new MemoryStream(), 40000);
+            if (CheckResponseError(null, status, port_used, false, StringTable.ajl(1640739868))) return;
+            Kkm.FN_Status = (byte)(status[15] & 0x0F);
             Kkm.FN_IsFiscal = (Kkm.FN_Status == 3);
-            if ((rx0[19]) != 0)
-                Kkm.FN_DateEnd = new DateTime(2000 + rx0[19], rx0[18], rx0[17]);
-            Kkm.FN_MemOverflowl = ((rx0[20] & 4) == 4);
+            if ((status[19]) != 0)
+                Kkm.FN_DateEnd = new DateTime(2000 + status[19], status[18], status[17]);
+            Kkm.FN_MemOverflowl = ((status[20] & 4) == 4);
             Kkm.OFD_DateErrorDoc = DateTime.MinValue;
             Kkm.OFD_NumErrorDoc = 0;
             if (Kkm.FN_IsFiscal)
             {
-                byte[] rx1 = ExecuteCommand(0xAA14, CommandAddress, new MemoryStream(), 40000);
-                if (CheckResponseError(null, rx1, port_used, false, StringTable.ajl(1640499322))) return;
-                Kkm.OFD_NumErrorDoc = (int)ReadDecimalValue(rx1, 3, 4);
-                if (rx1[11] != 0)
-                    Kkm.OFD_DateErrorDoc = new DateTime(2000 + rx1[11], rx1[10], rx1[9], rx1[12], rx1[13], 0);
+                byte[] ofdState = ExecuteCommand(0xAA14, CommandAddress, new MemoryStream(), 40000);
+                if (CheckResponseError(null, ofdState, port_used, false, StringTable.ajl(1640499322))) return;
+                Kkm.OFD_NumErrorDoc = (int)ReadDecimalValue(ofdState, 3, 4);
+                if (ofdState[11] != 0)
+                    Kkm.OFD_DateErrorDoc = new DateTime(2000 + ofdState[11], ofdState[10], ofdState[9], ofdState[12], ofdState[13], 0);
                 if (Kkm.OFD_DateErrorDoc > new DateTime(2220, 1, 1)) Kkm.OFD_DateErrorDoc = DateTime.MinValue;
             }
         }
@@ -721,13 +721,13 @@ internal sealed class KktDriver : KkmDriverBase
             {
                 uint CheckNumber = 1;
                 uint SessionNumber = 0;
-                DateTime d2 = default(DateTime);
+                DateTime regDate = default(DateTime);
                 Error = string.Empty;
-                d2 = new DateTime(2000 + rx[5], rx[4], rx[3], rx[6], rx[7], 0);
+                regDate = new DateTime(2000 + rx[5], rx[4], rx[3], rx[6], rx[7], 0);
                 SessionNumber = (uint)ReadDecimalValue(rx, 47, 4);
                 CheckNumber = (uint)ReadDecimalValue(rx, 43, 4);
-                Kkm.InfoRegKkt = StringTable.ajl(1640656439) + d2.ToString(StringTable.ajl(1640656580)) + StringTable.ajl(1640656605) + CheckNumber.ToString(StringTable.ajl(1640656626)) + StringTable.ajl(1640656633) + SessionNumber.ToString(StringTable.ajl(1640656626));
-                Kkm.FN_DateEnd = d2.AddMonths(13);
+                Kkm.InfoRegKkt = StringTable.ajl(1640656439) + regDate.ToString(StringTable.ajl(1640656580)) + StringTable.ajl(1640656605) + CheckNumber.ToString(StringTable.ajl(1640656626)) + StringTable.ajl(1640656633) + SessionNumber.ToString(StringTable.ajl(1640656626));
+                Kkm.FN_DateEnd = regDate.AddMonths(13);
             }
             else
                 Error = string.Empty;
@@ -739,21 +739,21 @@ internal sealed class KktDriver : KkmDriverBase
         // Версия ФФД
         try
         {
-            MemoryStream stream1 = new MemoryStream();
-            BinaryWriter bw = new BinaryWriter(stream1);
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(stream);
             WriteNumber(bw, 1M, 4);
-            rx = ExecuteCommand(0xAA15, CommandAddress, stream1, 40000);
+            rx = ExecuteCommand(0xAA15, CommandAddress, stream, 40000);
             //Статус ФН
-            if (!CheckResponseError(null, rx0, false, false, string.Empty))
+            if (!CheckResponseError(null, status, false, false, string.Empty))
             {
                 // Если команда не поддерживается то ФФД 1.0
                 Kkm.FfdVersion = 0x00;
                 Kkm.FfdMinimumVersion = 0x01;
                 Kkm.OFD_DateErrorDoc = DateTime.MinValue;
-                stream1 = new MemoryStream();
-                bw = new BinaryWriter(stream1);
+                stream = new MemoryStream();
+                bw = new BinaryWriter(stream);
                 WriteNumber(bw, 1209M, 4);
-                rx = ExecuteCommand(0xAA16, CommandAddress, stream1, 40000);
+                rx = ExecuteCommand(0xAA16, CommandAddress, stream, 40000);
                 //Версия ФН
                 if (!CheckResponseError(null, rx, false, false, string.Empty))
                 {
@@ -787,10 +787,10 @@ internal sealed class KktDriver : KkmDriverBase
     /// <param name="check">Запрашивать чек</param>
     public override void GetCheckAndSession(NordeTo.Unit.RezultCommandKKm dr, bool session = true, bool check = true)
     {
-        string s1 = StringTable.ajl(1640650915);
-        int s2 = 0;
-        if (session) dr.SessionNumber = s2;
-        if (check) dr.CheckNumber = int.Parse(s1);
+        string checkNumber = StringTable.ajl(1640650915);
+        int sessionNumber = 0;
+        if (session) dr.SessionNumber = sessionNumber;
+        if (check) dr.CheckNumber = int.Parse(checkNumber);
 		return;
     }
     /// <summary>
@@ -859,11 +859,11 @@ internal sealed class KktDriver : KkmDriverBase
                     Murks = 7;
                     break;
             }
-            MemoryStream stream1 = new MemoryStream();
-            BinaryWriter bw = new BinaryWriter(stream1);
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(stream);
             WriteNumber(bw, Murks, 1);
             WriteString(bw, s, s.Length);
-            byte[] rx = ExecuteCommand(0x90, CommandAddress, stream1, 40000);
+            byte[] rx = ExecuteCommand(0x90, CommandAddress, stream, 40000);
             if (CheckResponseError(null, rx, portUsed, true, StringTable.ajl(1640636356))) return false;
         }
         return true;
@@ -896,13 +896,13 @@ internal sealed class KktDriver : KkmDriverBase
                     Murks = 0xFF;
                     break;
             }
-            MemoryStream stream1 = new MemoryStream();
-            BinaryWriter bw = new BinaryWriter(stream1);
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(stream);
             if (Murks != 0xFF)
             {
                 WriteNumber(bw, Murks, 1);
                 WriteString(bw, s, s.Length);
-                byte[] rx = ExecuteCommand(0x90, CommandAddress, stream1, 40000);
+                byte[] rx = ExecuteCommand(0x90, CommandAddress, stream, 40000);
                 if (CheckResponseError(null, rx, portUsed, true, StringTable.ajl(1640636317))) return false;
             }
         }
@@ -916,17 +916,17 @@ internal sealed class KktDriver : KkmDriverBase
     /// <returns></returns>
     public bool PrintBarcode(NordeTo.Unit.DataCommand.PrintBarcode printBarcode)
     {
-        MemoryStream ms2 = null;
-        BinaryWriter bw2 = null;
+        MemoryStream stream = null;
+        BinaryWriter writer = null;
         byte[] rx = null;
         try
         {
             if (printBarcode.BarcodeType == StringTable.ajl(1640654994))
             {
-                ms2 = new MemoryStream();
-                bw2 = new BinaryWriter(ms2);
-                WriteNumber(bw2, long.Parse(printBarcode.Barcode), 5);
-                rx = ExecuteCommand(0xC2, FiscalAddress, ms2, 40000);
+                stream = new MemoryStream();
+                writer = new BinaryWriter(stream);
+                WriteNumber(writer, long.Parse(printBarcode.Barcode), 5);
+                rx = ExecuteCommand(0xC2, FiscalAddress, stream, 40000);
                 if (CheckResponseError(null, rx, false, false, StringTable.ajl(1640499263))) return false;
             }
         }
@@ -944,12 +944,12 @@ internal sealed class KktDriver : KkmDriverBase
     /// <returns></returns>
     public object ReadTypedValue(int intShifrPort, int intNoUnit, int bytNoRow, System.Type typeType, int objInfo)
     {
-        MemoryStream stream1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(stream1);
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(stream);
         bw.Write((byte)intShifrPort);        //4 шифр порта
         bw.Write((short)intNoUnit);   //5-6 номер таблицы
         bw.Write((byte)bytNoRow);   //7 номер строки и ряда
-        byte[] rx = ExecuteCommand(0xAA1F, CommandAddress, stream1, 40000);
+        byte[] rx = ExecuteCommand(0xAA1F, CommandAddress, stream, 40000);
 
         if (!CheckResponseError(null, rx, false, false, StringTable.ajl(1640499440)))
         {
@@ -994,8 +994,8 @@ internal sealed class KktDriver : KkmDriverBase
                 int1 = 4;
                 break;
         }
-        MemoryStream stream1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(stream1);
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(stream);
         bw.Write((byte)intShifrPort);        //4 шифр порта
         bw.Write((short)intNoUnit);   //5-6 номер таблицы
         bw.Write((byte)bytNoRow);   //7 номер строки и ряда
@@ -1013,8 +1013,8 @@ internal sealed class KktDriver : KkmDriverBase
                 WriteStringField(bw, objInfo, intNoUnit2, 0);
         }
         byte[] rx = null;
-        if (intShifrPort == 100) rx = ExecuteCommand(0xAA1E, FiscalAddress, stream1, 40000);
-        else rx = ExecuteCommand(0xAA1E, CommandAddress, stream1, 40000);
+        if (intShifrPort == 100) rx = ExecuteCommand(0xAA1E, FiscalAddress, stream, 40000);
+        else rx = ExecuteCommand(0xAA1E, CommandAddress, stream, 40000);
         if (CheckResponseError(null, rx, false, false, StringTable.ajl(1640635900))) return false;
         return true;
     }
@@ -1030,9 +1030,9 @@ internal sealed class KktDriver : KkmDriverBase
     {
         decimal Result = 0;
         decimal multiplier = 1;
-        for (int i1 = startIndex; i1 < startIndex + countByte; i1++)
+        for (int index = startIndex; index < startIndex + countByte; index++)
         {
-            Result += arrayByte[i1] * multiplier;
+            Result += arrayByte[index] * multiplier;
             multiplier *= 256;
         }
         return Result;
@@ -1048,10 +1048,10 @@ internal sealed class KktDriver : KkmDriverBase
     public string ReadString(byte[] arrayByte, byte startIndex, int countByte, bool convertToNulClose)
     {
         if (countByte == 0) countByte = arrayByte.Length - startIndex;
-        string sTemp = win1251.GetString(arrayByte, (int)startIndex, countByte).TrimEnd('\0');
-        if (convertToNulClose && sTemp.IndexOf((char)0) != -1)
-            sTemp = sTemp.Substring(0, sTemp.IndexOf((char)0));
-        return sTemp;
+        string text = win1251.GetString(arrayByte, (int)startIndex, countByte).TrimEnd('\0');
+        if (convertToNulClose && text.IndexOf((char)0) != -1)
+            text = text.Substring(0, text.IndexOf((char)0));
+        return text;
     }
 
     /// <summary>
@@ -1062,10 +1062,10 @@ internal sealed class KktDriver : KkmDriverBase
     /// <param name="countByteToWrite">Количество байт для записи</param>
     public void WriteNumber(BinaryWriter bw, decimal Numeral, byte countByteToWrite)
     {
-        MemoryStream s1 = new MemoryStream();
-        BinaryWriter bw1 = new BinaryWriter(s1);
-        bw1.Write((long)Numeral);
-        byte[] arrayByte = s1.ToArray();
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter writer = new BinaryWriter(stream);
+        writer.Write((long)Numeral);
+        byte[] arrayByte = stream.ToArray();
         for (int index = 0; index < countByteToWrite; index++)
         {
             bw.Write(arrayByte[index]);
@@ -1102,72 +1102,72 @@ internal sealed class KktDriver : KkmDriverBase
     public string BuildFiscalSummary(bool withTotals)
     {
         if (UnitParamets[StringTable.ajl(1640635407)] == true) return string.Empty;
-        byte[] rx3 = null;
-        MemoryStream stream1 = null;
+        byte[] tagReply = null;
+        MemoryStream stream = null;
         BinaryWriter bw = null;
         byte[] rx = null;
-        string s1 = string.Empty;
+        string summary = string.Empty;
         UInt32 SesstionNumberClose = 0;
         try
         {
             rx = ExecuteCommand(0xAA11, CommandAddress, new MemoryStream(), 40000);
             if (!CheckResponseError(null, rx, false, false, StringTable.ajl(1640697612))) SesstionNumberClose = (UInt32)ReadDecimalValue(rx, 3, 4);
-            stream1 = new MemoryStream();
-            bw = new BinaryWriter(stream1);
+            stream = new MemoryStream();
+            bw = new BinaryWriter(stream);
             WriteNumber(bw, SesstionNumberClose, 4);
-            rx = ExecuteCommand(0xAA15, CommandAddress, stream1, 40000);
+            rx = ExecuteCommand(0xAA15, CommandAddress, stream, 40000);
             Error = string.Empty;
             UInt32 CheckNumber = 0;
             UInt32 FiscalSignCheck = 0;
             decimal check = 0;
-            DateTime d1 = default(DateTime);
+            DateTime documentDate = default(DateTime);
             Kkm.OFD_DateErrorDoc = default(DateTime);
-            stream1 = new MemoryStream();
-            bw = new BinaryWriter(stream1);
+            stream = new MemoryStream();
+            bw = new BinaryWriter(stream);
             WriteNumber(bw, 1012, 4);
-            rx3 = ExecuteCommand(0xAA16, CommandAddress, stream1, 40000);
+            tagReply = ExecuteCommand(0xAA16, CommandAddress, stream, 40000);
             //Дата
-            if (!CheckResponseError(null, rx3, false, false, string.Empty))
-                d1 = new DateTime(2000 + rx3[5], rx3[4], rx3[3], rx3[6], rx3[7], 0);
+            if (!CheckResponseError(null, tagReply, false, false, string.Empty))
+                documentDate = new DateTime(2000 + tagReply[5], tagReply[4], tagReply[3], tagReply[6], tagReply[7], 0);
             //Получаем общую сумму чеков и скидок
             if (withTotals)
             {
                 Kkm.OFD_DateErrorDoc = default(DateTime);
-                stream1 = new MemoryStream();
-                bw = new BinaryWriter(stream1);
+                stream = new MemoryStream();
+                bw = new BinaryWriter(stream);
                 WriteNumber(bw, 1020, 4);
-                rx3 = ExecuteCommand(0xAA16, CommandAddress, stream1, 40000);
-                if (!CheckResponseError(null, rx3, false, false, string.Empty))
-                    check = ReadDecimalValue(rx3, 3, 5) / 100;
+                tagReply = ExecuteCommand(0xAA16, CommandAddress, stream, 40000);
+                if (!CheckResponseError(null, tagReply, false, false, string.Empty))
+                    check = ReadDecimalValue(tagReply, 3, 5) / 100;
             }
             //Получаем признак расчёта
             if (withTotals)
             {
                 Kkm.OFD_DateErrorDoc = default(DateTime);
-                stream1 = new MemoryStream();
-                bw = new BinaryWriter(stream1);
+                stream = new MemoryStream();
+                bw = new BinaryWriter(stream);
                 WriteNumber(bw, 1054, 4);
-                rx3 = ExecuteCommand(0xAA16, CommandAddress, stream1, 40000);
-                if (!CheckResponseError(null, rx3, false, false, string.Empty))
-                    CheckNumber = (UInt32)ReadDecimalValue(rx3, 3, 1);
+                tagReply = ExecuteCommand(0xAA16, CommandAddress, stream, 40000);
+                if (!CheckResponseError(null, tagReply, false, false, string.Empty))
+                    CheckNumber = (UInt32)ReadDecimalValue(tagReply, 3, 1);
             }
             //Получаем фискальный признак документа
             Kkm.OFD_DateErrorDoc = default(DateTime);
-            stream1 = new MemoryStream();
-            bw = new BinaryWriter(stream1);
+            stream = new MemoryStream();
+            bw = new BinaryWriter(stream);
             WriteNumber(bw, 1077, 4);
-            rx3 = ExecuteCommand(0xAA16, CommandAddress, stream1, 40000);
-            if (!CheckResponseError(null, rx3, false, false, string.Empty))
-                FiscalSignCheck = (UInt32)(((int)rx3[5] << 24) + ((int)rx3[6] << 16) + ((int)rx3[7] << 8) + (int)rx3[8]);
-            s1 = StringTable.ajl(1640635420) + d1.ToString(StringTable.ajl(1640635435))
+            tagReply = ExecuteCommand(0xAA16, CommandAddress, stream, 40000);
+            if (!CheckResponseError(null, tagReply, false, false, string.Empty))
+                FiscalSignCheck = (UInt32)(((int)tagReply[5] << 24) + ((int)tagReply[6] << 16) + ((int)tagReply[7] << 8) + (int)tagReply[8]);
+            summary = StringTable.ajl(1640635420) + documentDate.ToString(StringTable.ajl(1640635435))
                 + (withTotals ? StringTable.ajl(1640635453) + check.ToString(StringTable.ajl(1640635595)).Replace(',', '.') : string.Empty)
                 + StringTable.ajl(1640635600) + Kkm.Fn_Number
                 + StringTable.ajl(1640635613) + SesstionNumberClose.ToString(StringTable.ajl(1640656626))
                 + StringTable.ajl(1640635627) + FiscalSignCheck.ToString(StringTable.ajl(1640656626))
                 + (withTotals ? StringTable.ajl(1640635632) + CheckNumber.ToString() : string.Empty);
         }
-        catch (Exception) { s1 = StringTable.ajl(1640499048); }
-        return s1;
+        catch (Exception) { summary = StringTable.ajl(1640499048); }
+        return summary;
     }
     /// <summary>
     /// Возвращает номер номер последнего фискального документа в ФН
@@ -1191,20 +1191,20 @@ internal sealed class KktDriver : KkmDriverBase
         Dictionary<int, object> ReturnData = new Dictionary<int, object>();
         ReturnData.Add(1059, new List<Dictionary<int, object>>());
         // Читаем заголовок  фискального документа из фискального накопителя
-        byte[] rx0 = null;
-        MemoryStream stream1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(stream1);
+        byte[] header = null;
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(stream);
         bw.Write((Int32)DocNumber);          //Номер фискального документа
-        rx0 = ExecuteCommand(0xAA15, FiscalAddress, stream1, 40000);
-        if (CheckResponseError(null, rx0, CloseAtPort, false, string.Empty)) return null;
+        header = ExecuteCommand(0xAA15, FiscalAddress, stream, 40000);
+        if (CheckResponseError(null, header, CloseAtPort, false, string.Empty)) return null;
         // Читаем фискальный документ из фискального накопителя по всем номерам
         foreach (KeyValuePair<int, System.Type> row in SelectValues)
         {
             //Номера полей
-            stream1 = new MemoryStream();
-            bw = new BinaryWriter(stream1);
+            stream = new MemoryStream();
+            bw = new BinaryWriter(stream);
             bw.Write((int)row.Key);
-            rx = ExecuteCommand(0xAA16, FiscalAddress, stream1, 40000);
+            rx = ExecuteCommand(0xAA16, FiscalAddress, stream, 40000);
             if (CheckResponseError(null, rx, false, false, string.Empty) || rx.Length <= 3)
             {
                 Error = string.Empty;
@@ -1231,10 +1231,10 @@ internal sealed class KktDriver : KkmDriverBase
             else if (row.Value == typeof(DateTime)) ReturnData[row.Key] = new DateTime(2000 + rx[5], rx[4], rx[3], rx[6], rx[7], 0);
         }
         // Читаем тег фискального документа из фискального накопителя
-        stream1 = new MemoryStream();
-        bw = new BinaryWriter(stream1);
+        stream = new MemoryStream();
+        bw = new BinaryWriter(stream);
         bw.Write((Int32)DocNumber);	//Номер фискального документа
-        rx = ExecuteCommand(0xAA17, FiscalAddress, stream1, 40000);
+        rx = ExecuteCommand(0xAA17, FiscalAddress, stream, 40000);
         if (CheckResponseError(null, rx, CloseAtPort, false, string.Empty)) return ReturnData;
         ReturnData[0] = (Int32)NordeTo.Unit.NumberFromArray(rx, 3, 1);
         if (CloseAtPort) PortClose();
@@ -1320,8 +1320,8 @@ internal sealed class KktDriver : KkmDriverBase
     {
         try
         {
-            MemoryStream s1 = new MemoryStream();
-            BinaryWriter bw = new BinaryWriter(s1);
+            MemoryStream frame = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(frame);
             int checksum;
             int passwordValue = 0;
             if (password != string.Empty && password != null)
@@ -1355,7 +1355,7 @@ internal sealed class KktDriver : KkmDriverBase
             bw.Write(data.ToArray());
             if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
             {
-                byte[] buf = s1.ToArray();
+                byte[] buf = frame.ToArray();
                 checksum = 0;
                 for (int index = 1; index < buf.Length; index++)
                 {
@@ -1387,7 +1387,7 @@ internal sealed class KktDriver : KkmDriverBase
                     received = 0;
                 }
             }
-            WriteBytes(s1.ToArray(), 0, (int)s1.Length);
+            WriteBytes(frame.ToArray(), 0, (int)frame.Length);
             if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
             {
                 try
@@ -1423,13 +1423,13 @@ internal sealed class KktDriver : KkmDriverBase
     public byte[] ReceiveResponse(int timeout)
     {
         Error = string.Empty;
-        MemoryStream s1 = new MemoryStream();
+        MemoryStream response = new MemoryStream();
         byte received = 0;
         byte[] rx;
         int index;
         byte length = 0;
-        s1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(s1);
+        response = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(response);
         SetReadTimeout(timeout);
         SetWriteTimeout(500);
         if (Connection.Mode == (KkmDriverBase.ConnectionParams.ConnectionState)(2))
@@ -1443,14 +1443,14 @@ internal sealed class KktDriver : KkmDriverBase
                 Error = StringTable.ajl(1640635327);
                 Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
-                return s1.ToArray();
+                return response.ToArray();
             }
             if (received != 0x02)
             {
                 Error = StringTable.ajl(1640634886);
                 Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
-                return s1.ToArray();
+                return response.ToArray();
             }
         }
         try
@@ -1462,7 +1462,7 @@ internal sealed class KktDriver : KkmDriverBase
             Error = StringTable.ajl(1640498719) + e.Message;
             Log.WriteLine(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
-            return s1.ToArray();
+            return response.ToArray();
         }
         SetReadTimeout(500);
         byte checksum;
@@ -1477,7 +1477,7 @@ internal sealed class KktDriver : KkmDriverBase
                 Error = StringTable.ajl(1640635028);
                 Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
-                return s1.ToArray();
+                return response.ToArray();
             }
             bw.Write(received);
         }
@@ -1492,14 +1492,13 @@ internal sealed class KktDriver : KkmDriverBase
                 Error = StringTable.ajl(1640634723);
                 Log.WriteLine(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError) IsInit = false;
-                return s1.ToArray();
+                return response.ToArray();
             }
-            rx = s1.ToArray();
+            rx = response.ToArray();
             checksum = (byte)((0 ^ length));
-            for (int i2 = 0; i2 < rx.Length; i2++)
+            for (int i = 0; i < rx.Length; i++)
             {
-                int val = rx[i2];
-                checksum ^= (byte)val;
+                checksum ^= rx[i];
             }
             if (checksum == received)
             {
@@ -1512,7 +1511,7 @@ internal sealed class KktDriver : KkmDriverBase
                 Log.WriteLine(Error);
             }
         }
-        return s1.ToArray();
+        return response.ToArray();
     }
 
     /// <summary>
@@ -1554,17 +1553,17 @@ internal sealed class KktDriver : KkmDriverBase
     /// <returns>Да - есть ошибка</returns>
     public bool CheckResponseError(NordeTo.Unit.RezultCommandKKm rezultCommand, byte[] rx, bool port_used, bool onlypaperunit, string message)
     {
-        string s1 = string.Empty;
+        string error = string.Empty;
         if (Error != string.Empty)
         {
             //Запрашиваем полный статус устройства
             if (onlypaperunit)
             {
-                s1 = Error;
+                error = Error;
                 Error = string.Empty;
                 //Доливаем его в ошибку
                 ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
-                Error = s1;
+                Error = error;
             }
             //Печать прервана
             if (port_used) PortClose();
@@ -1576,19 +1575,19 @@ internal sealed class KktDriver : KkmDriverBase
             return true;
         }
         if (rx == null) return false;
-        int i2 = 1;
-        if (rx != null) { if (rx[0] == 255 || rx[0] == 0 || rx[0] == 0xAA) i2 = 2; }
-        if (rx != null && rx[i2] != 0)
+        int codeIndex = 1;
+        if (rx != null) { if (rx[0] == 255 || rx[0] == 0 || rx[0] == 0xAA) codeIndex = 2; }
+        if (rx != null && rx[codeIndex] != 0)
         {
-            ReportErrorCode(rx[i2], message, rx);
+            ReportErrorCode(rx[codeIndex], message, rx);
             //Запрашиваем полный статус устройства
             if (onlypaperunit)
             {
-                s1 = Error;
+                error = Error;
                 Error = string.Empty;
                 //Доливаем его в ошибку
                 ExecuteCommand(0x88, CommandAddress, new MemoryStream(), 40000);
-                Error = s1;
+                Error = error;
             }
             //Печать прервана
             if (port_used) PortClose();
@@ -1606,482 +1605,482 @@ internal sealed class KktDriver : KkmDriverBase
     /// <returns>Да - есть ошибка</returns>
     public bool ReportErrorCode(byte positionData, string messageError, byte[] mes)
     {
-        string s1;
-        string s2 = StringTable.ajl(1640634050);
+        string extraLines;
+        string errorText = StringTable.ajl(1640634050);
         switch (positionData)
         {
             case 0x00:
-                s2 = StringTable.ajl(1640731640);
+                errorText = StringTable.ajl(1640731640);
                 break;
             case 0x01:
-                s2 = StringTable.ajl(1640731203);
+                errorText = StringTable.ajl(1640731203);
                 break;
             case 0x02:
-                s2 = StringTable.ajl(1640498916);
+                errorText = StringTable.ajl(1640498916);
                 break;
             case 0x03:
-                s2 = StringTable.ajl(1640730463);
+                errorText = StringTable.ajl(1640730463);
                 break;
             case 0x04:
-                s2 = StringTable.ajl(1640730494);
+                errorText = StringTable.ajl(1640730494);
                 break;
             case 0x05:
-                s2 = StringTable.ajl(1640730561);
+                errorText = StringTable.ajl(1640730561);
                 break;
             case 0x06:
-                s2 = StringTable.ajl(1640730504);
+                errorText = StringTable.ajl(1640730504);
                 break;
             case 0x07:
-                s2 = StringTable.ajl(1640730179);
+                errorText = StringTable.ajl(1640730179);
                 break;
             case 0x08:
-                s2 = StringTable.ajl(1640730118);
+                errorText = StringTable.ajl(1640730118);
                 break;
             case 0x09:
-                s2 = StringTable.ajl(1640730265);
+                errorText = StringTable.ajl(1640730265);
                 break;
             case 0x10:
-                s2 = StringTable.ajl(1640729984);
+                errorText = StringTable.ajl(1640729984);
                 break;
             case 0x11:
-                s2 = StringTable.ajl(1640729677);
+                errorText = StringTable.ajl(1640729677);
                 break;
             case 0x12:
-                s2 = StringTable.ajl(1640729622);
+                errorText = StringTable.ajl(1640729622);
                 break;
             case 0x14:
-                s2 = StringTable.ajl(1640729435);
+                errorText = StringTable.ajl(1640729435);
                 break;
             case 0x15:
-                s2 = StringTable.ajl(1640729542);
+                errorText = StringTable.ajl(1640729542);
                 break;
             case 0x16:
-                s2 = StringTable.ajl(1640729141);
+                errorText = StringTable.ajl(1640729141);
                 break;
             case 0x17:
-                s2 = StringTable.ajl(1640729234);
+                errorText = StringTable.ajl(1640729234);
                 break;
             case 0x20:
-                s2 = StringTable.ajl(1640729045);
+                errorText = StringTable.ajl(1640729045);
                 break;
             case 0x26:
-                s2 = StringTable.ajl(1640729010);
+                errorText = StringTable.ajl(1640729010);
                 break;
             case 0x28:
-                s2 = StringTable.ajl(1640728599);
+                errorText = StringTable.ajl(1640728599);
                 break;
             case 0x29:
-                s2 = StringTable.ajl(1640728722);
+                errorText = StringTable.ajl(1640728722);
                 break;
             case 0x33:
-                s2 = StringTable.ajl(1640728445);
+                errorText = StringTable.ajl(1640728445);
                 break;
             case 0x34:
-                s2 = StringTable.ajl(1640728524);
+                errorText = StringTable.ajl(1640728524);
                 break;
             case 0x37:
-                s2 = StringTable.ajl(1640728567);
+                errorText = StringTable.ajl(1640728567);
                 break;
             case 0x39:
-                s2 = StringTable.ajl(1640728164);
+                errorText = StringTable.ajl(1640728164);
                 break;
             case 0x3C:
-                s2 = StringTable.ajl(1640728107);
+                errorText = StringTable.ajl(1640728107);
                 break;
             case 0x3D:
-                s2 = StringTable.ajl(1640498553);
+                errorText = StringTable.ajl(1640498553);
                 break;
             case 0x45:
-                s2 = StringTable.ajl(1640727831);
+                errorText = StringTable.ajl(1640727831);
                 break;
             case 0x46:
-                s2 = StringTable.ajl(1640728052);
+                errorText = StringTable.ajl(1640728052);
                 break;
             case 0x49:
-                s2 = StringTable.ajl(1640727617);
+                errorText = StringTable.ajl(1640727617);
                 break;
             case 0x4A:
-                s2 = StringTable.ajl(1640727600);
+                errorText = StringTable.ajl(1640727600);
                 break;
             case 0x4D:
-                s2 = StringTable.ajl(1640727687);
+                errorText = StringTable.ajl(1640727687);
                 break;
             case 0x4F:
-                s2 = StringTable.ajl(1640727422);
+                errorText = StringTable.ajl(1640727422);
                 break;
             case 0x50:
-                s2 = StringTable.ajl(1640727343);
+                errorText = StringTable.ajl(1640727343);
                 break;
             case 0x55:
-                s2 = StringTable.ajl(1640727460);
+                errorText = StringTable.ajl(1640727460);
                 break;
             case 0x5A:
-                s2 = StringTable.ajl(1640727163);
+                errorText = StringTable.ajl(1640727163);
                 break;
             case 0x5E:
-                s2 = StringTable.ajl(1640727232);
+                errorText = StringTable.ajl(1640727232);
                 break;
             case 0x5F:
-                s2 = StringTable.ajl(1640727287);
+                errorText = StringTable.ajl(1640727287);
                 break;
             case 0x6D:
-                s2 = StringTable.ajl(1640742897);
+                errorText = StringTable.ajl(1640742897);
                 break;
             case 0x72:
-                s2 = StringTable.ajl(1640742836);
+                errorText = StringTable.ajl(1640742836);
                 break;
             case 0x73:
-                s2 = StringTable.ajl(1640742435);
+                errorText = StringTable.ajl(1640742435);
                 break;
             case 0x7C:
-                s2 = StringTable.ajl(1640742528);
+                errorText = StringTable.ajl(1640742528);
                 break;
             case 0x7D:
-                s2 = StringTable.ajl(1640742581);
+                errorText = StringTable.ajl(1640742581);
                 break;
             case 0x8E:
-                s2 = StringTable.ajl(1640742252);
+                errorText = StringTable.ajl(1640742252);
                 break;
             case 0xC0:
-                s2 = StringTable.ajl(1640742177);
+                errorText = StringTable.ajl(1640742177);
                 break;
             case 0xC4:
-                s2 = StringTable.ajl(1640742294);
+                errorText = StringTable.ajl(1640742294);
                 break;
             case 0xC8:
-                s2 = StringTable.ajl(1640741979);
+                errorText = StringTable.ajl(1640741979);
                 break;
             case 0xCF:
-                s2 = StringTable.ajl(1640741904);
+                errorText = StringTable.ajl(1640741904);
                 break;
             case 0xD0:
-                s2 = StringTable.ajl(1640498644);
+                errorText = StringTable.ajl(1640498644);
                 break;
             case 0xF1:
-                s2 = StringTable.ajl(1640498609);
+                errorText = StringTable.ajl(1640498609);
                 break;
             case 0xF2:
-                s2 = StringTable.ajl(1640498296);
+                errorText = StringTable.ajl(1640498296);
                 break;
             case 0xF3:
-                s2 = StringTable.ajl(1640498213);
+                errorText = StringTable.ajl(1640498213);
                 break;
             case 0xF4:
-                s2 = StringTable.ajl(1640498318);
+                errorText = StringTable.ajl(1640498318);
                 break;
             case 0xF5:
-                s2 = StringTable.ajl(1640498011);
+                errorText = StringTable.ajl(1640498011);
                 break;
             case 0xF6:
-                s2 = StringTable.ajl(1640498128);
+                errorText = StringTable.ajl(1640498128);
                 break;
             case 0xF7:
-                s2 = StringTable.ajl(1640498083);
+                errorText = StringTable.ajl(1640498083);
                 break;
             case 0xF8:
-                s2 = StringTable.ajl(1640497754);
+                errorText = StringTable.ajl(1640497754);
                 break;
             case 0xF9:
-                s2 = StringTable.ajl(1640742017);
+                errorText = StringTable.ajl(1640742017);
                 break;
             case 0xFA:
-                s2 = StringTable.ajl(1640741646);
+                errorText = StringTable.ajl(1640741646);
                 break;
             case 0xFC:
-                s2 = StringTable.ajl(1640741867);
+                errorText = StringTable.ajl(1640741867);
                 break;
             case 0xFD:
-                s2 = StringTable.ajl(1640741818);
+                errorText = StringTable.ajl(1640741818);
                 break;
             case 0xFE:
-                s2 = StringTable.ajl(1640741493);
+                errorText = StringTable.ajl(1640741493);
                 break;
             case 0xFF:
-                s2 = StringTable.ajl(1640741416);
+                errorText = StringTable.ajl(1640741416);
                 break;
         }
-        s1 = string.Empty;
+        extraLines = string.Empty;
         while (true)
         {
             byte[] rx = ExecuteCommand(0x010022, FiscalAddress, new MemoryStream(), 40000);
             if (rx.Length < 3 || rx[2] != 0) break;
-            int i1 = (int)ReadDecimalValue(rx, 3, 2);
-            if (i1 == 0) break;
-            string[] s20 = ReadString(rx, 5, rx.Length - 5, false).Split(new string[] { StringTable.ajl(1640497709) }, StringSplitOptions.RemoveEmptyEntries);
-            string s21 = string.Empty;
-            switch (i1)
+            int lineCode = (int)ReadDecimalValue(rx, 3, 2);
+            if (lineCode == 0) break;
+            string[] lineArgs = ReadString(rx, 5, rx.Length - 5, false).Split(new string[] { StringTable.ajl(1640497709) }, StringSplitOptions.RemoveEmptyEntries);
+            string lineText = string.Empty;
+            switch (lineCode)
             {
                 case 1:
-                    s21 = StringTable.ajl(1640497722);
+                    lineText = StringTable.ajl(1640497722);
                     break;
                 case 2:
-                    s21 = StringTable.ajl(1640497797);
+                    lineText = StringTable.ajl(1640497797);
                     break;
                 case 3:
-                    s21 = StringTable.ajl(1640497484);
+                    lineText = StringTable.ajl(1640497484);
                     break;
                 case 4:
-                    s21 = StringTable.ajl(1640497423);
+                    lineText = StringTable.ajl(1640497423);
                     break;
                 case 5:
-                    s21 = StringTable.ajl(1640497468);
+                    lineText = StringTable.ajl(1640497468);
                     break;
                 case 6:
-                    s21 = StringTable.ajl(1640497555);
+                    lineText = StringTable.ajl(1640497555);
                     break;
                 case 7:
-                    s21 = StringTable.ajl(1640497226);
+                    lineText = StringTable.ajl(1640497226);
                     break;
                 case 8:
-                    s21 = StringTable.ajl(1640497153);
+                    lineText = StringTable.ajl(1640497153);
                     break;
                 case 9:
-                    s21 = StringTable.ajl(1640497350);
+                    lineText = StringTable.ajl(1640497350);
                     break;
                 case 10:
-                    s21 = StringTable.ajl(1640497287);
+                    lineText = StringTable.ajl(1640497287);
                     break;
                 case 11:
-                    s21 = StringTable.ajl(1640513346);
+                    lineText = StringTable.ajl(1640513346);
                     break;
                 case 12:
-                    s21 = StringTable.ajl(1640513399);
+                    lineText = StringTable.ajl(1640513399);
                     break;
                 case 13:
-                    s21 = StringTable.ajl(1640513502);
+                    lineText = StringTable.ajl(1640513502);
                     break;
                 case 14:
-                    s21 = StringTable.ajl(1640513101);
+                    lineText = StringTable.ajl(1640513101);
                     break;
                 case 15:
-                    s21 = StringTable.ajl(1640513244);
+                    lineText = StringTable.ajl(1640513244);
                     break;
                 case 16:
-                    s21 = StringTable.ajl(1640513199);
+                    lineText = StringTable.ajl(1640513199);
                     break;
                 case 17:
-                    s21 = StringTable.ajl(1640512888);
+                    lineText = StringTable.ajl(1640512888);
                     break;
                 case 18:
-                    s21 = StringTable.ajl(1640512989);
+                    lineText = StringTable.ajl(1640512989);
                     break;
                 case 19:
-                    s21 = StringTable.ajl(1640512936);
+                    lineText = StringTable.ajl(1640512936);
                     break;
                 case 20:
-                    s21 = StringTable.ajl(1640512523);
+                    lineText = StringTable.ajl(1640512523);
                     break;
                 case 21:
-                    s21 = StringTable.ajl(1640512756);
+                    lineText = StringTable.ajl(1640512756);
                     break;
                 case 22:
-                    s21 = StringTable.ajl(1640512693);
+                    lineText = StringTable.ajl(1640512693);
                     break;
                 case 23:
-                    s21 = StringTable.ajl(1640512382);
+                    lineText = StringTable.ajl(1640512382);
                     break;
                 case 24:
-                    s21 = StringTable.ajl(1640512455);
+                    lineText = StringTable.ajl(1640512455);
                     break;
                 case 25:
-                    s21 = StringTable.ajl(1640512432);
+                    lineText = StringTable.ajl(1640512432);
                     break;
                 case 26:
-                    s21 = StringTable.ajl(1640512027);
+                    lineText = StringTable.ajl(1640512027);
                     break;
                 case 27:
-                    s21 = StringTable.ajl(1640512230);
+                    lineText = StringTable.ajl(1640512230);
                     break;
                 case 28:
-                    s21 = StringTable.ajl(1640512191);
+                    lineText = StringTable.ajl(1640512191);
                     break;
                 case 29:
-                    s21 = StringTable.ajl(1640511912);
+                    lineText = StringTable.ajl(1640511912);
                     break;
                 case 30:
-                    s21 = StringTable.ajl(1640511589);
+                    lineText = StringTable.ajl(1640511589);
                     break;
                 case 31:
-                    s21 = StringTable.ajl(1640511530);
+                    lineText = StringTable.ajl(1640511530);
                     break;
                 case 32:
-                    s21 = StringTable.ajl(1640511741);
+                    lineText = StringTable.ajl(1640511741);
                     break;
                 case 33:
-                    s21 = StringTable.ajl(1640511310);
+                    lineText = StringTable.ajl(1640511310);
                     break;
                 case 34:
-                    s21 = StringTable.ajl(1640511273);
+                    lineText = StringTable.ajl(1640511273);
                     break;
                 case 35:
-                    s21 = StringTable.ajl(1640511360);
+                    lineText = StringTable.ajl(1640511360);
                     break;
                 case 36:
-                    s21 = StringTable.ajl(1640511079);
+                    lineText = StringTable.ajl(1640511079);
                     break;
                 case 37:
-                    s21 = StringTable.ajl(1640511036);
+                    lineText = StringTable.ajl(1640511036);
                     break;
                 case 39:
-                    s21 = StringTable.ajl(1640511131);
+                    lineText = StringTable.ajl(1640511131);
                     break;
                 case 40:
-                    s21 = StringTable.ajl(1640510836);
+                    lineText = StringTable.ajl(1640510836);
                     break;
                 case 41:
-                    s21 = StringTable.ajl(1640510939);
+                    lineText = StringTable.ajl(1640510939);
                     break;
                 case 42:
-                    s21 = StringTable.ajl(1640510880);
+                    lineText = StringTable.ajl(1640510880);
                     break;
                 case 43:
-                    s21 = StringTable.ajl(1640510471);
+                    lineText = StringTable.ajl(1640510471);
                     break;
                 case 44:
-                    s21 = StringTable.ajl(1640510656);
+                    lineText = StringTable.ajl(1640510656);
                     break;
                 case 45:
-                    s21 = StringTable.ajl(1640510613);
+                    lineText = StringTable.ajl(1640510613);
                     break;
                 case 46:
-                    s21 = StringTable.ajl(1640510220);
+                    lineText = StringTable.ajl(1640510220);
                     break;
                 case 47:
-                    s21 = StringTable.ajl(1640510375);
+                    lineText = StringTable.ajl(1640510375);
                     break;
                 case 48:
-                    s21 = StringTable.ajl(1640510066);
+                    lineText = StringTable.ajl(1640510066);
                     break;
                 case 49:
-                    s21 = StringTable.ajl(1640510145);
+                    lineText = StringTable.ajl(1640510145);
                     break;
                 case 50:
-                    s21 = StringTable.ajl(1640509726);
+                    lineText = StringTable.ajl(1640509726);
                     break;
                 case 51:
-                    s21 = StringTable.ajl(1640509937);
+                    lineText = StringTable.ajl(1640509937);
                     break;
                 case 52:
-                    s21 = StringTable.ajl(1640509554);
+                    lineText = StringTable.ajl(1640509554);
                     break;
                 case 53:
-                    s21 = StringTable.ajl(1640509589);
+                    lineText = StringTable.ajl(1640509589);
                     break;
                 case 54:
-                    s21 = StringTable.ajl(1640509196);
+                    lineText = StringTable.ajl(1640509196);
                     break;
                 case 55:
-                    s21 = StringTable.ajl(1640509415);
+                    lineText = StringTable.ajl(1640509415);
                     break;
                 case 56:
-                    s21 = StringTable.ajl(1640509346);
+                    lineText = StringTable.ajl(1640509346);
                     break;
                 case 57:
-                    s21 = StringTable.ajl(1640508939);
+                    lineText = StringTable.ajl(1640508939);
                     break;
                 case 58:
-                    s21 = StringTable.ajl(1640509166);
+                    lineText = StringTable.ajl(1640509166);
                     break;
                 case 59:
-                    s21 = StringTable.ajl(1640508755);
+                    lineText = StringTable.ajl(1640508755);
                     break;
                 case 60:
-                    s21 = StringTable.ajl(1640508722);
+                    lineText = StringTable.ajl(1640508722);
                     break;
                 case 61:
-                    s21 = StringTable.ajl(1640508905);
+                    lineText = StringTable.ajl(1640508905);
                     break;
                 case 62:
-                    s21 = StringTable.ajl(1640508840);
+                    lineText = StringTable.ajl(1640508840);
                     break;
                 case 63:
-                    s21 = StringTable.ajl(1640508539);
+                    lineText = StringTable.ajl(1640508539);
                     break;
                 case 64:
-                    s21 = StringTable.ajl(1640508624);
+                    lineText = StringTable.ajl(1640508624);
                     break;
                 case 65:
-                    s21 = StringTable.ajl(1640508607);
+                    lineText = StringTable.ajl(1640508607);
                     break;
                 case 66:
-                    s21 = StringTable.ajl(1640508202);
+                    lineText = StringTable.ajl(1640508202);
                     break;
                 case 67:
-                    s21 = StringTable.ajl(1640508309);
+                    lineText = StringTable.ajl(1640508309);
                     break;
                 case 68:
-                    s21 = StringTable.ajl(1640507920);
+                    lineText = StringTable.ajl(1640507920);
                     break;
                 case 69:
-                    s21 = StringTable.ajl(1640508101);
+                    lineText = StringTable.ajl(1640508101);
                     break;
             }
-            foreach (string s22 in s20)
+            foreach (string arg in lineArgs)
             {
-                int i2 = s21.IndexOf('?');
-                if (i2 != -1)
-                    s21 = s21.Substring(0, i2) + s22 + s21.Substring(i2 + 1);
+                int mark = lineText.IndexOf('?');
+                if (mark != -1)
+                    lineText = lineText.Substring(0, mark) + arg + lineText.Substring(mark + 1);
             }
-            s1 = s1 + (s1.Length == 0 ? string.Empty : StringTable.ajl(1640651377)) + s21;
+            extraLines = extraLines + (extraLines.Length == 0 ? string.Empty : StringTable.ajl(1640651377)) + lineText;
         }
-        if (s1 != string.Empty)
+        if (extraLines != string.Empty)
         {
-            Error = s2 + StringTable.ajl(1640636943) + s1 + StringTable.ajl(1640660548);
+            Error = errorText + StringTable.ajl(1640636943) + extraLines + StringTable.ajl(1640660548);
             return true;
         }
 
-        string s3 = string.Empty;
-        UInt32 i3 = 0;
+        string details = string.Empty;
+        UInt32 replyCommand = 0;
         if (mes != null)
         {
-            i3 = mes[0];
-            if (i3 == 0x00 || i3 == 0xAA || i3 == 0xFF)
-                i3 = (i3 << 8) | mes[1];
+            replyCommand = mes[0];
+            if (replyCommand == 0x00 || replyCommand == 0xAA || replyCommand == 0xFF)
+                replyCommand = (replyCommand << 8) | mes[1];
         }
         if (positionData == 0x33)
         {
-            if (i3 == 0x80 || i3 == 0x81 || i3 == 0x82 || i3 == 0x83)
-                s3 += StringTable.ajl(1640508144);
+            if (replyCommand == 0x80 || replyCommand == 0x81 || replyCommand == 0x82 || replyCommand == 0x83)
+                details += StringTable.ajl(1640508144);
         }
-        if (positionData == 0x33 && i3 == 0x8D)
+        if (positionData == 0x33 && replyCommand == 0x8D)
         {
-            s3 += StringTable.ajl(1640507771);
+            details += StringTable.ajl(1640507771);
         }
-        if (positionData == 0x33 && i3 == 0xAA36)
+        if (positionData == 0x33 && replyCommand == 0xAA36)
         {
-            s3 += StringTable.ajl(1640507771);
-        }
-        if (positionData == 0x33)
-        {
-            s3 += StringTable.ajl(1640507710);
+            details += StringTable.ajl(1640507771);
         }
         if (positionData == 0x33)
         {
-            if (i3 == 0xAA00 || i3 == 0xAA01)
+            details += StringTable.ajl(1640507710);
+        }
+        if (positionData == 0x33)
+        {
+            if (replyCommand == 0xAA00 || replyCommand == 0xAA01)
             {
-                s3 += StringTable.ajl(1640507827);
-                s3 += StringTable.ajl(1640507406);
-                s3 += StringTable.ajl(1640507623);
-                s3 += StringTable.ajl(1640507236);
-                s3 += StringTable.ajl(1640507325);
-                s3 += StringTable.ajl(1640506934);
+                details += StringTable.ajl(1640507827);
+                details += StringTable.ajl(1640507406);
+                details += StringTable.ajl(1640507623);
+                details += StringTable.ajl(1640507236);
+                details += StringTable.ajl(1640507325);
+                details += StringTable.ajl(1640506934);
             }
         }
         if (positionData == 0x39)
         {
-            byte[] mp = ExecuteCommand(0x0011, CommandAddress, new MemoryStream(), 40000);
-            if (!CheckResponseError(null, mp, false, false, StringTable.ajl(1640500055)))
+            byte[] status = ExecuteCommand(0x0011, CommandAddress, new MemoryStream(), 40000);
+            if (!CheckResponseError(null, status, false, false, StringTable.ajl(1640500055)))
             {
-                if ((mp[16] & 0b0000_0001) > 0) s3 += StringTable.ajl(1640506733);
-                if ((mp[16] & 0b0000_0010) > 0) s3 += StringTable.ajl(1640506652);
-                if ((mp[16] & 0b0000_0100) > 0) s3 += StringTable.ajl(1640506835);
-                if ((mp[16] & 0b0000_1000) > 0) s3 += StringTable.ajl(1640506760);
-                if ((mp[16] & 0b0001_0000) > 0) s3 += StringTable.ajl(1640506437);
-                if ((mp[16] & 0b0010_0000) > 0) s3 += StringTable.ajl(1640506382);
-                if ((mp[16] & 0b0100_0000) > 0) s3 += StringTable.ajl(1640506585);
+                if ((status[16] & 0b0000_0001) > 0) details += StringTable.ajl(1640506733);
+                if ((status[16] & 0b0000_0010) > 0) details += StringTable.ajl(1640506652);
+                if ((status[16] & 0b0000_0100) > 0) details += StringTable.ajl(1640506835);
+                if ((status[16] & 0b0000_1000) > 0) details += StringTable.ajl(1640506760);
+                if ((status[16] & 0b0001_0000) > 0) details += StringTable.ajl(1640506437);
+                if ((status[16] & 0b0010_0000) > 0) details += StringTable.ajl(1640506382);
+                if ((status[16] & 0b0100_0000) > 0) details += StringTable.ajl(1640506585);
             }
         }
-        Error = messageError + StringTable.ajl(1640636943) + positionData + StringTable.ajl(1640636949) + s2 + s3 + StringTable.ajl(1640636971);
+        Error = messageError + StringTable.ajl(1640636943) + positionData + StringTable.ajl(1640636949) + errorText + details + StringTable.ajl(1640636971);
         return true;
     }
 
@@ -2091,11 +2090,11 @@ internal sealed class KktDriver : KkmDriverBase
     /// <returns></returns>
     public void SendDisplayText()
     {
-        MemoryStream s1 = new MemoryStream();
-        BinaryWriter bw = new BinaryWriter(s1);
+        MemoryStream stream = new MemoryStream();
+        BinaryWriter bw = new BinaryWriter(stream);
         bw.Write((byte)1);
         WriteStringField(bw, StringTable.ajl(1640506502), 17);
-        ExecuteCommand(0x010020, FiscalAddress, s1, 40000);
+        ExecuteCommand(0x010020, FiscalAddress, stream, 40000);
     }
     /// <summary>
     /// Записывает строку в поток
