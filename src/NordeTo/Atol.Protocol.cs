@@ -232,18 +232,18 @@ namespace NordeTo
                 // CRC starts at 0xFF and covers everything after the length bytes, computed on the
                 // unescaped values.
                 int CRC = 0xFF;
-                BW.Write((byte)0xFE);
+                BW.Write(Upr_STX);
                 int TrCountByte = 0;
                 // The length counts the payload before escaping. For 0xC1 it is the type byte,
                 // TrFlag, lastErrorByte, two password bytes, Command and the data; 0xC2/0xC3 are
                 // the type byte and the flag; 0xC4 is the type byte only.
-                if (TrCommand == 0xC1)
+                if (TrCommand == Cb_Add)
                     TrCountByte = 6 + (int)Data.Length;
-                else if (TrCommand == 0xC2 | TrCommand == 0xC3)
+                else if (TrCommand == Cb_Ack | TrCommand == Cb_Req)
                     TrCountByte = 2;
-                else if (TrCommand == 0xC4)
+                else if (TrCommand == Cb_Abort)
                     TrCountByte = 1;
-                else if (TrCommand == 0xC5)
+                else if (TrCommand == Cb_AckAdd)
                     TrCountByte = 4;
                 // The length is split into 7-bit groups: the low 7 bits go into the first byte and
                 // the rest into the second. Example: 200 gives 0x48 and 0x01, and the receiver
@@ -257,7 +257,7 @@ namespace NordeTo
                 CRC = AtolCalcCRC(CRC, frameCounter);
                 BW.Write(TrCommand);
                 CRC = AtolCalcCRC(CRC, TrCommand);
-                if (TrCommand == 0xC1)
+                if (TrCommand == Cb_Add)
                 {
                     // For 0xC1 Data must not be null. A null throws here, is caught below, and the
                     // method returns null.
@@ -280,17 +280,17 @@ namespace NordeTo
                         byte B = Buf[0];
                         // 0xFE is the frame start and 0xFD the escape byte, so inside the payload
                         // they are sent as FD EE and FD ED. The CRC still takes the original byte.
-                        if (B == 0xFE)
+                        if (B == Upr_STX)
                         {
-                            BW.Write((byte)0xFD);
-                            BW.Write((byte)0xEE);
+                            BW.Write(Upr_ESC);
+                            BW.Write(Upr_TSTX);
                             CRC = AtolCalcCRC(CRC, B);
                         }
                         else
-                            if (B == 0xFD)
+                            if (B == Upr_ESC)
                             {
-                                BW.Write((byte)0xFD);
-                                BW.Write((byte)0xED);
+                                BW.Write(Upr_ESC);
+                                BW.Write(Upr_TESC);
                                 CRC = AtolCalcCRC(CRC, B);
                             }
                             else
@@ -301,23 +301,23 @@ namespace NordeTo
                     }
                 }
                 else
-                    if (TrCommand == 0xC2 | TrCommand == 0xC3)
+                    if (TrCommand == Cb_Ack | TrCommand == Cb_Req)
                     {
                         BW.Write(TrFlag);
                         CRC = AtolCalcCRC(CRC, TrFlag);
                     }
                 // The CRC byte follows the same escaping rule as the payload, because a raw 0xFE
                 // here would look like a new frame start.
-                if ((byte)CRC == 0xFE)
+                if ((byte)CRC == Upr_STX)
                 {
-                    BW.Write((byte)0xFD);
-                    BW.Write((byte)0xEE);
+                    BW.Write(Upr_ESC);
+                    BW.Write(Upr_TSTX);
                 }
                 else
-                    if ((byte)CRC == 0xFD)
+                    if ((byte)CRC == Upr_ESC)
                     {
-                        BW.Write((byte)0xFD);
-                        BW.Write((byte)0xED);
+                        BW.Write(Upr_ESC);
+                        BW.Write(Upr_TESC);
                     }
                     else
                     {
@@ -397,7 +397,7 @@ namespace NordeTo
                     if (TIdFrame != 0xFF & (OpenPortErr == 1 | OpenPortErr == 2))
                     {
                         Log.WriteLine("ККМ не отвечает, повторная отправка NACK.");
-                        v3SendFrame(0, 0xC3, TIdFrame, null);
+                        v3SendFrame(0, Cb_Req, TIdFrame, null);
                         OpenPortErr = 3;
                         LC++;
                     }
@@ -445,48 +445,48 @@ namespace NordeTo
                 {
                     // A1, A2 and A8 are intermediate frames. When NeedResult is set the loop reads
                     // the next frame; otherwise it returns BS right away.
-                    if (BSF == 0xA1 | BSF == 0xA2 | BSF == 0xA8)
+                    if (BSF == St_Pending | BSF == St_InProgress | BSF == St_Waiting)
                     {
                         if (OpenPortErr != 3)
                             OpenPortErr = 2;
                         if (!NeedResult)
                             return BS;
                     }
-                    else if (BSF == 0xA3)
+                    else if (BSF == St_Result)
                         return MS.ToArray();
-                    else if (BSF == 0xA6)
+                    else if (BSF == St_AsyncResult)
                     {
                         // The 0xC2 frame carrying the received id is sent and the follow-up frame
                         // is read recursively. The recursive result is dropped and this frame's
                         // payload is returned.
                         if (TeP == TIdFrame)
                         {
-                            v3SendFrame(0, 0xC2, TeP, null);
+                            v3SendFrame(0, Cb_Ack, TeP, null);
                             v3GetFrame(true, IdFrame, TIdFrame, null);
 
                             return MS.ToArray();
                         }
                     }
-                    else if (BSF == 0xA4 | BSF == 0xA7)
+                    else if (BSF == St_Error | BSF == St_AsyncError)
                     {
                         // RunCommand overwrites lastCommand, so it is saved and restored around
                         // the 0xC4 send.
                         byte M = lastCommand;
-                        RunCommand(0, null, true, 0xC4, 5000);
+                        RunCommand(0, null, true, Cb_Abort, 5000);
                         lastCommand = M;
                         return MS.ToArray();
                     }
-                    else if (BSF == 0xA5)
+                    else if (BSF == St_Stopped)
                     {
                         // After a 0xC4 frame the A5 reply is the expected one. Otherwise a 0xC3
                         // frame is sent and the loop reads again.
-                        if (TrCommand == 0xC4)
+                        if (TrCommand == Cb_Abort)
                             return MS.ToArray();
                         Log.WriteLine("Ошибка приема фрейма ККМ");
-                        v3SendFrame(0, 0xC3, TeP, null);
+                        v3SendFrame(0, Cb_Req, TeP, null);
                         OpenPortErr = 3;
                     }
-                    else if (BSF == 0xB2 | BSF == 0xB3 | BSF == 0xB4)
+                    else if (BSF == E_AlreadyExists | BSF == E_NotFound | BSF == E_IllegalValue)
                     {
                         Error = "Обнаружена ошибка при разборе данных, полученных от ККМ.";
 
@@ -495,7 +495,7 @@ namespace NordeTo
                         Log.WriteLine(Error);
                         return BS;
                     }
-                    else if (BSF == 0xB1)
+                    else if (BSF == E_Overflow)
                     {
                         // The previously sent frame is written again as it is. After more than 10
                         // repeat requests a 0xC4 frame is also sent before each resend.
@@ -505,7 +505,7 @@ namespace NordeTo
                             Thread.Sleep(200);
                             ReCount++;
                             if (ReCount > 10)
-                                v3SendFrame(0, 0xC4, 0, null);
+                                v3SendFrame(0, Cb_Abort, 0, null);
                             OldMs.Position = 0;
                             WriteBytes(OldMs.ToArray(), 0, (int)OldMs.Length);
                         }
@@ -548,7 +548,7 @@ namespace NordeTo
                     do
                     {
                         B = ReadByte(false);
-                    } while (B != 0xFE);
+                    } while (B != Upr_STX);
 
                     B = ReadByte(false);
                     LeE = ReadByte(false);
@@ -566,18 +566,18 @@ namespace NordeTo
                         while (true)
                         {
                             B = ReadByte(false);
-                            if (B == 0xFD)
+                            if (B == Upr_ESC)
                                 FlagDC = true;
                             else
                             {
-                                if (FlagDC & B == 0xEE)
+                                if (FlagDC & B == Upr_TSTX)
                                 {
-                                    B = 0xFE;
+                                    B = Upr_STX;
                                     break;
                                 }
-                                if (FlagDC & B == 0xED)
+                                if (FlagDC & B == Upr_TESC)
                                 {
-                                    B = 0xFD;
+                                    B = Upr_ESC;
                                     break;
                                 }
                                 if (!FlagDC)
@@ -605,11 +605,11 @@ namespace NordeTo
                                 {
                                     // For these types the second byte is a frame id (TeP), kept
                                     // apart from the payload.
-                                    case 0xA5:
-                                    case 0xB4:
-                                    case 0xB1:
-                                    case 0xA6:
-                                    case 0xA7:
+                                    case St_Stopped:
+                                    case E_IllegalValue:
+                                    case E_Overflow:
+                                    case St_AsyncResult:
+                                    case St_AsyncError:
                                         TeP = B;
                                         FlagRead = true;
                                         CountByte--;
@@ -693,7 +693,7 @@ namespace NordeTo
 
             if (!OS & Connection.IsOpen & Protocol == enProtocol.Protocol30)
             {
-                RunCommand(0, null, true, 0xC4, 5000);
+                RunCommand(0, null, true, Cb_Abort, 5000);
                 isCheckOpen = false;
             }
             return R;
@@ -721,7 +721,7 @@ namespace NordeTo
                     RunCommand(0x59, new MemoryStream(), true, 0, 1000);
                     Error = OE;
                 }
-                RunCommand(0, null, true, 0xC4, 1000);
+                RunCommand(0, null, true, Cb_Abort, 1000);
             }
             // isCheckOpen is cleared only if the port was still open.
             if (Connection.IsOpen)

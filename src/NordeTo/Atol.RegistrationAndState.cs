@@ -716,7 +716,7 @@ namespace NordeTo
 
             // The first attempt uses protocol v1; only if that fails is protocol 2.0 tried with
             // command 0xA5. Either one succeeding means the connection works.
-            atol.RunCommand(0x00, null, true, 0xC4, 300);//Тест без подключения
+            atol.RunCommand(0x00, null, true, Cb_Abort, 300);//Тест без подключения
             if (!atol.IsCommandBad(null, null, false, false, "Протокол V1"))
                 Ret = true;//ЕСЛИ НЕТ ОШИБКИ 
             else

@@ -379,9 +379,9 @@ namespace NordeTo
                     // The frame id wraps to zero at 223.
                     lastErrorByte++;
                     if (lastErrorByte >= 223) lastErrorByte = 0x00;
-                    SendFrame = v3SendFrame(Command, 0xC1, ctl, Msg);
+                    SendFrame = v3SendFrame(Command, Cb_Add, ctl, Msg);
                 }
-                else if (TrCommand == 0xC4) SendFrame = v3SendFrame(0, 0xC4, 0, null);
+                else if (TrCommand == Cb_Abort) SendFrame = v3SendFrame(0, Cb_Abort, 0, null);
             }
             if (Error != string.Empty) { if (IsPortOpenOrig) PortClose(); return new byte[0]; }
 
