@@ -220,13 +220,13 @@ internal static class CertificateHelper
     /// </summary>
     public static string EnsureCertificateInstalled(string sNewPath)
     {
-        bool b = false;
-        // b is true only when this call had to create the UnitManager and load settings itself.
+        bool settingsLoadedHere = false;
+        // settingsLoadedHere is true only when this call had to create the UnitManager and load settings itself.
         if (Global.UnitManager == null)
         {
             Global.UnitManager = new UnitManager();
             Global.LoadSettings(false);
-            b = true;
+            settingsLoadedHere = true;
         }
         if (!Global.IsAdmin())
         {
@@ -235,7 +235,7 @@ internal static class CertificateHelper
         }
         // Current-user entries are cleared here when settings were already loaded, even when the
         // process is not elevated.
-        if (!b)
+        if (!settingsLoadedHere)
         {
             RemoveOldCertificates(false);
         }
@@ -292,12 +292,12 @@ internal static class CertificateHelper
     /// </summary>
     public static X509Certificate2 GetServerCertificate()
     {
-        bool b = false;
+        bool settingsLoadedHere = false;
         if (Global.UnitManager == null)
         {
             Global.UnitManager = new UnitManager();
             Global.LoadSettings(false);
-            b = true;
+            settingsLoadedHere = true;
         }
 
         X509Store storeMy = new X509Store(StoreName.My, CertificateHelper.GetMachineStoreLocation());
@@ -314,7 +314,7 @@ internal static class CertificateHelper
         X509Certificate2 cert = null;
         // A PFX is reused only when settings were already loaded and the file's subject and issuer
         // simple names match the configured ones.
-        if (!b && File.Exists(sPathSert))
+        if (!settingsLoadedHere && File.Exists(sPathSert))
         {
             try
             {
@@ -396,7 +396,7 @@ internal static class CertificateHelper
 
         // Reached when the first PFX check failed. If the process is not elevated, this only
         // succeeds when another process has written a matching PFX.
-        if (!b && File.Exists(sPathSert))
+        if (!settingsLoadedHere && File.Exists(sPathSert))
         {
             try
             {

@@ -875,8 +875,8 @@ namespace NordeTo
                 PrintingWidth = Value.Length;
             if (Value.Length > PrintingWidth)
                 Value = Value.Substring(0, PrintingWidth);
-            byte[] b1 = encoding.GetBytes(Value);
-            bw.Write(b1);
+            byte[] bytes = encoding.GetBytes(Value);
+            bw.Write(bytes);
             // Padding counts characters, not encoded bytes. Fill bytes are written only when Fill
             // is not -1.
             if (PrintingWidth != -1)
@@ -899,10 +899,10 @@ namespace NordeTo
             for (int i = 0; i < Length; i++)
             {
                 byte bs = Data[i + Pos];
-                byte b1 = (byte)(bs >> 4);
+                byte high = (byte)(bs >> 4);
                 // Same as bs & 0x0F.
-                byte b2 = (byte)(bs - b1 * 16);
-                v = (v * 100) + (b1 * 10) + b2;
+                byte low = (byte)(bs - high * 16);
+                v = (v * 100) + (high * 10) + low;
             }
             return v;
         }

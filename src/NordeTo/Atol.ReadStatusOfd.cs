@@ -374,14 +374,14 @@ namespace NordeTo
                     // the fallback message instead. The counts are little-endian uint32 at offsets
                     // 42 and 46.
                     res = RunCommand(0xA4, new MemoryStream(new byte[] { 67, 1 }), true);
-                    DateTime dtRegFn = new DateTime((int)2000 + res[2], (int)res[3], (int)res[4], (int)res[5], (int)res[6], (int)0);
-                    uint num1 = res[42] + ((uint)res[43] << 8) + ((uint)res[44] << 16) + ((uint)res[45] << 24);
-                    uint num2 = res[46] + ((uint)res[47] << 8) + ((uint)res[48] << 16) + ((uint)res[49] << 24);
+                    DateTime dtRegFn = new DateTime(2000 + res[2], res[3], res[4], res[5], res[6], 0);
+                    uint reRegistrations = res[42] + ((uint)res[43] << 8) + ((uint)res[44] << 16) + ((uint)res[45] << 24);
+                    uint reRegistrationsLeft = res[46] + ((uint)res[47] << 8) + ((uint)res[48] << 16) + ((uint)res[49] << 24);
                     Error = string.Empty;
                     Kkm.InfoRegKkt =
                        "* Дата регистрации ККТ в ФН: " + dtRegFn.ToString("dd.MM.yyyy HH:mm:ss") +
-                       "\r\n* Количество перерегистраций ККТ: " + num1.ToString("0") +
-                       "\r\n* Количество доступных перерегистраций ККТ: " + num2.ToString("0");
+                       "\r\n* Количество перерегистраций ККТ: " + reRegistrations.ToString("0") +
+                       "\r\n* Количество доступных перерегистраций ККТ: " + reRegistrationsLeft.ToString("0");
                 }
                 catch (Exception)
                 {

@@ -20,13 +20,13 @@ namespace NordeTo
           return result;
       }
       // Row is sent as two bytes, high byte first. For example, 300 gives 1 and 44.
-      byte byte1 = (byte) (Row >> 8);
-      byte num1 = (byte) (Row & (int) byte.MaxValue);
+      byte rowHigh = (byte) (Row >> 8);
+      byte rowLow = (byte) (Row & byte.MaxValue);
       MemoryStream data = new MemoryStream();
-      BinaryWriter bw = new BinaryWriter((Stream) data);
+      BinaryWriter bw = new BinaryWriter(data);
       bw.Write((byte) Table);
-      bw.Write(byte1);
-      bw.Write(num1);
+      bw.Write(rowHigh);
+      bw.Write(rowLow);
       bw.Write((byte) Col);
       if (Value is byte)
         bw.Write((byte) Value);
