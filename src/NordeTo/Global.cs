@@ -48,7 +48,7 @@ namespace NordeTo
         }
 
         /// <summary>
-        /// Runs the helper jobs the program relaunches itself for: C:&lt;subject, issuer&gt;_/ rebuilds
+        /// Runs the helper tasks the program relaunches itself for: C:&lt;subject, issuer&gt;_/ rebuilds
         /// the server certificate file, C:&lt;dns&gt; installs the certificates, RunAs syncs EthOverUsb.
         /// Returns true when the arguments named one of them, and the program then ends.
         /// </summary>

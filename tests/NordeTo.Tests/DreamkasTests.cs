@@ -7,7 +7,7 @@ using Xunit;
 
 namespace NordeTo.Tests
 {
-    /// <summary>The Dreamkas jobs, run through the command server against the register stand-in.</summary>
+    /// <summary>The Dreamkas commands, run through the command server against the register stand-in.</summary>
     public class DreamkasTests : IDisposable
     {
         private readonly DreamkasRegister register = TestServer.Dreamkas();
